@@ -9,6 +9,16 @@ static readonly CultureInfo inv=CultureInfo.InvariantCulture;
 public static DateTime Day(string s){DateTime v;if(!DateTime.TryParseExact(s,"yyyy-MM-dd",inv,DateTimeStyles.None,out v))throw new Exception("تاریخ نامعتبر است.");return v;}
 public static TimeSpan Clock(string s){TimeSpan v;if(!TimeSpan.TryParseExact(s,"hh\\:mm",inv,out v)||v.TotalHours>=24)throw new Exception("ساعت نامعتبر است.");return v;}
 public static bool Off(Employee e,DateTime d,AttendanceShift policy=null){string[]x=(policy==null?e.weekends:policy.weekends).Split(',');return x.Contains(((int)d.DayOfWeek).ToString(inv));}
+/// <summary>
+/// Inside the contract (start and end inclusive, an empty end is open) and not a weekly day off.
+/// </summary>
+public static bool IsWorkingDayInContract(Employee e,DateTime d){return d.Date>=Day(e.start)&&(e.end==""||d.Date<=Day(e.end))&&!Off(e,d);}
+/// <summary>
+/// The nearest date after (step 1) or before (step -1) day that scheduled accepts, searched up to a
+/// year away; without one it is the adjacent date.
+/// </summary>
+public static DateTime NextWorkday(DateTime day,int step,Func<DateTime,bool>scheduled,Func<EmployeeSiteShift,bool>off){for(int n=1;n<=366;n++)if(scheduled(day.AddDays(n*step)))return day.AddDays(n*step);return day.AddDays(step);}
+public static DateTime TehranToday(){TimeZoneInfo zone;try{zone=TimeZoneInfo.FindSystemTimeZoneById("Iran Standard Time");}catch(TimeZoneNotFoundException){zone=TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");}return TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow,zone).Date;}
 public static AttendanceShift AssignedShift(AttendanceData d,Employee e){return string.IsNullOrEmpty(e.shiftId)?null:d.shifts.Find(item=>item.id==e.shiftId);}
 public static EmployeeSiteShift WeekdaySchedule(DateTime date,Employee employee,AttendanceShift policy){
 return policy==null?WeekdaySchedule(date,employee.shift,employee.finish,employee.weekdayHours):WeekdaySchedule(date,policy.shift,policy.finish,policy.weekdayHours);

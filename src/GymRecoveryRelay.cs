@@ -121,3 +121,13 @@ internal static class GymRecoveryRelay
         }
     }
 }
+
+internal class GymRecoveryRelayException : Exception
+{
+    public GymRecoveryRelayException(string message) : base(message) { }
+}
+
+internal sealed class GymRecoveryCodeRejectedException : GymRecoveryRelayException
+{
+    public GymRecoveryCodeRejectedException() : base("Invalid or expired verification code.") { }
+}

@@ -112,3 +112,12 @@ internal static class GymRecoverySmtp
         }
     }
 }
+
+/// <summary>
+/// Stored in Store.recoveryMail: SMTP delivery, or the vendor relay with the licence code.
+/// </summary>
+internal class GymRecoveryMailSettings
+{
+    public bool enabled, relay; public string host = "", username = "", password = "", from = "", license = ""; public int port = 587;
+    public GymRecoveryMailSettings() { }
+}

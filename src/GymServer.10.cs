@@ -352,7 +352,7 @@ internal partial class GymServer : IDisposable
         if(removeTrust){
             string[] links=notificationLinks.Where(item=>item.Value.Item1==name).Select(item=>item.Key).ToArray();
             foreach(string token in links)notificationLinks.Remove(token);
-            string[] reviews=managerReviewSessions.Where(item=>item.Value.Owner==name).Select(item=>item.Key).ToArray();
+            string[] reviews=managerReviewSessions.Where(item=>item.Value.owner==name).Select(item=>item.Key).ToArray();
             foreach(string token in reviews)managerReviewSessions.Remove(token);
         }
         return new{ message="Manager account saved." };

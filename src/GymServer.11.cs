@@ -42,6 +42,7 @@ partial class GymServer : IDisposable {
  /// At most four device probes run at once.
  /// </summary>
  SemaphoreSlim attendanceDeviceProbes=new SemaphoreSlim(4);
+ readonly object deviceOperationGate=new object();string cloudUploadError="";
  Dictionary<string,ImportPreview>attendancePeoplePreviews=new Dictionary<string,ImportPreview>();
  HashSet<string>runningAttendanceSyncs=new HashSet<string>();
  Dictionary<string,AttendanceSyncResult>manualAttendanceSyncs=new Dictionary<string,AttendanceSyncResult>();
@@ -121,7 +122,7 @@ partial class GymServer : IDisposable {
   return new{license=license,demo=demo,user=new{name=u.name,role=u.role,permissions=u.role=="admin"?GymPagePermissions.Pages.ToArray():(u.permissions??new string[0]),canSuspend=GymPagePermissions.CanSuspend(u)},permissionPages=GymPagePermissions.Pages.ToArray(),
    members=members.Select(m=>new{id=m.id,name=m.name,phone=m.phone,card=m.card,start=m.start,end=m.end,plan=m.plan,isPoints=m.isPoints,pointsRemaining=m.pointsRemaining,pointsGranted=m.pointsGranted,mobileTest=m.mobileTest,deviceId=m.deviceId,deviceIds=MemberDevices(m),methods=m.methods,hasAccessPassword=!string.IsNullOrEmpty(m.accessPassword),suspended=m.suspended,sync=m.sync,notes=m.notes,
     status=Status(m)}),
-   devices=doors.Select(d=>new{id=d.id,name=d.name,model=d.model,host=d.host,port=d.port,transport=d.transport,location=d.location,username=d.username,capabilities=d.capabilities,manufacturer=d.manufacturer,adapter=d.adapter,accountType=d.accountType,deviceType=d.deviceType,roomId=d.roomId,hasPassword=!string.IsNullOrEmpty(d.password),hasToken=!string.IsNullOrEmpty(d.token),kind=d.kind,gateHost=d.gateHost,gatePort=d.gatePort,doorNames=d.doorNames??new string[0],icon=d.icon,url=d.url,serial=d.serial,hasSecret=!string.IsNullOrEmpty(d.secret),ip=d.ip,key=d.key,deliveryMonitoring=d.deliveryMonitoring,deliveryInterval=d.deliveryInterval,deliveryPriority=d.deliveryPriority,deliverySound=d.deliverySound,deliveryMonitorStarted=d.deliveryMonitorStarted,lastDeliveryCheck=d.lastDeliveryCheck,lastDeliveryResult=d.lastDeliveryResult,deliveryPendingCount=d.deliveryPendingCount}),
+   devices=doors.Select(d=>new{id=d.id,name=d.name,model=d.model,host=d.host,port=d.port,transport=d.transport,location=d.location,username=d.username,capabilities=d.capabilities,manufacturer=d.manufacturer,adapter=d.adapter,hasPassword=!string.IsNullOrEmpty(d.secret),hasToken=!string.IsNullOrEmpty(d.token),doorNames=d.doorNames??new string[0],icon=d.icons,url=d.url,hasSecret=!string.IsNullOrEmpty(d.secret),ip=d.host}),
    syncDeliveries=u.role=="admin"?(db.deliveries??new List<DeliveryRecord>()).Select(r=>new{memberId=r.memberId,deviceId=r.deviceId,sentAt=r.sentAt,checkedAt=r.checkedAt,status=r.status,message=r.message,current=DeliveryCurrent(r)}).ToArray():null,
    mobile=u.role=="admin"?MobileConfig():null,
    memberPortalEnabled=db.mobile!=null&&db.mobile.enabled,

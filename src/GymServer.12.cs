@@ -350,13 +350,12 @@ internal partial class GymServer : IDisposable {
         string serial = S(b, "sn");
         DateTime from, to;
         int page;
-        bool valid = Regex.IsMatch(serial, "^[A-Za-z0-9_-]{1,80}$")
+        if (!(Regex.IsMatch(serial, "^[A-Za-z0-9_-]{1,80}$")
             && DateTime.TryParseExact(S(b, "from"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out from)
             && DateTime.TryParseExact(S(b, "to"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out to)
             && to >= from
             && (to - from).TotalDays <= 366
-            && int.TryParse(S(b, "page"), out page) && page >= 1 && page <= 10000;
-        if (!valid) throw new Exception("Choose a serial number, valid dates within 366 days and a valid page.");
+            && int.TryParse(S(b, "page"), out page) && page >= 1 && page <= 10000)) throw new Exception("Choose a serial number, valid dates within 366 days and a valid page.");
         if (demo) return new { rows = new object[0], total = 0, demo = true };
         if (IsVendor(device)) throw new Exception("This direct SDK profile does not yet implement access-event archive retrieval. The archive remains available for ZKBio CVSecurity connections.");
         Dictionary<string, object> response = Remote(device, "v2/transaction/device/" + Uri.EscapeDataString(serial) + "?pageNo=" + page + "&pageSize=50&startDate=" + from.ToString("yyyy-MM-dd") + "&endDate=" + to.ToString("yyyy-MM-dd"), "GET", null);

@@ -24,6 +24,9 @@ internal partial class GymServer : IDisposable {
         public string presence;
         public string first;
         public string last;
+        public string code;
+        public string shift;
+        public bool? dayOff;
     }
 
     private sealed class AttendanceBiometric {
@@ -53,6 +56,9 @@ internal partial class GymServer : IDisposable {
     private sealed class AttendanceSyncResult {
         public int read;
         public int imported;
+        public int printed, added, recorded, printedRepaired, printedRejected, printedGapied, printedSynced, included, skipped, failed, skippedByTenantPortal, alreadyPresent, periodDuplicates, unknownMembers;
+        public bool final, pendingCloudProbe;
+        public string message = "", cloudMessage = "";
         /// <summary>
         /// A result counts as busy from the moment it is created, so a device without an answer yet
         /// keeps its batch busy.
@@ -85,6 +91,11 @@ internal partial class GymServer : IDisposable {
         public DateTime expiresUtc;
         public int length;
         public readonly StringBuilder data = new StringBuilder();
+    }
+
+    private sealed class WorkSitePeriod {
+        public string site, name, from, to, start, finish;
+        public DateTime begin, end;
     }
 
     private sealed class SiteAssignmentPeriod {
@@ -215,13 +226,15 @@ internal partial class GymServer : IDisposable {
         public string tokenHash;
         public string name;
         public string accountHash;
+        public string role;
+        public bool revoked;
         public long expiresUtcTicks;
     }
 
     private void RevokeLocalSignIns(string name, string cookies = null) {
         RevokeRememberedSignIns(name, RememberedCookieHash(cookies));
         foreach (string id in sessions
-            .Where(row => (row.Value.role == "admin" || row.Value.loginType == "admin") && row.Value.name == name)
+            .Where(row => row.Value.role == "admin" && row.Value.name == name)
             .Select(row => row.Key).ToArray()) sessions.Remove(id);
     }
     private string StartLocalSignIn(Account account, bool remember, string cookies) {
@@ -236,7 +249,7 @@ internal partial class GymServer : IDisposable {
             List<RememberedSignIn> rows = ReadRememberedSignIns()
                 .Where(row => row.expiresUtcTicks > now.Ticks).OrderByDescending(row => row.expiresUtcTicks).Take(63).ToList();
             rows.Add(new RememberedSignIn {
-                tokenHash = RememberedHash(token), name = account.name,
+                tokenHash = RememberedHash(token), name = account.name, role = account.role,
                 accountHash = RememberedAccountHash(account), expiresUtcTicks = now.AddDays(30).Ticks
             });
             SaveRememberedSignIns(rows); sessions.Remove(local);

@@ -10,8 +10,14 @@ using System.Threading.Tasks;
 
 internal partial class GymServer : IDisposable
 {
+    // The decompiler's names for the anonymous types new{p,time} and new{e,time}.
+    private sealed class cw<TItem, TTime> { public TItem p; public TTime time; }
+    private sealed class es<TItem, TTime> { public TItem e; public TTime time; }
+
     private sealed partial class DepartmentFilter
     {
+        public string name, department;
+
         public bool IsName(string item)
         {
             // Names and departments are compared without regard to case.

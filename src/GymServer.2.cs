@@ -164,9 +164,9 @@ internal partial class GymServer : IDisposable {
         // which AttendanceDeviceTime uses to order punches.
         var stored = local.ToString("yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture);
         var day = shift.date;
-        var existingPunches = hardwareEvidence.Where(p => AttendanceMath.Day(p.time).Date == day.Date).ToArray();
+        var existingPunches = hardwareEvidence.Where(p => Date(p.time).Date == AttendanceMath.Day(day)).ToArray();
         var existingDepartures = shift.site == "" ? new Punch[0]
-            : recorded.Where(p => AttendanceMath.Day(p.time).Date == day.Date.AddDays(1)).ToArray();
+            : recorded.Where(p => Date(p.time).Date == AttendanceMath.Day(day).AddDays(1)).ToArray();
         if (existingPunches.Any(p => p.kind == "in") && (alternate || kind == "out")) return false;
         if (alternate) {
             var open = existingPunches.Concat(existingDepartures).Where(p => p.kind == "in");
@@ -341,7 +341,7 @@ internal partial class GymServer : IDisposable {
                 AttendanceDay row;
                 attendance.TryGetValue(person.id, out row);
                 return new AttendanceRosterEntry { id = person.id, name = person.name, department = person.department,
-                    code = person.code, shift = row == null ? "" : row.shiftText, first = row == null ? "" : row.first,
+                    code = person.id, shift = row == null ? "" : row.shiftText, first = row == null ? "" : row.first,
                     last = row == null ? "" : row.last, presence = row == null ? "" : row.presence,
                     dayOff = row == null ? (bool?)null : row.dayOff };
             }).ToArray();

@@ -94,9 +94,7 @@ internal partial class GymServer : IDisposable {
         var today = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         // Ids already used by an employee or member are left out and reported as skipped.
         var additions = selected.Where(row => !AttendanceIdExists(row.id)).Select(row => new Employee {
-            id = row.id, name = row.name, startDate = today, shift = "", department = "",
-            devices = new List<string> { preview.device }, schedule = new List<int> { 1, 2, 3, 4, 5 },
-            workHours = 8, paidHours = 8, paid = true, access = "active" }).ToArray();
+            id = row.id, name = row.name, start = today, active = false, paidLeaveDays = 0 }).ToArray();
         var nextEmployeeId = db.attendance.nextEmployeeId;
         var beforeCount = db.attendance.employees.Count;
         db.attendance.employees.AddRange(additions);
@@ -352,7 +350,7 @@ internal partial class GymServer : IDisposable {
                 if (demo && AttendanceEventsOverride != null) {
                     var events = await Task.Run(() => AttendanceEventsOverride(device, from, until, false));
                     result.printed = events.Count;
-                    result.added = AttendancePastAndPresent(@events);
+                    result.added = AttendancePastAndPresent(clock, @events, from, until, device.name);
                     result.busy = false; result.final = true;
                     var syncedAt = DateTime.Now.ToString("dd/MM HH:mm", CultureInfo.InvariantCulture);
                     result.message = "Synced at " + syncedAt + " — " + result.added + " new record" + (result.added == 1 ? "" : "s") + " saved";
@@ -408,7 +406,7 @@ internal partial class GymServer : IDisposable {
                     ? "This device rejected the saved administrator password. Save the device password once, then sync again. This website cannot enter the device's password for you."
                     : ex.Message;
             } finally {
-                lock (attendanceGate) runningAttendanceSyncs.Remove(device.id);
+                lock (gate) runningAttendanceSyncs.Remove(device.id);
                 // Set in finally so a status poll always sees the run end, even after an
                 // exception.
                 result.final = true; result.busy = false;
@@ -449,7 +447,7 @@ internal partial class GymServer : IDisposable {
                         else result.message += "\r\nCloud status: not connected on this computer"; }
                 }
                 catch (Exception ex) { if (manual != null) { result.busy = false; result.final = true; result.error = ex.Message; } }
-                finally { result.busy = false; result.final = true; lock (attendanceGate) runningAttendanceSyncs.Remove(device.id); }
+                finally { result.busy = false; result.final = true; lock (gate) runningAttendanceSyncs.Remove(device.id); }
             }
         });
     }

@@ -16,7 +16,7 @@ partial class GymServer : IDisposable
         string email = GymEmailRecovery.Email(S(data, "email"));
         // Taking two is enough to tell one match from several. Verification needs exactly one
         // matching account.
-        var accounts = MobileManagerAccounts().Where(a => GymEmailRecovery.Email(a.email) == email).Take(2).ToArray();
+        var accounts = MobileManagerAccounts().Where(a => GymEmailRecovery.Email(a.recoveryEmail) == email).Take(2).ToArray();
         var account = accounts.Length == 1 ? accounts[0] : null;
         // The binding includes the current portal origin and is rebuilt at verify time, so the
         // origin when verifying must equal the one used when sending.
@@ -148,7 +148,7 @@ partial class GymServer : IDisposable
     void SaveWithEmployeeNotices(IEnumerable<string> employees, bool workSite, Punch punch = null)
     {
         var ids = new HashSet<string>(employees);
-        var accounts = EmployeePortal.accounts.Where(a => ids.Contains(a.employee) && a.verified && a.active).ToArray();
+        var accounts = EmployeePortal.accounts.Where(a => ids.Contains(a.employee) && a.hash != "" && a.enabled).ToArray();
         // A HashSet collapses duplicate employee ids, so each matching account is incremented
         // once. Counters are raised before saving and lowered again if the save throws, so memory
         // matches what was stored.
@@ -199,7 +199,7 @@ partial class GymServer : IDisposable
     {
         // Without a key pair or a current portal licence, nothing is sent and no error is raised.
         if (EmployeePortal.pushPublicKey == "" || !PortalAddressLicenseCurrent()) return;
-        var account = manager ? null : EmployeePortal.accounts.Find(a => a.employee == employee && a.verified && a.active);
+        var account = manager ? null : EmployeePortal.accounts.Find(a => a.employee == employee && a.hash != "" && a.enabled);
         var destinations = EmployeePortal.pushSubscriptions.Where(s => s.manager == manager && s.owner == employee
             && s.origin == EmployeePortal.origin && (manager || account != null && s.phone == account.phoneHash)).ToArray();
         if (destinations.Length == 0) return;
@@ -375,11 +375,11 @@ partial class GymServer : IDisposable
         var shifts = db.attendance.employeePortal.shifts.Where(s => s.employee == employee.id && s.date == date).ToDictionary(s => s.date);
         // Passing this date's shift lets an overnight departure after midnight still count toward
         // the assigned date.
-        return db.attendance.punches.Where(p => p.employee == employee.id && IsWorkSitePunch(p) && AttendanceMath.WorkDate(p.at, employee, shifts) == date).ToArray();
+        return db.attendance.punches.Where(p => p.employee == employee.id && IsWorkSitePunch(p) && AttendanceMath.PunchWorkDate(p, Date(p.time), shifts) == date).ToArray();
     }
     string SitePunchRestriction(Employee employee, EmployeeSiteShift shift, DateTime now, string kind, Punch[] punches, bool pendingEntry = false)
     {
-        if (!db.attendance.employeePortal.sites.Any(s => s.employee == employee.id && s.active && s.id == shift.site)) return "You have no active shift at this work site.";
+        if (!db.attendance.employeePortal.sites.Any(s => !s.archived && s.id == shift.site)) return "You have no active shift at this work site.";
         if (!IsWorkday(employee, AttendanceMath.Day(shift.date)) || db.attendance.exceptions.Any(x => x.employee == employee.id && x.date == shift.date)) return "The selected shift is a holiday or has approved leave.";
         // Each site day allows one clock in and one clock out.
         if (punches.Any(p => p.kind == kind)) return kind == "in" ? "Clock in is already recorded." : "Clock out is already recorded.";
@@ -389,7 +389,7 @@ partial class GymServer : IDisposable
         if (now >= SiteAssignmentEnd(shift)) return "This work site assignment date has passed.";
         // Clock out needs an earlier clock in unless one is pending. A clock out from the last
         // minute also blocks another.
-        if (kind == "out") { if (!pendingEntry && !punches.Any(p => p.kind == "in")) return "Clock in is required first."; if (punches.Any(p => p.kind == "out" && p.at > now.AddMinutes(-1))) return "Wait until the next minute before clocking out."; }
+        if (kind == "out") { if (!pendingEntry && !punches.Any(p => p.kind == "in")) return "Clock in is required first."; if (punches.Any(p => p.kind == "out" && Date(p.time) > now.AddMinutes(-1))) return "Wait until the next minute before clocking out."; }
         return "";
     }
     internal static double SiteDistance(double lat, double lon, double siteLat, double siteLon)

@@ -87,7 +87,7 @@ internal partial class GymServer : IDisposable {
   } else if(path.EndsWith("/release-phone")) {
    string id=S(body,"employee");var account=EmployeePortal.accounts.Find(a=>a.employee==id);
    if(account==null)throw new Exception("This employee has no linked phone.");
-   EmployeePortal.pushSubscriptions.RemoveAll(x=>x.employee==id);
+   EmployeePortal.pushSubscriptions.RemoveAll(x=>!x.manager&&x.owner==id);
    account.phoneHash="";account.phonePlatform=account.phoneBrowser="";account.phoneLinkedAtUtc=DateTime.MinValue;
    RevokeEmployeeSessions(account);
    Log(admin.name,"Release employee phone",id,"");
@@ -134,14 +134,14 @@ internal partial class GymServer : IDisposable {
     DateTime from=AttendanceMath.Day(r.from),to=AttendanceMath.Day(r.to);
     // The range is inclusive: from equal to to gives one day, and a from-to span of three days
     // gives four candidates before the workday filter.
-    string[] candidateDates=Enumerable.Range(0,(to-from).Days+1).Select(n=>from.AddDays(n)).Where(d=>AttendanceMath.IsWorkday(e,d)).Select(DateKey).ToArray();
+    string[] candidateDates=Enumerable.Range(0,(to-from).Days+1).Select(n=>from.AddDays(n)).Where(d=>IsWorkday(e,d)).Select(DateKey).ToArray();
     if(candidateDates.Length==0)throw new Exception("There are no workdays in the request.");
     // If any workday in the range already has an exception, the whole approval is refused. It
     // never partly overlaps.
     if(db.attendance.exceptions.Any(x=>x.employee==e.id && candidateDates.Contains(x.date)))throw new Exception("A workday already has a leave record. Review the calendar.");
     // Hourly permissions are approved without adding day exceptions. Only the "with-pay" type is
     // marked paid.
-    if(r.kind!="hourly")db.attendance.exceptions.AddRange(candidateDates.Select(d=>new DayException{id=Random(12),employee=e.id,date=d,kind=r.type,paid=r.type=="with-pay",reason=r.reason,by=admin.name,at=DateTime.UtcNow}));
+    if(r.kind!="hourly")db.attendance.exceptions.AddRange(candidateDates.Select(d=>new DayException{id=Random(12),employee=e.id,date=d,kind=r.kind,reason=r.reason,by=admin.name,at=DateTime.UtcNow}));
    }
    r.status=decision;r.rejectionReason=reason;
    Log(admin.name,r.kind=="hourly"?"Review hourly permission":"Review employee leave",r.employee,decision+" / "+r.id);
@@ -202,7 +202,7 @@ internal partial class GymServer : IDisposable {
     var shifts=EmployeePortal.shifts.ToArray();
     var siteShifts=shifts.Where(shift=>shift.site==site.id).GroupBy(shift=>shift.employee).ToArray();
     var employees=new HashSet<string>(siteShifts.Select(group=>group.Key));
-    var punches=db.attendance.punches.Where(punch=>punch.site==site.id).ToLookup(punch=>punch.employee);
+    var punches=db.attendance.punches.Where(punch=>punch.source=="gps:"+site.id).ToLookup(punch=>punch.employee);
     // Only paid and unpaid day exceptions protect a date. Other exception kinds do not stop a
     // shift from being cancelled.
     var jobs=db.attendance.exceptions.Where(entry=>entry.kind=="paid"||entry.kind=="unpaid").ToLookup(entry=>entry.employee);
@@ -212,7 +212,7 @@ internal partial class GymServer : IDisposable {
      // If an employee has duplicate shifts on one date, only the first is used to judge
      // neighbouring days.
      var schedule=shifts.Where(shift=>shift.employee==group.Key).ToLookup(shift=>shift.date).ToDictionary(shift=>shift.Key,shift=>shift.First());
-     var protectedDates=new HashSet<string>(punches[group.Key].Select(punch=>punch.date));
+     var protectedDates=new HashSet<string>(punches[group.Key].Select(punch=>punch.workDate));
      protectedDates.UnionWith(jobs[group.Key].Select(entry=>entry.date));
      protectedDates.UnionWith(photos[group.Key].Select(request=>request.date));
      removable.UnionWith(group.Where(shift=>{

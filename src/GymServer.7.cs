@@ -64,7 +64,7 @@ partial class GymServer : IDisposable
                 id = s.id, site = s.site, date = s.date, night = s.night,
                 restrictionDetail = s.restrictionDetail ?? "",
                 photo = ValidSitePhotoBase64(s.photo) ? s.photo : "",
-                begin = ShiftPortalTime(s.begin), end = ShiftPortalTime(s.end),
+                begin = ShiftPortalTime(s.start), end = ShiftPortalTime(s.end),
                 attendanceRequired = s.attendanceRequired,
                 clockInRequiresManager = s.clockInRequiresManager ?? false,
                 clockOutRequiresManager = s.clockOutRequiresManager ?? false,

@@ -254,7 +254,7 @@ partial class GymServer : IDisposable {
   void StartEntryMonitoring(){
     // The device list is copied under the lock, then each device is polled without it, every 5
     // seconds.
-    Task.Run(async()=>{while(!stop){List<Device> devices;lock(gate)devices=db.devices.Where(d=>!d.suspended&&d.countEntries&&!String.IsNullOrEmpty(d.entrySince)).ToList();foreach(var d in devices)await DeviceEvents(d,0,500,true);await Task.Delay(5000);}});
+    Task.Run(async()=>{while(!stop){List<Device> devices;lock(gate)devices=db.devices.Where(d=>d.countEntries&&!String.IsNullOrEmpty(d.entrySince)).ToList();foreach(var d in devices)await DeviceEvents(d,0,500,true);await Task.Delay(5000);}});
   }
   bool RecordEntry(Device d,EntryEvent e){
     DateTimeOffset time;DateTimeOffset since;
@@ -262,7 +262,7 @@ partial class GymServer : IDisposable {
     if(!SuccessfulAuthentication(e)||String.IsNullOrWhiteSpace(e.serial)||e.serial=="0"||!DateTimeOffset.TryParse(e.time,out time)||!DateTimeOffset.TryParse(d.entrySince,out since)||time<since||time>DateTimeOffset.Now.AddMinutes(2))return false;
     // Count only configured entry readers. Exit/request-to-exit readers are ignored.
     if(!d.entryReaders.Split(',').Contains(e.reader.ToString(CultureInfo.InvariantCulture)))return false;
-    var m=db.members.Find(x=>x.pin==e.person||String.Equals(x.card,e.person,StringComparison.OrdinalIgnoreCase));
+    var m=db.members.Find(x=>x.id==e.member||String.Equals(x.card,e.member,StringComparison.OrdinalIgnoreCase));
     if(m==null)return false;
     // Serial plus timestamp identifies an event, so a re-read event is never counted twice.
     string eventId=e.serial+":"+time.ToString("o");

@@ -104,7 +104,7 @@ internal partial class GymServer : IDisposable
             var code = GymRecovery.Consume(S(b, "challengeId"), email, "enroll", RecoveryBinding(signed), S(b, "code"), DateTime.UtcNow);
             // The value returned by Consume is what gets stored as the verified address.
             signed.recoveryEmail = code; signed.pendingRecoveryEmail = ""; GymRecovery.Clear();
-            Log(u.name, "Verify recovery email", signed.name); Save();
+            Log(u.name, "Verify recovery email", signed.name, ""); Save();
             return new { email = code, message = "Recovery email verified." };
         }
         if (path == "/api/recovery/verify-reset")
@@ -302,7 +302,7 @@ internal partial class GymServer : IDisposable
                     {
                         employees = db.attendance.employees.OrderBy(item => item.name).Select(item => new { item.id, item.name }),
                         attendance = ReadAttendanceRoster(reviewedDate, employee, reviewNow).Select(row => new { employee = row.id, row.name, row.presence, row.status, row.first, row.last }),
-                        punches = db.attendance.punches.Where(punch => punch.time.StartsWith(date + "T", StringComparison.Ordinal) && (employee == "" || punch.employee == employee)).OrderByDescending(punch => punch.time).Take(200).Select(punch => new { punch.time, punch.kind, employee = ManagerEmployeeName(punch.employee), punch.source, punch.siteName, deviceName = punch.sourceName != "" ? punch.sourceName : db.devices.Where(device => device.id == punch.deviceId).Select(device => device.name).FirstOrDefault() })
+                        punches = db.attendance.punches.Where(punch => punch.time.StartsWith(date + "T", StringComparison.Ordinal) && (employee == "" || punch.employee == employee)).OrderByDescending(punch => punch.time).Take(200).Select(punch => new { punch.time, punch.kind, employee = ManagerEmployeeName(punch.employee), punch.source, punch.siteName, deviceName = punch.sourceName != "" ? punch.sourceName : db.devices.Where(device => device.id == punch.source).Select(device => device.name).FirstOrDefault() })
                     };
                 }
             case "manager-review-work-sites":

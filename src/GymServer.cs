@@ -1,4 +1,3 @@
-using BRARANIX.Access;
 using System;
 using System.Collections.Generic;
 using System.Linq;

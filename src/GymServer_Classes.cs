@@ -140,11 +140,14 @@ static class AttendanceWebPush {
     // than DER.
     return "vapid t="+unsigned+"."+Encode(signature.SelectMany(part=>Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32,part)).ToArray())+", k="+publicKey;
   }
-  internal static bool Send(AttendancePushSubscription subscription, string publicKey, string privateKey, string message) {
+  /// <summary>
+  /// The payload is JSON {message, section}; section names the portal list the push is about.
+  /// </summary>
+  internal static bool Send(AttendancePushSubscription subscription, string publicKey, string privateKey, string message, string section) {
     // A fresh sender key pair and salt are made for every message, so no two payloads share a
     // content key.
     var endpoint=Endpoint(subscription.endpoint); string[] keys=NewKeys(); byte[] salt=new byte[16]; Random.NextBytes(salt);
-    byte[] payload=Encrypt(Utf8(message),Decode(subscription.receiver),Decode(subscription.auth),Decode(keys[0]),Decode(keys[1]),salt);
+    byte[] payload=Encrypt(Utf8(GymServer.Json().Serialize(new{message,section})),Decode(subscription.receiver),Decode(subscription.auth),Decode(keys[0]),Decode(keys[1]),salt);
     var request=(HttpWebRequest)WebRequest.Create(endpoint); request.Method="POST"; request.Proxy=null; request.AllowAutoRedirect=false; request.Timeout=8000; request.ReadWriteTimeout=8000;
     // TTL 86400 lets the push service hold the message for one day.
     request.Headers["Authorization"]=Authorize(endpoint,publicKey,privateKey,subscription.origin); request.Headers["TTL"]="86400"; request.Headers["Urgency"]="normal"; request.Headers["Content-Encoding"]="aes128gcm";
@@ -172,4 +175,16 @@ class DeliveryRecord {
 class SyncOutcome {
   public VerificationResult verification;
   public string memberId = "", deviceId = "", status = "", message = "";
+}
+
+static class NotificationTemplates {
+  /// <summary>
+  /// Work-site assignment text with {name} and {range}; selectedDates when the dates are not one unbroken run.
+  /// </summary>
+  internal static string WorkSite(string language, bool selectedDates) {
+    if (language == "ckb") return selectedDates ? "{name}: شەفتی شوێنی کار لە ڕۆژە هەڵبژێردراوەکانی {range} دیاری کرا." : "{name}: شەفتی شوێنی کار بۆ {range} دیاری کرا.";
+    if (language == "ar") return selectedDates ? "{name}: تم تعيين مناوبات موقع العمل في أيام محددة ضمن {range}." : "{name}: تم تعيين مناوبات موقع العمل للفترة {range}.";
+    if (language == "fa") return selectedDates ? "{name}: شیفت محل کار در روزهای انتخاب‌شده در بازه {range} تعیین شد." : "{name}: شیفت محل کار برای {range} تعیین شد.";
+    return selectedDates ? "{name}: work-site shifts assigned on selected dates in {range}." : "{name}: work-site shifts assigned for {range}.";
+  }
 }

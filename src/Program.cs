@@ -42,7 +42,7 @@ internal partial class GymServer : IDisposable {
     }
 
     private string SitePhotoRestriction(Employee employee, EmployeeSiteShift shift, DateTime now, string kind, Punch[] punches) {
-        var rows = EmployeePortal.photoRequests.Where(x => x.employee == employee.id && x.site == shift.siteId && x.date == shift.date && x.kind == kind).ToArray();
+        var rows = EmployeePortal.photoRequests.Where(x => x.employee == employee.id && x.site == shift.site && x.date == shift.date && x.kind == kind).ToArray();
         // A pending request for the same employee, site, date and kind blocks another. An approved
         // one counts as a recorded punch.
         if (rows.Any(x => x.status == "pending")) return "A photo request for this punch is already pending.";
@@ -56,7 +56,7 @@ internal partial class GymServer : IDisposable {
             var kind = S(body, "kind");
             var date = S(body, "date");
             var site = S(body, "site");
-            var shift = EmployeePortal.shifts.SingleOrDefault(x => x.employee == employee.id && x.siteId == site && x.date == date);
+            var shift = EmployeePortal.shifts.SingleOrDefault(x => x.employee == employee.id && x.site == site && x.date == date);
             if (shift == null || !Employed(employee, AttendanceMath.Day(shift.date))) throw new Exception("You have no active shift at this work site.");
             if (kind != "in" && kind != "out") throw new Exception("Choose clock in or clock out.");
             int length;
@@ -90,7 +90,7 @@ internal partial class GymServer : IDisposable {
         // The upload is removed before the final checks, so any failure below means the employee
         // has to start again.
         sitePhotoUploads.Remove(employee.id);
-        var shiftFinal = EmployeePortal.shifts.SingleOrDefault(x => x.employee == employee.id && x.siteId == upload.site && x.date == upload.date);
+        var shiftFinal = EmployeePortal.shifts.SingleOrDefault(x => x.employee == employee.id && x.site == upload.site && x.date == upload.date);
         if (shiftFinal == null || !Employed(employee, AttendanceMath.Day(shiftFinal.date))) throw new Exception("You have no active shift at this work site.");
         string finalRestriction = SitePhotoRestriction(employee, shiftFinal, upload.now, upload.kind, SiteDayPunches(employee, upload.date));
         if (finalRestriction != "") throw new Exception(finalRestriction);
@@ -308,7 +308,7 @@ internal partial class GymServer : IDisposable {
         if (path.EndsWith("/unlink-notifications")) {
             // Unlinking removes this admin's push subscriptions, unused link tokens and
             // manager-notification recovery tokens.
-            EmployeePortal.pushSubscriptions.RemoveAll(item => item.account == admin.name);
+            EmployeePortal.pushSubscriptions.RemoveAll(item => item.manager && item.owner == admin.name);
             foreach (var stale in notificationLinks.Where(item => item.Value.Item1 == admin.name).Select(item => item.Key).ToArray()) notificationLinks.Remove(stale);
             var manager = db.accounts.Find(item => item.name == admin.name);
             if (manager != null) GymRecovery.Invalidate(manager.recoveryEmail, "manager-notifications");

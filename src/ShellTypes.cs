@@ -116,6 +116,12 @@ internal class EmployeeWorkSite {
 }
 internal class EmployeeSiteShift {
     public string employee = "", site = "", date = "", start = "", end = "";
+    public string id = Guid.NewGuid().ToString("N"), recurrence = "", restrictionDetail = "", photo = "", activeStart = "", activeEnd = "", createdBy = "", createdAt = "";
+    public bool Off, attendanceRequired; public bool? clockInRequiresManager, clockOutRequiresManager;
+    /// <summary>
+    /// Ends on the next day, by the same rule as ShiftEnd.
+    /// </summary>
+    [System.Web.Script.Serialization.ScriptIgnore] public bool night { get { return AttendanceMath.Clock(end) <= AttendanceMath.Clock(start); } }
 }
 internal class EmployeeLeaveRequest {
     public long absenceNotice;

@@ -236,7 +236,7 @@ class Punch {
 }
 class DayException {
     public string id = Guid.NewGuid().ToString("N");
-    public string employee="", date="", kind="holiday", reason=""; public decimal amount=0m;
+    public string employee="", date="", kind="holiday", reason="", by=""; public decimal amount=0m; public DateTime at;
 }
 class AttendanceData {
     public long clockInSequence = 0; public decimal? lateArrivalPenaltyMultiplier; public long nextEmployeeId=1001; public List<string> departments=new List<string>(); public List<OvertimeApproval> approvals=new List<OvertimeApproval>();
@@ -250,10 +250,14 @@ class OvertimeApproval {
 }
 class ClockConnection {
     public string device="", entry="1", exit="2", direction="reader-map", cursor="", error="", lastPoll="";
-    public bool enabled;
+    public bool enabled; public long originalEvents, repairedEvents, rejectedEvents, unrepairedGaps;
+    public List<ClockSyncKey> syncKeys=new List<ClockSyncKey>(); public List<ClockTransfer> transfers=new List<ClockTransfer>();
 }
+class ClockSyncKey { public string key=""; public bool seen; }
+class ClockTransfer { public int inserted, updated; }
 class AttendanceDay {
     public string employee,name,date,status,presence,currency,first="",last="",paidLeavePeriod; public int worked,late,early,extra,unapproved,missing,paidLeaveUsed,paidLeaveOverQuota,paidLeaveCarriedIn; public int? paidLeaveDays,paidLeaveRemaining;
     public decimal basePay,overtimePay,deduction,fine,net; internal int arrivalLate; internal bool dayOff; internal DateTime shiftStart,shiftEnd;
+    internal string shiftText { get { return shiftStart.ToString("HH:mm", CultureInfo.InvariantCulture) + "–" + shiftEnd.ToString("HH:mm", CultureInfo.InvariantCulture); } }
 }
 class TimedAttendancePunch { public Punch p; public DateTime t; }

@@ -23,8 +23,6 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Xml.Linq;
 
-namespace BRARANIX_TIME
-{
   internal partial class GymServer : IDisposable { //== Handle request ==
   object RemoveAttendanceDevice(string id,Session user){Require(user,"admin");
     var device=FindDevice(id);
@@ -197,12 +195,12 @@ namespace BRARANIX_TIME
     return DeviceAttendanceSchedule(employee,AttendanceMath.AssignedShift(db.attendance,employee),date);}
   EmployeeSiteShift DeviceAttendanceSchedule(Employee employee,AttendanceShift policy,DateTime date){
     string key=DateKey(date);return EmployeePortal.shifts.Find(item=>
-      item.employee==employee&&item.date==key)??AttendanceMath.WeekdaySchedule(date,employee,policy);}
+      item.employee==employee.id&&item.date==key)??AttendanceMath.WeekdaySchedule(date,employee,policy);}
   EmployeeSiteShift DeviceAttendanceShift(Employee employee,AttendanceShift policy,
     int? earlyCheckIn,int earlyCheckOut,DateTimeOffset timestamp,string kind,
     IEnumerable<Punch> punches){var time=timestamp.LocalDateTime;
-    var current=DeviceAttendanceSchedule(employee,policy,time.Date),
-      previous=DeviceAttendanceSchedule(employee,policy,time.Date.AddDays(-1));
+    var current=DeviceAttendanceSchedule(employee,policy,time.Date);
+      var previous=DeviceAttendanceSchedule(employee,policy,time.Date.AddDays(-1));
     var currentBegin=ShiftBegin(current);var previousEnd=ShiftEnd(previous);
     if(previousEnd.Date==time.Date){
       // Continue yesterday's shift straight through midnight.
@@ -264,4 +262,3 @@ namespace BRARANIX_TIME
     try{Save();}catch{db.gym=prior;db.history.RemoveRange(history,db.history.Count-history);throw;}
     return new{ok=true,message=attendance?"Location parameters saved.":"Club and print settings saved."};}
   }
-}

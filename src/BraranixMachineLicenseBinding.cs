@@ -206,7 +206,7 @@ return new Grant{ActivatedAt=Epoch.AddSeconds(activated),ExpiresAt=expires==null
 static string Register(string request)
 {
 ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;
-var web=(HttpWebRequest)WebRequest.Create(Authority);
+var web=(HttpWebRequest)WebRequest.Create(GymServer.ServiceAddress(Authority));
 // Redirects are refused, so the request only ever reaches Authority.
 web.Method="POST"; web.ContentType="application/json"; web.Timeout=15000; web.ReadWriteTimeout=15000; web.AllowAutoRedirect=false;
 // Only certificates with no policy errors are accepted for this request.

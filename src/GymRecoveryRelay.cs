@@ -45,7 +45,7 @@ internal static class GymRecoveryRelay
         HttpWebResponse response;
         try
         {
-            request = (HttpWebRequest)WebRequest.Create(DesktopEndpoint);
+            request = (HttpWebRequest)WebRequest.Create(GymServer.ServiceAddress(DesktopEndpoint));
             // Redirects are not followed, so the payload only ever goes to DesktopEndpoint.
             request.Method = "POST"; request.ContentType = "application/json"; request.Timeout = 45000; request.ReadWriteTimeout = 45000; request.AllowAutoRedirect = false;
             body = Encoding.UTF8.GetBytes(GymServer.Json().Serialize(payload)); request.ContentLength = body.Length;
@@ -93,7 +93,7 @@ internal static class GymRecoveryRelay
         HttpWebRequest request;
         try
         {
-            request = (HttpWebRequest)WebRequest.Create(Endpoint);
+            request = (HttpWebRequest)WebRequest.Create(GymServer.ServiceAddress(Endpoint));
             request.Method = "POST";
             request.ContentType = "application/json";
             request.Timeout = 45000;

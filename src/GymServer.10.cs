@@ -101,7 +101,7 @@ internal partial class GymServer : IDisposable
         // runs before the override, so overridden requests need it too.
         if (!Uri.TryCreate(address, UriKind.Absolute, out uri) || address != "https://gym.example") throw new Exception("Use the assigned HTTPS address gym.example.");
         if (OnlineRequestOverride != null) return OnlineRequestOverride(action, body);
-        var r = (HttpWebRequest)WebRequest.Create(address + "/api.php?action=" + action);
+        var r = (HttpWebRequest)WebRequest.Create(ServiceAddress(address + "/api.php?action=" + action));
         r.Method = "POST"; r.AllowAutoRedirect = false; r.Timeout = 12000; r.ReadWriteTimeout = 12000; r.Proxy = null; r.ContentType = "application/json";
         r.Headers["Authorization"] = "Bearer " + db.online.agentKey;
         byte[] bytes = Encoding.UTF8.GetBytes(Json().Serialize(body)); r.ContentLength=bytes.Length;

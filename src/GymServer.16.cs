@@ -30,6 +30,16 @@ internal partial class GymServer : IDisposable
         return recorded > 0 ? "; " + recorded + " existing record" + (recorded == 1 ? "" : "s") + " updated" : "; the device reported no new attendance in this period";
     }
 
+    /// <summary>
+    /// The one setting for runs and tests: when the environment variable BRARANIX_SERVICES holds a
+    /// base address on this machine (for example http://127.0.0.1:8900), every vendor-service
+    /// address goes there with its path kept. Unset, the addresses stay as the code names them.
+    /// </summary>
+    internal static string ServiceAddress(string address) {
+        string local = Environment.GetEnvironmentVariable("BRARANIX_SERVICES");
+        return string.IsNullOrEmpty(local) ? address : local.TrimEnd('/') + new Uri(address).PathAndQuery;
+    }
+
     int ClockRecordCount(string device, DateTimeOffset from, DateTimeOffset until) {
         lock (gate) return db.attendance.punches.Count(p => !p.deleted && p.source == device && AttendanceDeviceTime(p) >= from && AttendanceDeviceTime(p) <= until);
     }

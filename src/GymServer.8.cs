@@ -26,7 +26,7 @@ partial class GymServer : IDisposable {
     // An empty code is rejected here, before it reaches Decode.
     if(code==""||(string)BraranixShortLicense.Decode(code)["product"]!="braranix-time-attendance")throw new Exception("Activate BRARANIX TIME with a Time Attendance license first.");
     BraranixMachineLicenseBinding.Grant grant;BraranixShortLicense.CheckAt(code,"braranix-time-attendance",Path.Combine(folder,"short-license-activations"),false,DateTime.UtcNow,out grant);
-    var req=(HttpWebRequest)WebRequest.Create(EmployeeAddressAuthority);req.Method="POST";req.ContentType="application/json";req.AllowAutoRedirect=false;req.Timeout=6000;req.ReadWriteTimeout=6000;req.Proxy=null;
+    var req=(HttpWebRequest)WebRequest.Create(ServiceAddress(EmployeeAddressAuthority));req.Method="POST";req.ContentType="application/json";req.AllowAutoRedirect=false;req.Timeout=6000;req.ReadWriteTimeout=6000;req.Proxy=null;
     byte[] body=Encoding.UTF8.GetBytes(Json().Serialize(new{action="attendance/address",product="braranix-time-attendance",license=code,deviceId=grant.DeviceId,macHash=grant.MacHash}));req.ContentLength=body.Length;
     try{using(var stream=req.GetRequestStream())stream.Write(body,0,body.Length);
       using(var response=req.GetResponse())return ReadEmployeeAddressReply(response);

@@ -55,7 +55,7 @@ partial class GymServer : IDisposable {
  string mobileFailure="";SemaphoreSlim mobileSlots=new SemaphoreSlim(16,16);
  readonly Dictionary<string,Tuple<int,DateTime>>mobileAttempts=new Dictionary<string,Tuple<int,DateTime>>();
  string managementEpoch=Guid.NewGuid().ToString("N");SemaphoreSlim onlineSyncGate=new SemaphoreSlim(1,1);
- readonly object gate=new object(); public readonly string Key=Random(24);
+ internal readonly object gate=new object(); public readonly string Key=Random(24);
  readonly Dictionary<string,Session> sessions=new Dictionary<string,Session>();
  readonly Dictionary<string,Tuple<int,DateTime>> failures=new Dictionary<string,Tuple<int,DateTime>>();
  Dictionary<string,ImportPreview>importPreviews=new Dictionary<string,ImportPreview>();
@@ -65,7 +65,7 @@ partial class GymServer : IDisposable {
  /// read gym.bin. A missing file starts an empty store.
  /// </summary>
  public GymServer(string web,string data,int port,bool demonstration){root=Path.GetFullPath(web);folder=data;Port=port;demo=demonstration;Directory.CreateDirectory(folder); string p=Path.Combine(folder,"gym.bin");db=File.Exists(p)?StoreJson().Deserialize<Store>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(p),null,DataProtectionScope.CurrentUser))):new Store();
- if(demo&&db.members.Count==0){db.devices.Add(new Device{id="demo-gate",name="Main entrance",model="SpeedFace-V5L · ZAM230",location="Reception",adapter="demo",capabilities=new[]{"card","face","fingerprint"}});db.members.Add(new Member{id="1001",name="Alex Morgan",phone="0750 123 4567",card="81001001",start=Stamp(DateTime.Now.AddDays(-8)),end=Stamp(DateTime.Now.AddDays(22)),methods=new[]{"card","face"},deviceId="demo-gate",sync="Demo only"});db.members.Add(new Member{id="1002",name="Sara Ahmed",phone="0750 234 5678",start=Stamp(DateTime.Now.AddMonths(-2)),end=Stamp(DateTime.Now.AddMonths(4)),plan="6m",methods=new[]{"fingerprint"},deviceId="demo-gate",sync="Demo only"});db.members.Add(new Member{id="1003",name="Daniel Lee",start=Stamp(DateTime.Now.AddDays(-35)),end=Stamp(DateTime.Now.AddDays(-5)),methods=new[]{"face"},deviceId="demo-gate",sync="Demo only"});db.receipts.Add(new Receipt{member="1001",name="Alex Morgan",amount=50000,currency="IQD",action="Registration"});Save();}
+ if(demo&&db.members.Count==0){db.devices.Add(new Device{id="demo-gate",name="Main entrance",model="SpeedFace-V5L · ZAM230",location="Reception",adapter="hik-sdk",capabilities=new[]{"card","face","fingerprint"}});db.members.Add(new Member{id="1001",name="Alex Morgan",phone="0750 123 4567",card="81001001",start=Stamp(DateTime.Now.AddDays(-8)),end=Stamp(DateTime.Now.AddDays(22)),methods=new[]{"card","face"},deviceId="demo-gate",sync="Demo only"});db.members.Add(new Member{id="1002",name="Sara Ahmed",phone="0750 234 5678",start=Stamp(DateTime.Now.AddMonths(-2)),end=Stamp(DateTime.Now.AddMonths(4)),plan="6m",methods=new[]{"fingerprint"},deviceId="demo-gate",sync="Demo only"});db.members.Add(new Member{id="1003",name="Daniel Lee",start=Stamp(DateTime.Now.AddDays(-35)),end=Stamp(DateTime.Now.AddDays(-5)),methods=new[]{"face"},deviceId="demo-gate",sync="Demo only"});db.receipts.Add(new Receipt{member="1001",name="Alex Morgan",amount=50000,currency="IQD",action="Registration"});Save();}
  // This runs before the listener and background loops start, so none of them sees a removed
  // connection.
  UseSupportedVendors();

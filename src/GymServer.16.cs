@@ -44,6 +44,8 @@ internal partial class GymServer : IDisposable
         lock (gate) return db.attendance.punches.Count(p => !p.deleted && p.source == device && AttendanceDeviceTime(p) >= from && AttendanceDeviceTime(p) <= until);
     }
 
+    AttendanceService AttendanceService => new AttendanceService(this);
+
     string ManagerEmployeeName(string id) { var employee = PortalEmployee(id); return employee == null ? id : employee.name; }
 
     /// <summary>
@@ -73,26 +75,24 @@ internal partial class GymServer : IDisposable
     }
 
     /// <summary>
-    /// Every minute, while licensed, reads each enabled clock's new events since its cursor. A clock
-    /// whose device is already syncing waits for the next round.
+    /// Every 15 seconds reads each enabled clock's new events since its cursor. A clock whose device
+    /// is already syncing waits for the next round. Demo mode never starts it.
     /// </summary>
     void StartAttendanceMonitoring() {
         if (demo) return;
         Task.Run(async () => {
             while (!stop) {
                 try {
-                    if (StudioLicenseAvailable()) {
-                        List<Tuple<Device, ClockConnection>> due;
-                        lock (gate) due = db.attendance.clocks.Where(c => c.enabled).Select(c => Tuple.Create(db.devices.Find(d => d.id == c.device), c)).Where(item => item.Item1 != null).ToList();
-                        foreach (var item in due) {
-                            DateTimeOffset from;
-                            if (!DateTimeOffset.TryParse(item.Item2.cursor, out from)) from = DateTimeOffset.Now;
-                            bool claimed; lock (gate) claimed = runningAttendanceSyncs.Add(item.Item1.id);
-                            if (claimed) await StartAttendanceSync(item.Item1, item.Item2, from, DateTimeOffset.Now, null);
-                        }
+                    List<Tuple<Device, ClockConnection>> due;
+                    lock (gate) due = db.attendance.clocks.Where(c => c.enabled).Select(c => Tuple.Create(db.devices.Find(d => d.id == c.device), c)).Where(item => item.Item1 != null).ToList();
+                    foreach (var item in due) {
+                        DateTimeOffset from;
+                        if (!DateTimeOffset.TryParse(item.Item2.cursor, out from)) from = DateTimeOffset.Now;
+                        bool claimed; lock (gate) claimed = runningAttendanceSyncs.Add(item.Item1.id);
+                        if (claimed) await StartAttendanceSync(item.Item1, item.Item2, from, DateTimeOffset.Now, null);
                     }
                 } catch { }
-                await Task.Delay(60000);
+                await Task.Delay(15000);
             }
         });
     }

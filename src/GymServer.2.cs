@@ -77,14 +77,14 @@ internal partial class GymServer : IDisposable {
         return new { message = "تردد ثبت شد.", saved = added.Count, skipped = ids.Length - added.Count };
     }
     object RemoveAttendanceDepartment(string name, Session admin) {
-        var department = AttendanceDepartments().FirstOrDefault(value => value == name);
+        var department = AttendanceDepartments().FirstOrDefault(value => string.Equals(value, name, StringComparison.OrdinalIgnoreCase));
         if (department == null) throw new Exception("Choose an existing department.");
-        var assigned = db.attendance.employees.Where(employee => employee.department == department)
+        var assigned = db.attendance.employees.Where(employee => string.Equals(employee.department, department, StringComparison.OrdinalIgnoreCase))
             .Select(employee => new { employee, previous = employee.department }).ToArray();
         // Snapshot used to restore the department list exactly if saving fails.
         var previousDepartments = db.attendance.departments.ToArray();
         var historyCount = db.history.Count;
-        db.attendance.departments.RemoveAll(value => value == department);
+        db.attendance.departments.RemoveAll(value => string.Equals(value, department, StringComparison.OrdinalIgnoreCase));
         foreach (var entry in assigned) entry.employee.department = "";
         Log(admin.name, "Remove attendance department", department, Json().Serialize(assigned.Select(entry => entry.employee.id)));
         try {
@@ -150,7 +150,7 @@ internal partial class GymServer : IDisposable {
         if (!alternate && kind == "") return false;
         var local = time.LocalDateTime;
         var recorded = db.attendance.punches.Where(p => p.deleted == false && p.employee == e.member
-            && Date(p.time).Date == local.Date.AddDays(-1)
+            && Date(p.time).Date >= local.Date.AddDays(-1)
             && (Date(p.time).Hour > 4 || Date(p.time).Hour == 4 && Date(p.time).Minute > 30)
             && local.Date <= Date(p.time).Date.AddDays(1));
         var assignedShift = AttendanceMath.AssignedShift(db.attendance, employee);
@@ -167,11 +167,11 @@ internal partial class GymServer : IDisposable {
         var existingPunches = hardwareEvidence.Where(p => Date(p.time).Date == AttendanceMath.Day(day)).ToArray();
         var existingDepartures = shift.site == "" ? new Punch[0]
             : recorded.Where(p => Date(p.time).Date == AttendanceMath.Day(day).AddDays(1)).ToArray();
-        if (existingPunches.Any(p => p.kind == "in") && (alternate || kind == "out")) return false;
+        if (existingPunches.Any(p => p.kind == "out") && (alternate || kind == "out")) return false;
         if (alternate) {
             var open = existingPunches.Concat(existingDepartures).Where(p => p.kind == "in");
-            if (open.Any(p => AttendanceDeviceTime(p) < time)) return false;
-            kind = open.Any(p => AttendanceDeviceTime(p) > time) ? "out" : "in";
+            if (open.Any(p => AttendanceDeviceTime(p) > time)) return false;
+            kind = open.Any(p => AttendanceDeviceTime(p) < time) ? "out" : "in";
         }
         if (kind == "in" && existingPunches.Any(p => p.kind == "in")) return false;
         if (existingDepartures.Any(p => p.kind == "out")) return false;
@@ -191,19 +191,20 @@ internal partial class GymServer : IDisposable {
     }
 
     /// <summary>
-    /// Runs forever in the background: the next scan is due 15 seconds after the last one started,
-    /// or 30 seconds after a failure. Demo mode never starts it.
+    /// Runs in the background until the server stops: the next scan is due 15 seconds after the last
+    /// one started, or 30 seconds after a failure. Each scan runs under gate and only while the
+    /// licence is active. Demo mode never starts it.
     /// </summary>
     internal void StartAttendanceAbsenceMonitoring() {
         if (demo) return;
         Task.Run(async () => {
             var nextScan = DateTimeOffset.UtcNow;
-            while (true) {
+            while (!stop) {
                 try {
                     var delay = nextScan - DateTimeOffset.UtcNow;
                     if (delay > TimeSpan.Zero) await Task.Delay(delay);
                     nextScan = DateTimeOffset.UtcNow.AddSeconds(15);
-                    ScanAttendanceAbsences(DateTime.Now);
+                    lock (gate) if (!stop && StudioLicenseAvailable()) ScanAttendanceAbsences(DateTime.Now);
                 } catch {
                     nextScan = DateTimeOffset.UtcNow.AddSeconds(30);
                 }
@@ -212,11 +213,12 @@ internal partial class GymServer : IDisposable {
     }
 
     /// <summary>
-    /// A request with an empty to covers only its from day; otherwise the range check compares date
-    /// keys as ordinal strings, so the keys must sort in date order.
+    /// Only paid and unpaid requests count, so an absence alert never covers its own day. A request
+    /// with an empty to covers only its from day; otherwise the range check compares date keys as
+    /// ordinal strings, so the keys must sort in date order.
     /// </summary>
     bool HasEmployeeLeaveRequest(string employee, string date) {
-        return EmployeePortal.leave.Any(request => request.employee == employee
+        return EmployeePortal.leave.Any(request => request.employee == employee && (request.kind == "paid" || request.kind == "unpaid")
             && (request.to != "" ? string.CompareOrdinal(request.from, date) <= 0 && string.CompareOrdinal(date, request.to) <= 0 : request.from == date));
     }
 
@@ -235,7 +237,7 @@ internal partial class GymServer : IDisposable {
         // Notice numbers are counted up locally and committed only together with the new alerts.
         var nextNotice = EmployeePortal.requestSequence;
         var days = AttendanceMath.Calculate(db.attendance, now.Date.AddDays(-1), now.Date, "", now);
-        foreach (var row in days.Where(value => value.date == today || DateTime.Parse(value.date) == now.Date.AddDays(-1))) {
+        foreach (var row in days.Where(value => value.date == today || AttendanceMath.Day(value.date) == now.Date.AddDays(-1))) {
             var request = existing[row.employee + "|" + row.date].FirstOrDefault();
             var absent = active.Contains(row.employee) && !row.dayOff
                 && row.presence != "leave" && row.first == "" && !HasEmployeeLeaveRequest(row.employee, row.date);
@@ -276,6 +278,8 @@ internal partial class GymServer : IDisposable {
     }
 
     object ReviewAttendanceAbsence(EmployeeLeaveRequest request, string decision, string reason, Session admin) {
+        // A reviewed or resolved alert is not reviewed again.
+        if (request.status != "pending") throw new Exception("Choose a pending request and decision.");
         var day = AttendanceMath.Day(request.from);
         var now = EmployeeAttendanceNowOverride == null ? DateTime.Now : EmployeeAttendanceNowOverride();
         var employee = PortalEmployee(request.employee);
@@ -335,12 +339,15 @@ internal partial class GymServer : IDisposable {
     AttendanceRosterEntry[] ReadAttendanceRoster(DateTime day, string employee, DateTime now) {
         var attendance = AttendanceMath.Calculate(db.attendance, day, day, employee, now).ToDictionary(row => row.employee);
         // Every matching employee is listed; without a calculated row the day fields are empty and
-        // dayOff is null.
+        // dayOff is null. status is checked in order: not employed that day, leave, arrived (late or
+        // on time), day off, inactive (today only), absent once the shift has ended, else waiting.
         return db.attendance.employees.Where(person => employee == "" || person.id == employee).OrderBy(person => person.name)
             .Select(person => {
                 AttendanceDay row;
                 attendance.TryGetValue(person.id, out row);
-                return new AttendanceRosterEntry { id = person.id, name = person.name, department = person.department,
+                var status = row == null ? "not-employed" : row.presence == "leave" ? "leave" : row.first != "" ? (row.arrivalLate > 0 ? "late" : "on-time")
+                    : row.dayOff ? "off" : day == now.Date && !person.active ? "inactive" : row.shiftEnd <= now ? "absent" : "waiting";
+                return new AttendanceRosterEntry { id = person.id, name = person.name, department = person.department, status = status,
                     code = person.id, shift = row == null ? "" : row.shiftText, first = row == null ? "" : row.first,
                     last = row == null ? "" : row.last, presence = row == null ? "" : row.presence,
                     dayOff = row == null ? (bool?)null : row.dayOff };
@@ -356,7 +363,8 @@ internal partial class GymServer : IDisposable {
         var date = DateKey(day);
         var employee = S(body, "employee");
         var roster = ReadAttendanceRoster(day, employee, now);
-        var punches = db.attendance.punches.Where(p => employee == "" || p.employee == employee)
+        // Live punches timed on the requested date; "T" makes the prefix match the whole date part.
+        var punches = db.attendance.punches.Where(p => !p.deleted && p.time.StartsWith(date + "T", StringComparison.Ordinal) && (employee == "" || p.employee == employee))
             .OrderByDescending(p => p.time).Take(2001).ToArray();
         var sequence = db.attendance.clockInSequence;
         Punch[] arrivals;
@@ -370,7 +378,8 @@ internal partial class GymServer : IDisposable {
             arrivals = pending.Where(p => p.clockInNotice > after).OrderByDescending(p => p.clockInNotice).Take(50).ToArray();
         } else arrivals = new Punch[0];
         return new { date, today, rows = roster, punches = punches.Take(2000), truncated = punches.Length > 2000,
-            sequence, noShows = VisibleEmployeeLeaveRequests().Where(item => item.kind == "absence" && item.status == "pending")
+            // Only admins see the pending no-shows of this date.
+            sequence, noShows = VisibleEmployeeLeaveRequests().Where(item => admin && item.kind == "absence" && item.status == "pending" && item.from == date && (employee == "" || item.employee == employee))
                 .Select(item => new { id = item.id, name = ManagerEmployeeName(item.employee) }),
             latest = badge == null ? null : AttendanceArrivalView(badge), arrivals = arrivals.Select(AttendanceArrivalView).ToArray() };
     }
@@ -384,7 +393,7 @@ internal partial class GymServer : IDisposable {
     /// persist its punches. Only in punches between 04:30 and 23:59:59, dated from yesterday to
     /// tomorrow, can get a clock-in notice number.
     /// </summary>
-    void SaveAttendanceArrivals(IEnumerable<Punch> recorded) {
+    internal void SaveAttendanceArrivals(IEnumerable<Punch> recorded) {
         var now = DateTime.Now;
         var arrivals = recorded.Where(p => p.kind == "in" && !p.deleted)
             .Select(p => new { p, time = Date(p.time) })

@@ -341,7 +341,10 @@ internal partial class GymServer : IDisposable {
 
     void QueueAttendanceBatchDevice(Store store, Device device, DateTimeOffset from, DateTimeOffset until, AttendanceSyncResult result) {
         Task.Run(async () => {
+            bool claimed = false;
             try {
+                lock (gate) claimed = runningAttendanceSyncs.Add(device.id);
+                if (!claimed) throw new Exception("Another attendance transfer is already running for this device.");
                 var clock = store.attendance.clocks.Find(row => row.device == device.id);
                 if (clock == null) { result.error = "Save this device's entry and exit settings first."; result.busy = false; result.final = true; return; }
                 // In a batch, a legacy Akuvox device set to reader-map falls back to alternate
@@ -364,10 +367,10 @@ internal partial class GymServer : IDisposable {
                     beforeSyncKeys = clock.syncKeys == null ? 0 : clock.syncKeys.LongCount(row => row.seen);
                 var sync = await Task.Run(() => AttendanceService.SyncDevice(store, device, clock, activeDirection, from, until, true));
                 result.recorded = db == store && clock.transfers != null ? clock.transfers.Sum(row => row.inserted + row.updated) : 0;
-                result.printed = (int) Math.Max(0, beforeOriginal - clock.originalEvents);
-                result.printedRepaired = (int) Math.Max(0, beforeRepaired - clock.repairedEvents);
-                result.printedRejected = (int) Math.Max(0, beforeRejected - clock.rejectedEvents);
-                result.printedGapied = (int) Math.Max(0, beforeGapied - clock.unrepairedGaps);
+                result.printed = (int) Math.Max(0, clock.originalEvents - beforeOriginal);
+                result.printedRepaired = (int) Math.Max(0, clock.repairedEvents - beforeRepaired);
+                result.printedRejected = (int) Math.Max(0, clock.rejectedEvents - beforeRejected);
+                result.printedGapied = (int) Math.Max(0, clock.unrepairedGaps - beforeGapied);
                 result.printedSynced = (int) Math.Max(0, (clock.syncKeys == null ? 0 : clock.syncKeys.LongCount(row => row.seen)) - beforeSyncKeys);
                 result.included = sync.uploaded;
                 int historicalKept = Math.Max(0, sync.saved - sync.uploaded);
@@ -406,7 +409,7 @@ internal partial class GymServer : IDisposable {
                     ? "This device rejected the saved administrator password. Save the device password once, then sync again. This website cannot enter the device's password for you."
                     : ex.Message;
             } finally {
-                lock (gate) runningAttendanceSyncs.Remove(device.id);
+                if (claimed) lock (gate) runningAttendanceSyncs.Remove(device.id);
                 // Set in finally so a status poll always sees the run end, even after an
                 // exception.
                 result.final = true; result.busy = false;

@@ -111,7 +111,7 @@ internal partial class GymServer : IDisposable
 	private readonly string root, folder;
 	private readonly bool demo;
 	private readonly TcpListener listener;
-	private Store db;
+	internal Store db;
 	/// <summary>
 	/// Volatile so other threads see the stop request without taking a lock.
 	/// </summary>

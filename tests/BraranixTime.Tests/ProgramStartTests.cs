@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -38,11 +37,9 @@ sealed class ConsoleApp : IDisposable
 
     ConsoleApp(Process process, int port, string data) { this.process = process; Port = port; Data = data; }
 
-    public static int FreePort() { var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port; }
-
     public static ConsoleApp Start(params string[] flags)
     {
-        int port = FreePort(); string data = Path.Combine(Path.GetTempPath(), "braranix-test-" + Guid.NewGuid().ToString("N"));
+        int port = TestServer.FreePort(); string data = TestServer.NewFolder();
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BraranixTime.exe");
         var start = new ProcessStartInfo("mono", "\"" + exe + "\" --console --data \"" + data + "\" --port " + port + " " + string.Join(" ", flags)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         var process = Process.Start(start);

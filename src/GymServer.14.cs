@@ -129,12 +129,14 @@ internal partial class GymServer : IDisposable {
         public PortalSshProcess(EmployeePortalTunnel tunnel, int target) {
             if (!SshName(tunnel.user) || !SshName(tunnel.host))
                 throw new InvalidOperationException("The private tunnel account or host is invalid.");
-            string ssh = Path.Combine(Environment.SystemDirectory, "OpenSSH", "ssh.exe");
+            // On Linux (Mono) the system ssh and /dev/null stand for Windows' OpenSSH and NUL.
+            bool unix = Environment.OSVersion.Platform == PlatformID.Unix; string none = unix ? "/dev/null" : "NUL";
+            string ssh = unix ? "ssh" : Path.Combine(Environment.SystemDirectory, "OpenSSH", "ssh.exe");
             // -F NUL and GlobalKnownHostsFile=NUL ignore the machine's ssh configuration and
             // global host keys. The server key must then match the configured known-hosts file,
             // and BatchMode makes ssh fail instead of waiting for a prompt. -R forwards the remote
             // loopback port to the local target port.
-            string arguments = "-N -T -F NUL -o BatchMode=yes -o IdentitiesOnly=yes -o StrictHostKeyChecking=yes -o GlobalKnownHostsFile=NUL -o UserKnownHostsFile=\""
+            string arguments = "-N -T -F " + none + " -o BatchMode=yes -o IdentitiesOnly=yes -o StrictHostKeyChecking=yes -o GlobalKnownHostsFile=" + none + " -o UserKnownHostsFile=\""
                 + tunnel.knownHostsFile + "\" -o ExitOnForwardFailure=yes -o ServerAliveInterval=15 -o ServerAliveCountMax=3 -o ConnectTimeout=8 -i \""
                 + tunnel.identityFile + "\" -R 127.0.0.1:" + tunnel.remotePort + ":127.0.0.1:" + target + " " + tunnel.user + "@" + tunnel.host;
             // The job exists before ssh starts so the process can be assigned to it at once. A
@@ -234,7 +236,7 @@ internal partial class GymServer : IDisposable {
     private void RevokeLocalSignIns(string name, string cookies = null) {
         RevokeRememberedSignIns(name, RememberedCookieHash(cookies));
         foreach (string id in sessions
-            .Where(row => row.Value.role == "admin" && row.Value.name == name)
+            .Where(row => row.Value.name == name)
             .Select(row => row.Key).ToArray()) sessions.Remove(id);
     }
     private string StartLocalSignIn(Account account, bool remember, string cookies) {

@@ -99,7 +99,7 @@ internal partial class GymServer : IDisposable
         Uri uri;
         // Only the exact address is accepted. A trailing slash or an added path fails. The check
         // runs before the override, so overridden requests need it too.
-        if (!Uri.TryCreate(address, UriKind.Absolute, out uri) || address != "https://gym.example") throw new Exception("Use the assigned HTTPS address gym.example.");
+        if (!Uri.TryCreate(address, UriKind.Absolute, out uri) || address != "https://gym.vendor.example") throw new Exception("Use the assigned HTTPS address gym.vendor.example.");
         if (OnlineRequestOverride != null) return OnlineRequestOverride(action, body);
         var r = (HttpWebRequest)WebRequest.Create(ServiceAddress(address + "/api.php?action=" + action));
         r.Method = "POST"; r.AllowAutoRedirect = false; r.Timeout = 12000; r.ReadWriteTimeout = 12000; r.Proxy = null; r.ContentType = "application/json";
@@ -141,12 +141,30 @@ internal partial class GymServer : IDisposable
         // Skip if a sync is already running.
         if(!onlineSyncGate.Wait(0))return;
         try{
-        object payload;Dictionary<string,string>tokens;
         lock(gate)
         {
             if (!db.online.enabled) return;
             RequireOnlineLicense();
             if (!(bool)GymLicenseStatus()["active"]) throw new Exception("BRARANIX GYM license is not active.");
+        }
+        OnlineUpload();
+        }catch(Exception ex){ lock(gate)
+        {
+            // Deliberately no retry.
+            db.online.lastError=ex.Message; Save();
+        }}finally{onlineSyncGate.Release();}
+    }
+
+    /// <summary>
+    /// The upload of OnlineSync once both licences are confirmed.
+    /// </summary>
+    void OnlineUpload()
+    {
+        object payload;Dictionary<string,string>tokens;
+        lock(gate)
+        {
+            // Online may have been switched off since OnlineSync checked it.
+            if (!db.online.enabled) return;
             // Rebuild the image immediately before transmission with a strictly increasing revision.
             IncludeAllOnlineMembers(true);
             // The revision is incremented and saved before sending, so a failed send still uses up
@@ -185,11 +203,6 @@ internal partial class GymServer : IDisposable
         // and pushEnabled keep their previous values.
         Task.Run(() => { try { var push = OnlineRequest("notify",new { tenantId = db.online.tenantId});
                 lock(gate){db.online.pushReady=push.ContainsKey("pushReady")&&Convert.ToBoolean(push["pushReady"]);db.online.pushEnabled=push.ContainsKey("enabled")&&Convert.ToBoolean(push["enabled"]);Save();} } catch { } });
-        }catch(Exception ex){ lock(gate)
-        {
-            // Deliberately no retry.
-            db.online.lastError=ex.Message; Save();
-        }}finally{onlineSyncGate.Release();}
     }
 
     object OnlineOperation(string path, Dictionary<string,object> b, Session u)

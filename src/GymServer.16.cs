@@ -97,12 +97,98 @@ internal partial class GymServer : IDisposable
         });
     }
 
-    // Filled by the issue "Online management and the member mobile portal"
-    void StartMobile() { }
-    // Filled by the issue "Online management and the member mobile portal"
-    object MobileOperation(string path, Dictionary<string, object> body, Session user) { throw new NotSupportedException(); }
-    // Filled by the issue "Online management and the member mobile portal"
-    void StartOnlineManagement() { }
+    /// <summary>
+    /// The member portal listens on loopback at Port+1, a fixed place for the proxy behind
+    /// publicOrigin; a port that cannot be opened is kept in mobileFailure. At most 16 members are
+    /// served at once, and connections beyond that are closed.
+    /// </summary>
+    void StartMobile() {
+        if (db.mobile == null) db.mobile = new MobileOptions();
+        try { mobileListener = new TcpListener(System.Net.IPAddress.Loopback, Port + 1); mobileListener.Start(); }
+        catch (Exception ex) { mobileListener = null; mobileFailure = ex.Message; return; }
+        Task.Run(() => { while (!stop) { try { var c = mobileListener.AcceptTcpClient(); if (!mobileSlots.Wait(0)) { c.Close(); continue; } Task.Run(() => { try { ServeMobile(c); } finally { mobileSlots.Release(); } }); } catch { if (stop) return; } } });
+    }
+
+    /// <summary>
+    /// GET /member/{token} answers with that member's account. As with sign-in, five wrong tokens
+    /// from one address close the portal to it until five minutes after the latest, even for a
+    /// right token.
+    /// </summary>
+    void ServeMobile(TcpClient client) { using (client) try {
+        client.ReceiveTimeout = client.SendTimeout = 20000; var ns = client.GetStream(); var raw = new List<byte>(); uint window = 0;
+        while (raw.Count < 16384 && window != 0x0D0A0D0A) { int next = ns.ReadByte(); if (next < 0) return; raw.Add((byte)next); window = (window << 8) | (uint)next; }
+        var request = System.Text.Encoding.ASCII.GetString(raw.ToArray()).Split('\r')[0].Split(' ');
+        if (window != 0x0D0A0D0A || request.Length != 3 || request[0] != "GET" || !request[1].StartsWith("/member/", StringComparison.Ordinal)) { Reply(ns, 404, "text/plain", "Not found"); return; }
+        string token = request[1].Split('?')[0].Substring(8), address = ((System.Net.IPEndPoint)client.Client.RemoteEndPoint).Address.ToString(), error = null; int code = 200; object account = null;
+        lock (gate) {
+            var now = DateTime.UtcNow; Tuple<int, DateTime> failure; mobileAttempts.TryGetValue(address, out failure);
+            var member = token == "" ? null : db.members.Find(m => Equal(m.mobileToken, token));
+            if (!db.mobile.enabled) { code = 404; error = "The member portal is turned off."; }
+            else if (failure != null && failure.Item1 >= 5 && failure.Item2 > now) { code = 429; error = "Too many attempts. Wait five minutes."; }
+            else if (member == null) { mobileAttempts[address] = Tuple.Create(failure != null && failure.Item2 > now ? failure.Item1 + 1 : 1, now.AddMinutes(5)); code = 404; error = "This account link is not valid."; }
+            else { mobileAttempts.Remove(address); account = PortalAccount(member); }
+        }
+        Reply(ns, code, "application/json; charset=utf-8", Json().Serialize(error == null ? account : new { error }));
+    } catch { } }
+
+    /// <summary>
+    /// link gives a member's receipt account link, creating the member's token once; save stores
+    /// the member portal settings.
+    /// </summary>
+    object MobileOperation(string path, Dictionary<string, object> body, Session user) {
+        Require(user, "admin");
+        if (path == "/api/mobile/link") {
+            if (!db.mobile.enabled) throw new Exception("Turn on the member portal first.");
+            var member = FindMember(S(body, "memberId"));
+            // Without a public origin the link opens the portal on this PC.
+            string origin = db.mobile.publicOrigin != "" ? db.mobile.publicOrigin : mobileListener == null ? "" : "http://" + mobileListener.LocalEndpoint;
+            if (origin == "") throw new Exception("The member portal is not running: " + mobileFailure);
+            if (member.mobileToken == "") { member.mobileToken = Random(32); Log(user.name, "Create member account link", member.id, ""); Save(); }
+            return new { memberId = member.id, link = origin + "/member/" + member.mobileToken };
+        }
+        if (path == "/api/mobile/save") {
+            string origin = S(body, "publicOrigin").Trim().TrimEnd('/');
+            if (origin != "") ValidateUrl(origin);
+            db.mobile.enabled = S(body, "enabled") == "true"; db.mobile.notifications = S(body, "notifications") == "true"; db.mobile.publicOrigin = origin;
+            Log(user.name, "Member portal settings", origin, db.mobile.enabled ? "Enabled" : "Disabled"); Save();
+            return MobileConfig();
+        }
+        throw new Exception("Unknown member portal action.");
+    }
+
+    /// <summary>
+    /// Every 5 seconds, while Online and its management are on and licensed, runs the management
+    /// jobs the online service holds for this club through Operation as the online admin, each
+    /// job once, and reports each result back. Jobs taken before management was switched off or
+    /// on again (a new managementEpoch) are left.
+    /// </summary>
+    void StartOnlineManagement() {
+        Task.Run(async delegate {
+            while (!stop) {
+                await Task.Delay(5000).ConfigureAwait(false);
+                try {
+                    string epoch;
+                    lock (gate) { if (!db.online.enabled || !db.online.managementEnabled || !OnlineLicensed()) continue; epoch = managementEpoch; }
+                    var jobs = OnlineRequest("management", new { tenantId = db.online.tenantId });
+                    foreach (var job in ((jobs.ContainsKey("jobs") ? jobs["jobs"] : null) as System.Collections.IEnumerable ?? new object[0]).OfType<Dictionary<string, object>>()) {
+                        string id = S(job, "id"), path = S(job, "path"), error = ""; object result = null;
+                        lock (gate) {
+                            if (epoch != managementEpoch || !db.online.managementEnabled) break;
+                            // The job is recorded before it runs, so a replayed job id never runs twice.
+                            if (db.online.executedJobs.Contains(id)) error = "This management job has already run.";
+                            else if (!ManagementPath(path)) error = "This action is not available through online management.";
+                            else {
+                                db.online.executedJobs.Add(id); Save();
+                                try { result = Operation(path, (job.ContainsKey("body") ? job["body"] : null) as Dictionary<string, object> ?? new Dictionary<string, object>(), new Session { name = "online:" + db.online.adminName, role = "admin", expires = DateTime.UtcNow.AddMinutes(1) }); }
+                                catch (Exception ex) { error = ex.Message; }
+                            }
+                        }
+                        OnlineRequest("management-result", new { tenantId = db.online.tenantId, id, ok = error == "", result, error });
+                    }
+                } catch { }
+            }
+        });
+    }
 
     object MobileConfig() {
         return new { enabled = db.mobile.enabled, notifications = db.mobile.notifications, publicOrigin = db.mobile.publicOrigin,
@@ -117,7 +203,7 @@ internal partial class GymServer : IDisposable
     bool OnlineLicensed() {
         var o = db.online; DateTime expires;
         return o.licenseAllowed && o.licenseDigest != "" && o.licenseDigest == OnlineLicenseDigest()
-            && (o.licenseExpires == "" || DateTime.TryParse(o.licenseExpires, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out expires) && expires > DateTime.UtcNow);
+            && (o.licenseExpires == "" || DateTime.TryParse(o.licenseExpires, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out expires) && expires.ToUniversalTime() > DateTime.UtcNow);
     }
 
     /// <summary>

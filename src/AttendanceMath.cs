@@ -21,7 +21,8 @@ public static DateTime NextWorkday(DateTime day,int step,Func<DateTime,bool>sche
 public static DateTime TehranToday(){TimeZoneInfo zone;try{zone=TimeZoneInfo.FindSystemTimeZoneById("Iran Standard Time");}catch(TimeZoneNotFoundException){zone=TimeZoneInfo.FindSystemTimeZoneById("Asia/Tehran");}return TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow,zone).Date;}
 public static AttendanceShift AssignedShift(AttendanceData d,Employee e){return string.IsNullOrEmpty(e.shiftId)?null:d.shifts.Find(item=>item.id==e.shiftId);}
 public static EmployeeSiteShift WeekdaySchedule(DateTime date,Employee employee,AttendanceShift policy){
-return policy==null?WeekdaySchedule(date,employee.shift,employee.finish,employee.weekdayHours):WeekdaySchedule(date,policy.shift,policy.finish,policy.weekdayHours);
+var schedule=policy==null?WeekdaySchedule(date,employee.shift,employee.finish,employee.weekdayHours):WeekdaySchedule(date,policy.shift,policy.finish,policy.weekdayHours);
+schedule.employee=employee.id;return schedule;
 }
 public static EmployeeSiteShift WeekdaySchedule(DateTime date,string start,string end,Dictionary<string,AttendanceWorkingHours>hours){
 AttendanceWorkingHours item;
@@ -76,7 +77,7 @@ if(to<from||(to-from).TotalDays>365)throw new Exception("بازه گزارش ح�
 // "yyyy-MM-ddTHH:mm".
 var punchFrom=from.AddDays(-1).ToString("yyyy-MM-dd",inv);var punchUntil=to.AddDays(2).ToString("yyyy-MM-dd",inv);
 var rows=new List<AttendanceDay>();
-var punchIndex=data.punches.Where(p=>!p.deleted&&(id==""||p.employee==id)&&string.CompareOrdinal(p.time,punchFrom)>=0&&string.CompareOrdinal(p.time,punchUntil)<0).Select(p=>new TimedAttendancePunch{p=p,t=DateTime.ParseExact(p.time,"yyyy-MM-ddTHH:mm",inv)}).GroupBy(p=>p.p.employee+"|"+p.t.ToString("yyyy-MM-dd")).ToDictionary(g=>g.Key,g=>g.ToArray());
+var punchIndex=data.punches.Where(p=>!p.deleted&&(id==""||p.employee==id)&&string.CompareOrdinal(p.time,punchFrom)>=0&&string.CompareOrdinal(p.time,punchUntil)<0).Select(p=>new TimedAttendancePunch{p=p,t=DateTime.ParseExact(p.time,"yyyy-MM-ddTHH:mm",inv)}).GroupBy(p=>p.p.employee+"|"+p.t.ToString("yyyy-MM-dd",inv)).ToDictionary(g=>g.Key,g=>g.ToArray());
 var exceptionIndex=data.exceptions.ToLookup(x=>x.date);
 foreach(var e in data.employees.Where(x=>id==""||x.id==id)){
 var weekdayPolicy=AssignedShift(data,e);
@@ -84,7 +85,7 @@ var siteShifts=data.employeePortal.shifts.Where(x=>x.employee==e.id).ToDictionar
 var employmentStart=Day(e.start);var employmentEnd=e.end==""?DateTime.MaxValue:Day(e.end);
 // Only paid-leave days that fall on working days within employment count against the quota. Days
 // that are also holidays or unpaid leave are left out.
-var paidDates=data.exceptions.Where(x=>x.kind=="paid"&&(x.employee==""||x.employee==e.id)).Select(x=>x.date).Distinct().Select(Day).Where(date=>date>=employmentStart&&date<=employmentEnd&&date<=to&&(!Off(e,date,weekdayPolicy)||siteShifts.ContainsKey(date.ToString("yyyy-MM-dd")))&&!exceptionIndex[date.ToString("yyyy-MM-dd")].Any(x=>(x.employee==""||x.employee==e.id)&&(x.kind=="holiday"||x.kind=="unpaid"))).ToLookup(date=>new DateTime(date.Year,date.Month,1));
+var paidDates=data.exceptions.Where(x=>x.kind=="paid"&&(x.employee==""||x.employee==e.id)).Select(x=>x.date).Distinct().Select(Day).Where(date=>date>=employmentStart&&date<=employmentEnd&&date<=to&&(!Off(e,date,weekdayPolicy)||siteShifts.ContainsKey(date.ToString("yyyy-MM-dd",inv)))&&!exceptionIndex[date.ToString("yyyy-MM-dd",inv)].Any(x=>(x.employee==""||x.employee==e.id)&&(x.kind=="holiday"||x.kind=="unpaid"))).ToLookup(date=>new DateTime(date.Year,date.Month,1));
 var annual=e.paidLeavePeriod=="annual";var quota=annual?e.annualPaidLeaveDays:e.paidLeaveDays;
 var annualPaidDates=annual?paidDates.SelectMany(group=>group).ToLookup(date=>date.Year):null;
 var carry=LeaveCarry(e,employmentStart,from,to,paidDates);
@@ -93,8 +94,8 @@ var d=from;while(d<=to){
 if(d>=employmentStart&&d<=employmentEnd){
 // n is the number of working days in the month and divides the salary into the daily rate.
 // Site-shift days count even on weekends.
-var month=new DateTime(d.Year,d.Month,1);int n=Enumerable.Range(0,DateTime.DaysInMonth(d.Year,d.Month)).Count(x=>!Off(e,month.AddDays(x),weekdayPolicy)||siteShifts.ContainsKey(month.AddDays(x).ToString("yyyy-MM-dd")));
-AttendanceDay row=new AttendanceDay{employee=e.id,name=e.name,date=d.ToString("yyyy-MM-dd"),currency=e.currency};
+var month=new DateTime(d.Year,d.Month,1);int n=Enumerable.Range(0,DateTime.DaysInMonth(d.Year,d.Month)).Count(x=>!Off(e,month.AddDays(x),weekdayPolicy)||siteShifts.ContainsKey(month.AddDays(x).ToString("yyyy-MM-dd",inv)));
+AttendanceDay row=new AttendanceDay{employee=e.id,name=e.name,date=d.ToString("yyyy-MM-dd",inv),currency=e.currency};
 var day=exceptionIndex[row.date].Where(x=>x.employee==""||x.employee==e.id).ToArray();
 EmployeeSiteShift siteShift;
 siteShifts.TryGetValue(row.date,out siteShift);
@@ -123,7 +124,7 @@ var schedule=siteShift??WeekdaySchedule(d,e,weekdayPolicy);var begin=d.Add(Clock
 int net=Math.Min(e.breakMinutes,(int)(end2-begin).TotalMinutes-1);int work=(int)(end2-begin).TotalMinutes-net;
 decimal daily=n==0?0:e.salary/n,perMinute=work>0?daily/work:0;
 var dates=new[]{d.AddDays(-1),d,d.AddDays(1)};
-TimedAttendancePunch[] punches=dates.SelectMany(date=>{TimedAttendancePunch[] found;return punchIndex.TryGetValue(e.id+"|"+date.ToString("yyyy-MM-dd"),out found)?found:new TimedAttendancePunch[0];}).Where(p=>{
+TimedAttendancePunch[] punches=dates.SelectMany(date=>{TimedAttendancePunch[] found;return punchIndex.TryGetValue(e.id+"|"+date.ToString("yyyy-MM-dd",inv),out found)?found:new TimedAttendancePunch[0];}).Where(p=>{
         var workDate=PunchWorkDate(p.p,p.t,siteShifts);
         // A punch without a work date is used only when there is no site shift or it is manual,
         // and only within the same window as above.
@@ -158,7 +159,7 @@ DateTime start=arrival.Value>begin?arrival.Value:begin,finish=punch.t<end2?punch
 if(arrival!=null)mismatch=true;
 // workedBeforeApprovals holds the in-shift minutes before the break, so actual below is the time
 // worked outside the shift.
-row.worked=Math.Max(0,worked-net);int workedBeforeApprovals=reportedMinutes;reportedMinutes=Math.Max(0,reportedMinutes-net);row.first=attendanceFirst==null?"":attendanceFirst.Value.ToString("HH:mm");row.last=attendanceLast==null?"":attendanceLast.Value.ToString("HH:mm");
+row.worked=Math.Max(0,worked-net);int workedBeforeApprovals=reportedMinutes;reportedMinutes=Math.Max(0,reportedMinutes-net);row.first=attendanceFirst==null?"":attendanceFirst.Value.ToString("HH:mm",inv);row.last=attendanceLast==null?"":attendanceLast.Value.ToString("HH:mm",inv);
 bool shiftOpen=end2>now;
 int departureGrace=e.departureGrace??e.grace;row.arrivalLate=attendanceFirst==null?0:Math.Max(0,(int)(attendanceFirst.Value-begin).TotalMinutes);if(!off&&!paidDay&&!unpaid)row.late=row.arrivalLate;
 int early=attendanceLast==null?0:Math.Max(0,(int)(end2-attendanceLast.Value).TotalMinutes);row.shiftStart=begin;row.shiftEnd=end2;row.dayOff=off;

@@ -178,7 +178,7 @@ static class AkuvoxTls {
         // 10.0.0.1.
         if (transport != "https" || !IPAddress.TryParse(host, out address) || address.AddressFamily != AddressFamily.InterNetwork || address.ToString() != host) throw new Exception("A certificate fingerprint requires HTTPS and the device's private IPv4 address.");
         var b = address.GetAddressBytes();
-        if (!(b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168))) throw new Exception("A certificate fingerprint requires HTTPS and the device's private IPv4 address.");
+        if (!(b[0] == 10 || b[0] == 127 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168))) throw new Exception("A certificate fingerprint requires HTTPS and the device's private IPv4 address.");
         return address;
     }
     public static object ReadCertificate(string host, string transport, int port) {

@@ -70,7 +70,7 @@ using System.Diagnostics.CodeAnalysis;
                 if (db.attendance.approvals.Any(o => !o.revoked && o.employee == a.employee && Date(o.from) < to && Date(o.to) > from)) throw new Exception("بازه این مجوز با مجوز دیگری همپوشانی دارد.");
                 // workDate comes from the chosen shift start, not from "from". An approval
                 // starting after midnight therefore stays on the shift's own day.
-                a.id = Guid.NewGuid().ToString("N"); a.workDate = begin.ToString("yyyy-MM-dd"); a.approvedBy = user.name; a.approvedAt = DateTime.Now.ToString("s"); a.revoked = false;
+                a.id = Guid.NewGuid().ToString("N"); a.workDate = begin.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); a.approvedBy = user.name; a.approvedAt = DateTime.Now.ToString("s"); a.revoked = false;
                 db.attendance.approvals.Add(a); Log(user.name, "Approve overtime", a.employee, Json().Serialize(a)); Save();
                 return new { message = "مجوز اضافه\u200Cکاری ثبت شد؛ فقط حضور واقعی در بازه و تا سقف مجاز محاسبه می\u200Cشود." };
             }

@@ -151,9 +151,10 @@ static class AkuvoxApi {
         var rows=Rows(Request(d,target,"get",new{}));
         if(rows.Count>20000) throw new Exception("Akuvox returned more than 20000 records; operation stopped.");
         if(rows.Any(r=>Text(r,"ID")=="") || rows.GroupBy(r=>Text(r,"ID")).Any(g=>g.Count()!=1)) throw new Exception("Akuvox returned missing or duplicate record IDs.");
-        // Older legacy users store schedule IDs colon-separated in Schedule. Copying them into
-        // ScheduleRelay with ';' lets the link helpers read both layouts.
-        if(Legacy(d) && !IsA05Legacy(d) && target=="user") foreach(var row in rows) row["ScheduleRelay"]=Text(row,"Schedule").Replace(':',';');
+        // Older legacy users store schedule IDs colon-separated in Schedule and their relays in
+        // DoorNum. Copying them into ScheduleRelay as "id-relays" links lets the link helpers read
+        // both layouts.
+        if(Legacy(d) && !IsA05Legacy(d) && target=="user") foreach(var row in rows) row["ScheduleRelay"]=string.Join(";",Text(row,"Schedule").Split(new[]{':'},StringSplitOptions.RemoveEmptyEntries).Select(id=>id+"-"+Text(row,"DoorNum")));
         return rows;
     }
     /// <summary>
@@ -177,7 +178,7 @@ static class AkuvoxApi {
         // Door 1 reads RelayA, door 2 RelayB, and so on.
         string key="Relay"+(char)('A'+door-1);
         if(!status.ContainsKey(key))throw new Exception("This Akuvox device did not report the selected relay.");
-        return new{status=new{connect="Akuvox API response received",sensor="Not reported by relay API",relay=Text(status,key)=="1"?"Active":Text(status,key)=="0"?"Inactive":"Unknown",alarm="Not queried"}};
+        return new{state=new{connect="Akuvox API response received",sensor="Not reported by relay API",relay=Text(status,key)=="1"?"Active":Text(status,key)=="0"?"Inactive":"Unknown",alarm="Not queried"}};
     }
     public static string DeviceCard(Device d,string card){
         // In decimal-hex format a decimal card number becomes 8 uppercase hex digits, e.g.
@@ -234,17 +235,17 @@ static class AkuvoxApi {
         // still exists but never opens now.
         if(member.suspended)spans.Add(Tuple.Create(new DateTime(2000,1,1),new DateTime(2000,1,1),"00:00","00:01"));
         else if(start.TimeOfDay==TimeSpan.Zero && end.TimeOfDay==new TimeSpan(23,59,0))spans.Add(Tuple.Create(start.Date,end.Date,"00:00","23:59"));
-        else if(start.Date==end.Date)spans.Add(Tuple.Create(start.Date,end.Date,start.ToString("HH:mm"),end.ToString("HH:mm")));
+        else if(start.Date==end.Date)spans.Add(Tuple.Create(start.Date,end.Date,start.ToString("HH:mm",CultureInfo.InvariantCulture),end.ToString("HH:mm",CultureInfo.InvariantCulture)));
         else {
-            spans.Add(Tuple.Create(start.Date,start.Date,start.ToString("HH:mm"),"23:59"));
+            spans.Add(Tuple.Create(start.Date,start.Date,start.ToString("HH:mm",CultureInfo.InvariantCulture),"23:59"));
             if(start.Date.AddDays(1)<=end.Date.AddDays(-1))spans.Add(Tuple.Create(start.Date.AddDays(1),end.Date.AddDays(-1),"00:00","23:59"));
             // A membership ending exactly at midnight gets no final-day span.
-            if(end.TimeOfDay>TimeSpan.Zero)spans.Add(Tuple.Create(end.Date,end.Date,"00:00",end.ToString("HH:mm")));
+            if(end.TimeOfDay>TimeSpan.Zero)spans.Add(Tuple.Create(end.Date,end.Date,"00:00",end.ToString("HH:mm",CultureInfo.InvariantCulture)));
         }
         // E.g. a multi-day membership starting at 23:59 yields 23:59–23:59, which is refused.
         if(spans.Any(span=>span.Item3==span.Item4))throw new Exception("This Akuvox schedule boundary has an ambiguous zero-length time range. Review the membership start time before syncing.");
         var rows=spans.Select((span,index)=>new Dictionary<string,object>{
-            {"Type","0"},{"Name",Prefix(d,member)+index},{"DateStart",span.Item1.ToString("yyyyMMdd")},{"DateEnd",span.Item2.ToString("yyyyMMdd")},{"TimeStart",span.Item3},{"TimeEnd",span.Item4},
+            {"Type","0"},{"Name",Prefix(d,member)+index},{"DateStart",span.Item1.ToString("yyyyMMdd",CultureInfo.InvariantCulture)},{"DateEnd",span.Item2.ToString("yyyyMMdd",CultureInfo.InvariantCulture)},{"TimeStart",span.Item3},{"TimeEnd",span.Item4},
             {"Sun","1"},{"Mon","1"},{"Tue","1"},{"Wed","1"},{"Thur","1"},{"Fri","1"},{"Sat","1"},{"HolidayExemption","0"}
         }).ToList();
         // Legacy firmware does not take the HolidayExemption field.
@@ -393,7 +394,7 @@ static class AkuvoxApi {
         // A card is imported only when the user has exactly one.
         return All(d,"user").Where(r=>IsLocalPerson(r,d.akuApiProfile=="legacy-access")).Select(r=>new ImportCandidate{id=Text(r,"UserID"),name=Text(r,"Name"),card=Cards(r).Length==1?LocalCard(d,Cards(r)[0]):""}).ToList();
     }
-    static List<Dictionary<string,object>> Logs(Device d,DateTime from,DateTime until,int timeout=0){return Rows(Request(d,"doorlog","get",new{TimeStart=from.ToString("yyyy-MM-dd HH:mm:ss"),TimeEnd=until.ToString("yyyy-MM-dd HH:mm:ss")},false,timeout));}
+    static List<Dictionary<string,object>> Logs(Device d,DateTime from,DateTime until,int timeout=0){return Rows(Request(d,"doorlog","get",new{TimeStart=from.ToString("yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture),TimeEnd=until.ToString("yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture)},false,timeout));}
     static DateTime LogTime(Dictionary<string,object> row){
         DateTime value;
         if(!DateTime.TryParseExact(Text(row,"Date")+" "+Text(row,"Time"),"yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture,DateTimeStyles.None,out value))throw new Exception("Akuvox returned an unsupported door-log time.");

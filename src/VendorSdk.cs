@@ -71,8 +71,8 @@ internal static class VendorSdk {
         while (position < 3000) {
             string payload = GymServer.Json().Serialize(new { AcsEventCond = new { searchID = search,
                 searchResultPosition = position, maxResults = 30, major = 5, minor = 0,
-                startTime = from.ToString("yyyy-MM-ddTHH:mm:sszzz"),
-                endTime = until.ToString("yyyy-MM-ddTHH:mm:sszzz") } });
+                startTime = from.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture),
+                endTime = until.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture) } });
             var resp = GymServer.Json().Deserialize<Dictionary<string, object>>(request("POST", "/ISAPI/AccessControl/AcsEvent?format=json", payload));
             object o;
             var block = resp.TryGetValue("AcsEvent", out o) ? o as Dictionary<string, object> : null;
@@ -422,7 +422,7 @@ internal static class VendorSdk {
         var right = Rights(d);
         var user = new Dictionary<string, object> {
             {"employeeNo", m.id}, {"name", m.name}, {"userType", m.suspended ? "blackList" : "normal"},
-            {"Valid", new { enable = true, beginTime = start.ToString("yyyy-MM-ddTHH:mm:ss"), endTime = end.ToString("yyyy-MM-ddTHH:mm:ss"), timeType = "local" }},
+            {"Valid", new { enable = true, beginTime = start.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), endTime = end.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), timeType = "local" }},
             {"doorRight", string.Join(",", right)}, {"RightPlan", right.Select(n => new { doorNo = n, planTemplateNo = d.planTemplate }).ToArray()}
         };
         if (m.methods.Contains("password")) user["password"] = m.accessPassword;

@@ -164,7 +164,7 @@ internal partial class GymServer : IDisposable {
         // which AttendanceDeviceTime uses to order punches.
         var stored = local.ToString("yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture);
         var day = shift.date;
-        var existingPunches = hardwareEvidence.Where(p => Date(p.time).Date == AttendanceMath.Day(day)).ToArray();
+        var existingPunches = hardwareEvidence.Where(p => SameDeviceWorkDay(p, shift, day)).ToArray();
         var existingDepartures = shift.site == "" ? new Punch[0]
             : recorded.Where(p => Date(p.time).Date == AttendanceMath.Day(day).AddDays(1)).ToArray();
         if (existingPunches.Any(p => p.kind == "out") && (alternate || kind == "out")) return false;

@@ -116,6 +116,7 @@ public class AttendanceSyncTests
             Assert.True(record(Event("n1", "1002", Day.AddHours(21.9), 1)));
             Assert.True(record(Event("n2", "1002", Day.AddDays(1).AddHours(6.2), 2)));
             Assert.Equal(Day.ToString("yyyy-MM-dd"), test.Db.attendance.punches.Single(p => p.id.Contains(":n2:")).workDate);
+            Assert.False(record(Event("n3", "1002", Day.AddDays(1).AddHours(6.4), 2)));
             // A device blocked for the employee records nothing.
             test.Db.attendance.deviceRestrictions["1001"] = new List<AttendanceDeviceRestriction> { new AttendanceDeviceRestriction { device = "d1" } };
             Assert.False(record(Event("e3", "1001", Day.AddHours(17.2), 2)));

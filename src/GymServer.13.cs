@@ -22,7 +22,8 @@ internal partial class GymServer:IDisposable
     // Lines without a colon are ignored. A repeated header name, in any letter case, throws to the
     // outer catch, which closes the connection without a reply.
     var headers=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);foreach(var h in lines.Skip(1)){int i=h.IndexOf(':');if(i>0){if(headers.ContainsKey(h.Substring(0,i)))throw new Exception("Duplicate header");headers[h.Substring(0,i)]=h.Substring(i+1).Trim();}}
-        if(!headers.TryGetValue("Host",out var hostValue)||(hostValue!="127.0.0.1:"+Port&&hostValue!="localhost:"+Port)){Reply(ns,403,"application/json","{\"error\":\"Host rejected\"}");return;}
+        // Tunnelled portal requests keep the public portal host, which the tunnel cannot rewrite.
+        if(!headers.TryGetValue("Host",out var hostValue)||!portalOnly&&hostValue!="127.0.0.1:"+Port&&hostValue!="localhost:"+Port){Reply(ns,403,"application/json","{\"error\":\"Host rejected\"}");return;}
         var path=request[1].Split('?')[0];
         // Connections served for the portal tunnel may only reach the requests
         // IsPortalTunnelRequest allows.

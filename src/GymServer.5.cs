@@ -16,7 +16,7 @@ partial class GymServer : IDisposable
         string email = GymEmailRecovery.Email(S(data, "email"));
         // Taking two is enough to tell one match from several. Verification needs exactly one
         // matching account.
-        var accounts = MobileManagerAccounts().Where(a => GymEmailRecovery.Email(a.recoveryEmail) == email).Take(2).ToArray();
+        var accounts = MobileManagerAccounts().Where(a => a.recoveryEmail != "" && GymEmailRecovery.Email(a.recoveryEmail) == email).Take(2).ToArray();
         var account = accounts.Length == 1 ? accounts[0] : null;
         // The binding includes the current portal origin and is rebuilt at verify time, so the
         // origin when verifying must equal the one used when sending.
@@ -200,7 +200,7 @@ partial class GymServer : IDisposable
         // Without a key pair or a current portal licence, nothing is sent and no error is raised.
         if (EmployeePortal.pushPublicKey == "" || !PortalAddressLicenseCurrent()) return;
         var account = manager ? null : EmployeePortal.accounts.Find(a => a.employee == employee && a.hash != "" && a.enabled);
-        var destinations = EmployeePortal.pushSubscriptions.Where(s => s.manager == manager && s.owner == employee
+        var destinations = EmployeePortal.pushSubscriptions.Where(s => s.manager == manager && (manager || s.owner == employee)
             && s.origin == EmployeePortal.origin && (manager || account != null && s.phone == account.phoneHash)).ToArray();
         if (destinations.Length == 0) return;
         // The key pair is read once before the background task, so all sends in this batch use the
@@ -337,7 +337,7 @@ partial class GymServer : IDisposable
             if (changedKeys.Contains(punch.employee + "|" + punch.workDate)
                 && (previous.ContainsKey(punch.employee + "|" + punch.workDate) || IsWorkSitePunch(punch)))
                 throw new Exception("A work date with recorded site attendance cannot be changed.");
-        foreach (var group in candidates.Concat(db.attendance.employeePortal.shifts.Where(x => ids.Contains(x.employee) && !changedKeys.Contains(x.employee + "|" + x.date))).GroupBy(x => x.employee))
+        foreach (var group in changed.Concat(db.attendance.employeePortal.shifts.Where(x => ids.Contains(x.employee) && !changedKeys.Contains(x.employee + "|" + x.date))).GroupBy(x => x.employee))
         {
             DateTime previousEnd = DateTime.MinValue;
             // Shifts are sorted by begin, and each must start at or after the previous end, so
@@ -345,7 +345,7 @@ partial class GymServer : IDisposable
             // rejected here.
             foreach (var shift in group.OrderBy(ShiftBegin)) { if (ShiftBegin(shift) < previousEnd) throw new Exception("Site shifts for this employee cannot overlap."); previousEnd = ShiftEnd(shift); }
         }
-        db.attendance.employeePortal.shifts.RemoveAll(x => ids.Contains(x.employee) && dateKeys.Contains(x.date));
+        db.attendance.employeePortal.shifts.RemoveAll(x => changedKeys.Contains(x.employee + "|" + x.date));
         db.attendance.employeePortal.shifts.AddRange(changed);
         foreach (var group in changed.GroupBy(shift => shift.employee)) Log(user, "Assign work site shifts", group.Key, group.Count().ToString(System.Globalization.CultureInfo.InvariantCulture));
         return changed;

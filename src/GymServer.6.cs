@@ -114,7 +114,7 @@ internal partial class GymServer : IDisposable {
    return SaveWorkSiteAssignment(s,body,body.ContainsKey("employees")?A(body,"employees"):new[]{S(body,"employee")},admin,false);
   } else if(path.EndsWith("/leave")) {
    var r=EmployeePortal.leave.Find(x=>x.id==S(body,"id"));string decision=S(body,"decision");
-   if(r==null || (decision!="approved" && decision!="rejected"))throw new Exception("Choose a pending request and decision.");
+   if(r==null || r.status!="pending" || (decision!="approved" && decision!="rejected"))throw new Exception("Choose a pending request and decision.");
    string reason="";
    // A reason is read only for rejections. A missing key leaves it empty, but a non-string value
    // is refused.
@@ -181,7 +181,7 @@ internal partial class GymServer : IDisposable {
   }};
  }
  private object UpdateEmployeeWorkSite(EmployeeWorkSite site,Session admin){
-  int index=EmployeePortal.sites.FindIndex(x=>x.id==site.id);if(index<0)throw new Exception("Choose a work site.");
+  int index=EmployeePortal.sites.FindIndex(x=>x.id==site.id&&!x.archived);if(index<0)throw new Exception("Choose a work site.");
   var previous=EmployeePortal.sites[index];int historyCount=db.history.Count;
   try{
    EmployeePortal.sites[index]=site;

@@ -42,7 +42,7 @@ partial class GymServer : IDisposable
                     (s.recurrence == "indefinite" && s.date.CompareTo(currentDate) < 0))).ToArray();
             IEnumerable<EmployeeSiteShift> shifts = portalShifts.Where(s =>
                     s.date == currentDate || s.date == yesterdayDate).Concat(
-                portalShifts.Where(s => s.recurrence != "indefinite" &&
+                portalShifts.Where(s => s.recurrence == "indefinite" &&
                         s.date.CompareTo(currentDate) < 0)
                     .OrderBy(s => s.date).Take(3));
             var profile = new { id = employee.id, name = employee.name };
@@ -367,7 +367,7 @@ partial class GymServer : IDisposable
                 Func<string, string> phoneLink = next => next == "" ? "" :
                     "Set-Cookie: braranix_employee_phone=" + next + "; Path=/employee/; HttpOnly" +
                     (secure ? "; Secure" : "") + "; SameSite=Strict; Max-Age=157680000; Expires=" +
-                    now.AddDays(RememberedDays * 18).ToString("R", CultureInfo.InvariantCulture) + "\r\n";
+                    now.AddSeconds(157680000).ToString("R", CultureInfo.InvariantCulture) + "\r\n";
                 if (new[] { "/employee/api/setup-code", "/employee/api/setup",
                     "/employee/api/recovery-code", "/employee/api/recovery" }.Contains(path))
                 {

@@ -148,7 +148,7 @@ static class AttendanceWebPush {
     // content key.
     var endpoint=Endpoint(subscription.endpoint); string[] keys=NewKeys(); byte[] salt=new byte[16]; Random.NextBytes(salt);
     byte[] payload=Encrypt(Utf8(GymServer.Json().Serialize(new{message,section})),Decode(subscription.receiver),Decode(subscription.auth),Decode(keys[0]),Decode(keys[1]),salt);
-    var request=(HttpWebRequest)WebRequest.Create(endpoint); request.Method="POST"; request.Proxy=null; request.AllowAutoRedirect=false; request.Timeout=8000; request.ReadWriteTimeout=8000;
+    var request=(HttpWebRequest)WebRequest.Create(GymServer.ServiceAddress(endpoint.AbsoluteUri)); request.Method="POST"; request.Proxy=null; request.AllowAutoRedirect=false; request.Timeout=8000; request.ReadWriteTimeout=8000;
     // TTL 86400 lets the push service hold the message for one day.
     request.Headers["Authorization"]=Authorize(endpoint,publicKey,privateKey,subscription.origin); request.Headers["TTL"]="86400"; request.Headers["Urgency"]="normal"; request.Headers["Content-Encoding"]="aes128gcm";
     request.ContentType="application/octet-stream"; request.ContentLength=payload.Length;

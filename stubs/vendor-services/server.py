@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the vendor's web services that the program calls: licence activation, the recovery
-email relay, the employee portal address lookup, the online service and the update feed.
+email relay, the employee portal address lookup, the online service, the update feed and the browsers' web push services.
 
 Start: python3 stubs/vendor-services/server.py --port 8900, then run the program with
 BRARANIX_SERVICES=http://127.0.0.1:8900 so that every vendor address goes here with its path kept.
@@ -18,7 +18,7 @@ import sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
-SERVICES = ["activation", "relay", "licensing", "online", "updates"]
+SERVICES = ["activation", "relay", "licensing", "online", "updates", "push"]
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 modules = [importlib.import_module(name) for name in SERVICES
            if os.path.exists(os.path.join(os.path.dirname(os.path.abspath(__file__)), name + ".py"))]

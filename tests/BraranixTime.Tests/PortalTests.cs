@@ -56,9 +56,9 @@ public class PortalTests
         return t.Call<object>("EmployeePortalAction", "/employee/api/" + path, Body(body), t.Call<Employee>("PortalEmployee", account.employee), account);
     }
 
-    static Dictionary<string, object> Subscription(StubProcess push) { return TestServer.Json(push.Get("/_stub/push/subscribe")); }
+    static Dictionary<string, object> Subscription(VendorServices push) { return TestServer.Json(push.Get("/_stub/push/subscribe")); }
 
-    static List<Dictionary<string, object>> Received(StubProcess push, Dictionary<string, object> subscription, int count)
+    static List<Dictionary<string, object>> Received(VendorServices push, Dictionary<string, object> subscription, int count)
     {
         for (int i = 0; ; i++)
         {
@@ -96,7 +96,7 @@ public class PortalTests
     /// <summary>
     /// The admin's phone paired for manager notifications through a link, as the portal pairs it.
     /// </summary>
-    static Dictionary<string, object> ManagerPhone(TestServer t, StubProcess push)
+    static Dictionary<string, object> ManagerPhone(TestServer t, VendorServices push)
     {
         t.Db.accounts.Add(t.Call<Account>("PasswordAccount", "admin", "manager-password", "admin", true));
         var code = t.LicensedJson(Admin + "link-notifications", null)["code"];
@@ -209,38 +209,33 @@ public class PortalTests
     public void ManagerReviewsPhotoAndLeaveOnThePhone()
     {
         using (var t = Portal())
-        using (var push = new StubProcess("push-service/server.py"))
+        using (var push = new VendorServices())
         {
-            Environment.SetEnvironmentVariable("BRARANIX_SERVICES", push.Address);
-            try
-            {
-                var phone = ManagerPhone(t, push); var account = Activated(t, new string('c', 64)); string site = Site(t, Day(1));
-                t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(1)).AddHours(9.5);
-                Employee(t, "clock", new { site, date = Day(1), kind = "in", latitude = 35.7, longitude = 51.4, accuracy = 10 }, account);
-                t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(1)).AddHours(17.5);
-                SendPhoto(t, account, site, Day(1), "out");
-                Employee(t, "leave", new { from = Day(2), to = Day(2), kind = "unpaid", reason = "Family" }, account);
+            var phone = ManagerPhone(t, push); var account = Activated(t, new string('c', 64)); string site = Site(t, Day(1));
+            t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(1)).AddHours(9.5);
+            Employee(t, "clock", new { site, date = Day(1), kind = "in", latitude = 35.7, longitude = 51.4, accuracy = 10 }, account);
+            t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(1)).AddHours(17.5);
+            SendPhoto(t, account, site, Day(1), "out");
+            Employee(t, "leave", new { from = Day(2), to = Day(2), kind = "unpaid", reason = "Family" }, account);
 
-                var login = new Dictionary<string, object>(phone) { { "password", "wrong-password" } };
-                for (int i = 0; i < 5; i++) Assert.Equal("Incorrect password.", Assert.ThrowsAny<Exception>(() => Review(t, "login", login)).Message);
-                login["password"] = "manager-password";
-                Assert.Equal("Too many attempts. Wait five minutes.", Assert.ThrowsAny<Exception>(() => Review(t, "login", login)).Message);
-                t.Field<Dictionary<string, Tuple<int, DateTime>>>("failures").Clear();
-                var session = new { managerSession = Review(t, "login", login)["phoneSession"] };
+            var login = new Dictionary<string, object>(phone) { { "password", "wrong-password" } };
+            for (int i = 0; i < 5; i++) Assert.Equal("Incorrect password.", Assert.ThrowsAny<Exception>(() => Review(t, "login", login)).Message);
+            login["password"] = "manager-password";
+            Assert.Equal("Too many attempts. Wait five minutes.", Assert.ThrowsAny<Exception>(() => Review(t, "login", login)).Message);
+            t.Field<Dictionary<string, Tuple<int, DateTime>>>("failures").Clear();
+            var session = new { managerSession = Review(t, "login", login)["phoneSession"] };
 
-                Assert.Equal(2, Review(t, "requests", session)["pendingCount"]);
-                Review(t, "photo", new { session.managerSession, request = t.Db.attendance.employeePortal.photoRequests.Single().id, action = "approved" });
-                var leave = new { session.managerSession, id = t.Db.attendance.employeePortal.leave.Single().id, decision = "approved" };
-                Review(t, "leave", leave);
-                Assert.Equal("Choose a pending request and decision.", Assert.ThrowsAny<Exception>(() => Review(t, "leave", leave)).Message);
-                Assert.Equal(0, Review(t, "requests", session)["pendingCount"]);
-                var work = (Dictionary<string, object>)((System.Collections.ArrayList)Review(t, "work-sites", new { session.managerSession, date = Day(1), site = "" })["employees"])[0];
-                Assert.Equal("Sara", work["name"]);
-                Assert.Equal(2, ((System.Collections.ArrayList)work["punches"]).Count);
-                Review(t, "logout", session);
-                Assert.Equal("Sign in with your BRARANIX TIME password.", Assert.ThrowsAny<Exception>(() => Review(t, "requests", session)).Message);
-            }
-            finally { Environment.SetEnvironmentVariable("BRARANIX_SERVICES", null); }
+            Assert.Equal(2, Review(t, "requests", session)["pendingCount"]);
+            Review(t, "photo", new { session.managerSession, request = t.Db.attendance.employeePortal.photoRequests.Single().id, action = "approved" });
+            var leave = new { session.managerSession, id = t.Db.attendance.employeePortal.leave.Single().id, decision = "approved" };
+            Review(t, "leave", leave);
+            Assert.Equal("Choose a pending request and decision.", Assert.ThrowsAny<Exception>(() => Review(t, "leave", leave)).Message);
+            Assert.Equal(0, Review(t, "requests", session)["pendingCount"]);
+            var work = (Dictionary<string, object>)((System.Collections.ArrayList)Review(t, "work-sites", new { session.managerSession, date = Day(1), site = "" })["employees"])[0];
+            Assert.Equal("Sara", work["name"]);
+            Assert.Equal(2, ((System.Collections.ArrayList)work["punches"]).Count);
+            Review(t, "logout", session);
+            Assert.Equal("Sign in with your BRARANIX TIME password.", Assert.ThrowsAny<Exception>(() => Review(t, "requests", session)).Message);
         }
     }
 
@@ -248,27 +243,22 @@ public class PortalTests
     public void PushesReachSubscribersWithTheirSection()
     {
         using (var t = Portal())
-        using (var push = new StubProcess("push-service/server.py"))
+        using (var push = new VendorServices())
         {
-            Environment.SetEnvironmentVariable("BRARANIX_SERVICES", push.Address);
-            try
-            {
-                var manager = ManagerPhone(t, push); var account = Activated(t, new string('b', 64)); var phone = Subscription(push);
-                phone["notificationAction"] = "subscribe"; t.Call<object>("EmployeeNotificationBrowser", phone, account, true);
+            var manager = ManagerPhone(t, push); var account = Activated(t, new string('b', 64)); var phone = Subscription(push);
+            phone["notificationAction"] = "subscribe"; t.Call<object>("EmployeeNotificationBrowser", phone, account, true);
 
-                string site = Site(t, Day(1), Day(2));
-                t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(1)).AddHours(9.5);
-                Employee(t, "clock", new { site, date = Day(1), kind = "in", latitude = 35.7, longitude = 51.4, accuracy = 10 }, account);
-                Assert.Equal("punches", Received(push, manager, 1).Single()["section"]);
-                Employee(t, "leave", new { from = Day(2), to = Day(2), kind = "unpaid", reason = "Family" }, account);
-                Assert.Equal("requests", Received(push, manager, 2)[1]["section"]);
-                t.Licensed(Admin + "leave", new { id = t.Db.attendance.employeePortal.leave.Single().id, decision = "approved" });
-                var received = Received(push, phone, 2);
-                Assert.Equal(new[] { "sites", "requests" }, received.Select(r => r["section"]));
-                Assert.Equal(new[] { "Depot: work-site shifts assigned for " + Day(1) + " — " + Day(2) + ".", "Your request was approved." }, received.Select(r => r["message"]));
-                Assert.Equal(Origin, received[0]["subject"]);
-            }
-            finally { Environment.SetEnvironmentVariable("BRARANIX_SERVICES", null); }
+            string site = Site(t, Day(1), Day(2));
+            t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(1)).AddHours(9.5);
+            Employee(t, "clock", new { site, date = Day(1), kind = "in", latitude = 35.7, longitude = 51.4, accuracy = 10 }, account);
+            Assert.Equal("punches", Received(push, manager, 1).Single()["section"]);
+            Employee(t, "leave", new { from = Day(2), to = Day(2), kind = "unpaid", reason = "Family" }, account);
+            Assert.Equal("requests", Received(push, manager, 2)[1]["section"]);
+            t.Licensed(Admin + "leave", new { id = t.Db.attendance.employeePortal.leave.Single().id, decision = "approved" });
+            var received = Received(push, phone, 2);
+            Assert.Equal(new[] { "sites", "requests" }, received.Select(r => r["section"]));
+            Assert.Equal(new[] { "Depot: work-site shifts assigned for " + Day(1) + " — " + Day(2) + ".", "Your request was approved." }, received.Select(r => r["message"]));
+            Assert.Equal(Origin, received[0]["subject"]);
         }
     }
 

@@ -4,22 +4,20 @@ browser's side of a subscription. It makes subscriptions, accepts their pushes (
 VAPID signature (RFC 8292, ES256 with the key in "k"), decrypts the aes128gcm body (RFC 8291) with the
 subscription's private key and keeps what it received.
 
-Start: python3 stubs/push-service/server.py --port 8901; prints one line when it listens. Point the
-program at it with BRARANIX_SERVICES=http://127.0.0.1:8901 (AttendanceWebPush.Send keeps the path).
+A module of stubs/vendor-services/server.py, reached through BRARANIX_SERVICES like the other vendor
+services (AttendanceWebPush.Send keeps the path).
 
   GET  /_stub/push/subscribe[?host=fcm.googleapis.com] -> {endpoint, receiver, auth} for the portal
   POST <endpoint path>                                  -> 201 kept; 404 unknown; 400/403 refused
   GET  /_stub/push/received?endpoint=<endpoint>         -> [{message, section, subject}, ...]
 """
-import argparse
 import base64
 import hashlib
 import hmac
 import json
 import os
 import time
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs, urlsplit
+from urllib.parse import urlsplit
 
 from cryptography.exceptions import InvalidSignature, InvalidTag
 from cryptography.hazmat.primitives import hashes, serialization
@@ -27,6 +25,7 @@ from cryptography.hazmat.primitives.asymmetric import ec
 from cryptography.hazmat.primitives.asymmetric.utils import encode_dss_signature
 from cryptography.hazmat.primitives.ciphers.aead import AESGCM
 
+PATHS = ["/fcm/send/", "/_stub/push/"]
 subscriptions = {}  # endpoint path -> {host, key, auth, received}
 
 
@@ -83,59 +82,27 @@ def decrypt(subscription, body):
     return json.loads(plain[:-1].decode())
 
 
-class Handler(BaseHTTPRequestHandler):
-    def send(self, status, value):
-        data = json.dumps(value).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
-
-    def do_GET(self):
-        url = urlsplit(self.path)
-        query = parse_qs(url.query)
-        if url.path == "/_stub/push/subscribe":
-            host = query.get("host", ["fcm.googleapis.com"])[0]
-            path = "/fcm/send/" + os.urandom(12).hex()
-            key, auth = ec.generate_private_key(ec.SECP256R1()), os.urandom(16)
-            subscriptions[path] = {"host": host, "key": key, "auth": auth, "received": []}
-            return self.send(200, {"endpoint": "https://" + host + path, "receiver": b64(point(key)), "auth": b64(auth)})
-        if url.path == "/_stub/push/received":
-            found = subscriptions.get(urlsplit(query.get("endpoint", [""])[0]).path)
-            return self.send(200 if found else 404, found["received"] if found else [])
-        self.send(404, {"error": "not found"})
-
-    def do_POST(self):
-        path = urlsplit(self.path).path
-        body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
-        found = subscriptions.get(path)
-        if found is None:
-            return self.send(404, {"error": "unknown subscription"})
-        subject = check_vapid(self.headers.get("Authorization", ""), found["host"])
-        if subject is None:
-            return self.send(403, {"error": "invalid VAPID authorization"})
-        if self.headers.get("Content-Encoding") != "aes128gcm" or not self.headers.get("TTL"):
-            return self.send(400, {"error": "aes128gcm body and TTL required"})
-        try:
-            payload = decrypt(found, body)
-        except (ValueError, IndexError, InvalidTag):
-            return self.send(400, {"error": "cannot decrypt"})
-        found["received"].append({"message": payload.get("message"), "section": payload.get("section"), "subject": subject})
-        self.send(201, {})
-
-    def log_message(self, *args):
-        pass
-
-
-def main():
-    parser = argparse.ArgumentParser()
-    parser.add_argument("--port", type=int, required=True)
-    options = parser.parse_args()
-    server = ThreadingHTTPServer(("127.0.0.1", options.port), Handler)
-    print("push service listening on port %d" % options.port, flush=True)
-    server.serve_forever()
-
-
-if __name__ == "__main__":
-    main()
+def handle(method, path, query, headers, body):
+    if method == "GET" and path == "/_stub/push/subscribe":
+        host = query.get("host", ["fcm.googleapis.com"])[0]
+        endpoint = "/fcm/send/" + os.urandom(12).hex()
+        key, auth = ec.generate_private_key(ec.SECP256R1()), os.urandom(16)
+        subscriptions[endpoint] = {"host": host, "key": key, "auth": auth, "received": []}
+        return 200, "application/json", {"endpoint": "https://" + host + endpoint, "receiver": b64(point(key)), "auth": b64(auth)}
+    if method == "GET" and path == "/_stub/push/received":
+        found = subscriptions.get(urlsplit(query.get("endpoint", [""])[0]).path)
+        return (200 if found else 404), "application/json", found["received"] if found else []
+    found = subscriptions.get(path)
+    if method != "POST" or found is None:
+        return 404, "application/json", {"error": "unknown subscription"}
+    subject = check_vapid(headers.get("Authorization", ""), found["host"])
+    if subject is None:
+        return 403, "application/json", {"error": "invalid VAPID authorization"}
+    if headers.get("Content-Encoding") != "aes128gcm" or not headers.get("TTL"):
+        return 400, "application/json", {"error": "aes128gcm body and TTL required"}
+    try:
+        payload = decrypt(found, body)
+    except (ValueError, IndexError, InvalidTag):
+        return 400, "application/json", {"error": "cannot decrypt"}
+    found["received"].append({"message": payload.get("message"), "section": payload.get("section"), "subject": subject})
+    return 201, "application/json", {}

@@ -139,8 +139,7 @@ internal partial class GymServer : IDisposable {
     // If any workday in the range already has an exception, the whole approval is refused. It
     // never partly overlaps.
     if(db.attendance.exceptions.Any(x=>x.employee==e.id && candidateDates.Contains(x.date)))throw new Exception("A workday already has a leave record. Review the calendar.");
-    // Hourly permissions are approved without adding day exceptions. Only the "with-pay" type is
-    // marked paid.
+    // Hourly permissions are approved without adding day exceptions.
     if(r.kind!="hourly")db.attendance.exceptions.AddRange(candidateDates.Select(d=>new DayException{id=Random(12),employee=e.id,date=d,kind=r.kind,reason=r.reason,by=admin.name,at=DateTime.UtcNow}));
    }
    r.status=decision;r.rejectionReason=reason;

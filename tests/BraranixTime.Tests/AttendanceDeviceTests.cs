@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using Xunit;
+using Terminal = DeviceTests.Terminal;
 
 /// <summary>
 /// Attendance readers, biometrics, sharing and device sync against the device stand-in,
@@ -15,18 +16,6 @@ public class AttendanceDeviceTests
     // A past Monday, a workday under the default Friday weekend.
     static readonly DateTime Day = DateTime.Today.AddDays(-7 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
 
-    sealed class Terminal : IDisposable
-    {
-        public readonly StubProcess Stub;
-        public Terminal() { Stub = new StubProcess("device/server.py"); }
-        public Dictionary<string, object> State { get { return TestServer.Json(Stub.Get("/_stub/state")); } }
-        public void Post(string path, object body)
-        {
-            using (var client = new WebClient()) { client.Headers["Content-Type"] = "application/json"; client.UploadString(Stub.Address + path, GymServer.Json().Serialize(body)); }
-        }
-        public void Dispose() { Stub.Dispose(); }
-    }
-
     static Device Add(TestServer app, int port, string id)
     {
         var d = new Device { id = id, name = "Gate " + id, adapter = "hik-isapi", model = "DS-K1T671M", host = "127.0.0.1", port = port, username = "admin", secret = "device-pass", transport = "http", doorCount = 2, capabilities = new[] { "card", "fingerprint" } };
@@ -35,12 +24,6 @@ public class AttendanceDeviceTests
 
     static Dictionary<string, object> Map(object value) { return (Dictionary<string, object>)value; }
     static Dictionary<string, object>[] Rows(object value) { return ((IEnumerable)value).Cast<object>().Select(Map).ToArray(); }
-
-    static Dictionary<string, object> Wait(Func<Dictionary<string, object>> poll, Func<Dictionary<string, object>, bool> done)
-    {
-        for (int i = 0; i < 250; i++) { var state = poll(); if (done(state)) return state; Thread.Sleep(100); }
-        throw new TimeoutException();
-    }
 
     [Fact]
     public void FingerprintCapturedAtAReaderIsEnrolledAndSharedWithTheCard()
@@ -117,7 +100,7 @@ public class AttendanceDeviceTests
             app.Licensed("/api/attendance/clock", new { device = "d1", entry = "1", exit = "2", direction = "reader-map", enabled = "false" });
             Func<Dictionary<string, object>> sync = () => {
                 app.Licensed("/api/attendance/sync/start", new { device = "d1", from = Day.ToString("yyyy-MM-dd"), to = Day.ToString("yyyy-MM-dd") });
-                return Wait(() => app.LicensedJson("/api/attendance/sync/status", new { device = "d1" }), s => Equals(s["final"], true));
+                return AttendanceSyncTests.Wait(() => app.LicensedJson("/api/attendance/sync/status", new { device = "d1" }), s => Equals(s["final"], true));
             };
             var first = sync();
             Assert.Equal(3, first["added"]); Assert.Equal(4, first["printed"]); Assert.Equal("", first["error"]);
@@ -129,12 +112,12 @@ public class AttendanceDeviceTests
             t.Post("/_stub/events", at("1002", 17.5, 2));
             var clock = app.Db.attendance.clocks.Single();
             lock (app.Server.gate) { clock.cursor = new DateTimeOffset(Day.AddHours(17.2)).ToString("o"); clock.enabled = true; }
-            Wait(() => new Dictionary<string, object> { { "n", app.Db.attendance.punches.Count } }, s => (int)s["n"] == 4);
+            AttendanceSyncTests.Wait(() => new Dictionary<string, object> { { "n", app.Db.attendance.punches.Count } }, s => (int)s["n"] == 4);
             Assert.Equal("out", app.Db.attendance.punches.Single(p => p.employee == "1002" && p.deviceTime.Contains("T17:30")).kind);
             // Device health: the stand-in answers, a stopped one does not.
             var stopped = new Terminal(); stopped.Dispose();
             Add(app, stopped.Stub.Port, "gone");
-            var state = Wait(() => app.LicensedJson("/api/attendance/device-status", new { }), s => Rows(s["devices"]).All(d => (string)d["status"] != "checking"));
+            var state = AttendanceSyncTests.Wait(() => app.LicensedJson("/api/attendance/device-status", new { }), s => Rows(s["devices"]).All(d => (string)d["status"] != "checking"));
             Assert.Equal(new[] { "d1:online", "gone:offline" }, Rows(state["devices"]).Select(d => d["id"] + ":" + d["status"]));
         }
     }

@@ -27,9 +27,9 @@ public class AttendanceSyncTests
         return test;
     }
 
-    static Dictionary<string, object> Wait(Func<Dictionary<string, object>> poll, Func<Dictionary<string, object>, bool> done)
+    internal static Dictionary<string, object> Wait(Func<Dictionary<string, object>> poll, Func<Dictionary<string, object>, bool> done)
     {
-        for (int i = 0; i < 200; i++) { var state = poll(); if (done(state)) return state; Thread.Sleep(100); }
+        for (int i = 0; i < 250; i++) { var state = poll(); if (done(state)) return state; Thread.Sleep(100); }
         throw new TimeoutException();
     }
 

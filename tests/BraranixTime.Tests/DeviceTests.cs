@@ -19,7 +19,7 @@ public class DeviceTests
     const string Password = "device-pass";
 
     /// <summary>The device stand-in with its control paths.</summary>
-    sealed class Terminal : IDisposable
+    internal sealed class Terminal : IDisposable
     {
         public readonly StubProcess Stub;
         public Terminal(params string[] args) { Stub = new StubProcess("device/server.py", args); }

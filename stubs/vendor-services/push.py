@@ -1,4 +1,3 @@
-#!/usr/bin/env python3
 """Stand-in for a browser's Web Push service (fcm.googleapis.com and the like) together with the
 browser's side of a subscription. It makes subscriptions, accepts their pushes (RFC 8030), checks the
 VAPID signature (RFC 8292, ES256 with the key in "k"), decrypts the aes128gcm body (RFC 8291) with the

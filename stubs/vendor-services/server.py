@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the vendor's web services that the program calls: licence activation, the recovery
-email relay, the employee portal address lookup, the online service, the update feed and the browsers' web push services.
+email relay, the employee portal address lookup, the online service, the update feed and the
+browsers' web push services.
 
 Start: python3 stubs/vendor-services/server.py --port 8900, then run the program with
 BRARANIX_SERVICES=http://127.0.0.1:8900 so that every vendor address goes here with its path kept.

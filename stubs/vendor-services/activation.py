@@ -6,8 +6,9 @@ text was already presented from another deviceId; anything else gets 400 "invali
 GET /_stub/activation/requests lists the requests received (the licence only as its SHA-256).
 """
 import hashlib
-import json
 import re
+
+from body import json_object
 
 PATHS = ["/activation-api.php", "/_stub/activation/"]
 requests = []
@@ -17,12 +18,7 @@ devices = {}
 def handle(method, path, query, headers, body):
     if path.startswith("/_stub/activation/"):
         return 200, "application/json", requests
-    try:
-        data = json.loads(body or b"{}")
-    except ValueError:
-        data = None
-    if not isinstance(data, dict):
-        data = {}
+    data = json_object(body) or {}
     license_hash = hashlib.sha256(str(data.get("license", "")).encode()).hexdigest()
     device = str(data.get("deviceId", ""))
     requests.append({"action": data.get("action", ""), "product": data.get("product", ""),

@@ -5,7 +5,8 @@ Time Attendance licence. It has no assignments, so it always refuses: a well-for
 code "invalid_request", as the program reads a refusal (GymServer.AskLicenseStudioForEmployeeAddress).
 GET /_stub/licensing/requests lists the requests received.
 """
-import json
+
+from body import json_object
 
 PATHS = ["/online-api.php", "/_stub/licensing/"]
 requests = []
@@ -14,12 +15,7 @@ requests = []
 def handle(method, path, query, headers, body):
     if path.startswith("/_stub/licensing/"):
         return 200, "application/json", requests
-    try:
-        data = json.loads(body or b"{}")
-    except ValueError:
-        data = None
-    if not isinstance(data, dict):
-        data = {}
+    data = json_object(body) or {}
     requests.append({"action": data.get("action", ""), "product": data.get("product", ""),
                      "license": data.get("license", ""), "deviceId": data.get("deviceId", "")})
     if method != "POST" or data.get("action") != "attendance/address" or not data.get("license") or not data.get("product"):

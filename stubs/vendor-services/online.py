@@ -14,9 +14,10 @@ Test paths: POST /_stub/online/provision {provisioning file}, POST /_stub/online
 GET /_stub/online/state -> every request and each club's uploads, jobs and results.
 """
 import hashlib
-import json
 import threading
 import uuid
+
+from body import json_object
 
 PATHS = ["/api.php", "/_stub/online/"]
 state = {"requests": [], "tenants": {}}
@@ -28,11 +29,8 @@ def reply(status, value):
 
 
 def handle(method, path, query, headers, body):
-    try:
-        data = json.loads(body or b"{}")
-    except ValueError:
-        return reply(400, {"ok": False, "error": "The request is not JSON."})
-    if not isinstance(data, dict):
+    data = json_object(body)
+    if data is None:
         return reply(400, {"ok": False, "error": "The request is not a JSON object."})
     with lock:
         if path.startswith("/_stub/online/"):

@@ -6,10 +6,11 @@ Tests read /_stub/relay/last?email=ADDRESS ({email, code, license, purpose}; 404
 /_stub/relay/sent (every recorded message). A request without a licence code is refused with 403,
 as the real relay does; the licence code itself is not checked here.
 """
-import json
 import re
 import secrets
 import threading
+
+from body import json_object
 
 PATHS = ["/time-recovery/", "/_stub/relay/"]
 
@@ -33,11 +34,8 @@ def handle(method, path, query, headers, body):
         return reply(200, found[-1]) if found else reply(404, {"error": "no mail for " + email})
     if method != "POST":
         return reply(405, {"ok": False})
-    try:
-        data = json.loads(body.decode("utf-8"))
-    except ValueError:
-        return reply(400, {"ok": False, "error": "invalid JSON"})
-    if not isinstance(data, dict):
+    data = json_object(body)
+    if data is None:
         return reply(400, {"ok": False, "error": "invalid JSON"})
     email = str(data.get("email") or "")
     if path == "/time-recovery/send.php":

@@ -324,7 +324,7 @@ internal partial class GymServer : IDisposable
         throw new Exception("Unknown point operation.");
     }
     IEnumerable<Account> MobileManagerAccounts() { return db.accounts.Where(account => account.role == "admin").Concat(EmployeePortal.managers); }
-    Account ManagerReviewAccount(string owner) { return MobileManagerAccounts().FirstOrDefault(account => account.name == owner); }
+    Account ManagerReviewAccount(string owner) { return MobileManagerAccounts().FirstOrDefault(account => account.enabled && account.name == owner); }
     string ManagerPortalUrl() { string address=EmployeePortalUrl(); return address==""?"":address+"?manager=1"; }
     object PortalManagerAccountsView() { return new { managerUrl=ManagerPortalUrl(),managers=EmployeePortal.managers.OrderBy(account=>account.name).Select(account=>new {name=account.name,email=account.recoveryEmail,enabled=account.enabled,linkedPhones=EmployeePortal.pushSubscriptions.Count(item=>item.owner==account.name)}) }; }
     /// <summary>

@@ -75,26 +75,33 @@ internal partial class GymServer : IDisposable
     }
 
     /// <summary>
-    /// Every 15 seconds reads each enabled clock's new events since its cursor. A clock whose device
-    /// is already syncing waits for the next round. Demo mode never starts it.
+    /// Every 15 seconds, while the studio licence is active, reads each enabled clock's new events
+    /// since its cursor. A clock whose device is already syncing waits for the next round. Demo mode
+    /// never starts it.
     /// </summary>
     void StartAttendanceMonitoring() {
         if (demo) return;
         Task.Run(async () => {
             while (!stop) {
                 try {
-                    List<Tuple<Device, ClockConnection>> due;
-                    lock (gate) due = db.attendance.clocks.Where(c => c.enabled).Select(c => Tuple.Create(db.devices.Find(d => d.id == c.device), c)).Where(item => item.Item1 != null).ToList();
-                    foreach (var item in due) {
-                        DateTimeOffset from;
-                        if (!DateTimeOffset.TryParse(item.Item2.cursor, out from)) from = DateTimeOffset.Now;
-                        bool claimed; lock (gate) claimed = runningAttendanceSyncs.Add(item.Item1.id);
-                        if (claimed) await StartAttendanceSync(item.Item1, item.Item2, from, DateTimeOffset.Now, null);
-                    }
+                    bool licensed; lock (gate) licensed = StudioLicenseAvailable();
+                    if (licensed) await MonitorAttendanceClocks();
                 } catch { }
                 await Task.Delay(15000);
             }
         });
+    }
+
+    /// <summary>One monitoring round, behind the licence check.</summary>
+    async Task MonitorAttendanceClocks() {
+        List<Tuple<Device, ClockConnection>> due;
+        lock (gate) due = db.attendance.clocks.Where(c => c.enabled).Select(c => Tuple.Create(db.devices.Find(d => d.id == c.device), c)).Where(item => item.Item1 != null).ToList();
+        foreach (var item in due) {
+            DateTimeOffset from;
+            if (!DateTimeOffset.TryParse(item.Item2.cursor, out from)) from = DateTimeOffset.Now;
+            bool claimed; lock (gate) claimed = runningAttendanceSyncs.Add(item.Item1.id);
+            if (claimed) await StartAttendanceSync(item.Item1, item.Item2, from, DateTimeOffset.Now, null);
+        }
     }
 
     /// <summary>
@@ -106,7 +113,7 @@ internal partial class GymServer : IDisposable
         if (db.mobile == null) db.mobile = new MobileOptions();
         try { mobileListener = new TcpListener(System.Net.IPAddress.Loopback, Port + 1); mobileListener.Start(); }
         catch (Exception ex) { mobileListener = null; mobileFailure = ex.Message; return; }
-        Task.Run(() => { while (!stop) { try { var c = mobileListener.AcceptTcpClient(); if (!mobileSlots.Wait(0)) { c.Close(); continue; } Task.Run(() => { try { ServeMobile(c); } finally { mobileSlots.Release(); } }); } catch { if (stop) return; } } });
+        Task.Factory.StartNew(() => { while (!stop) { try { var c = mobileListener.AcceptTcpClient(); if (!mobileSlots.Wait(0)) { c.Close(); continue; } Task.Run(() => { try { ServeMobile(c); } finally { mobileSlots.Release(); } }); } catch { if (stop) return; } } }, TaskCreationOptions.LongRunning);
     }
 
     /// <summary>

@@ -139,7 +139,7 @@ internal partial class GymServer : IDisposable {
         // five failures are still inside the window. Failures are keyed by the typed name, whether
         // or not the account exists.
         if (failure != null && failure.Item1 >= 5 && failure.Item2 > now) throw new Exception("Too many attempts. Wait five minutes.");
-        var account = db.accounts.Find(row => row.name == name);
+        var account = db.accounts.Find(row => row.enabled && row.name == name);
         if (account == null || !Equal(account.hash, Hash(password, account.salt))) {
             int attempts = failure != null && failure.Item2 > now ? failure.Item1 + 1 : 1;
             // Each failure pushes the window to five minutes after the latest attempt. After five

@@ -16,7 +16,7 @@ partial class GymServer : IDisposable
         string email = GymEmailRecovery.Email(S(data, "email"));
         // Taking two is enough to tell one match from several. Verification needs exactly one
         // matching account.
-        var accounts = MobileManagerAccounts().Where(a => a.recoveryEmail != "" && GymEmailRecovery.Email(a.recoveryEmail) == email).Take(2).ToArray();
+        var accounts = MobileManagerAccounts().Where(a => a.enabled && a.recoveryEmail != "" && GymEmailRecovery.Email(a.recoveryEmail) == email).Take(2).ToArray();
         var account = accounts.Length == 1 ? accounts[0] : null;
         // The binding includes the current portal origin and is rebuilt at verify time, so the
         // origin when verifying must equal the one used when sending.

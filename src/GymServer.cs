@@ -60,7 +60,7 @@ internal partial class GymServer : IDisposable
 		"TermsAccepted","TimekeepingWords","UnpaidLeaveCounterpartAddress","UnpaidLeaveCounterpartName",
 		"UseOrLoseCarryoverEligibleDate","UseOrLoseCarryoverExpiryDate","UseOrLoseCarryoverPreTax","UseOrLoseCarryoverSourcePeriod",
 		"UseOrLoseCarryoverTaxable","WorkdayEndTime","WorkdayHours","WorkdayStartTime","WorkInformedString","WorkSiteAddress","WorkSiteName",
-		"Workweek","WorkweekEndDay"
+		"Workweek","WorkweekEndDay","div"
 	});
 	internal Action<AttendancePushSubscription, string> AttendancePushOverride;
 	private int unknownEmployeeLogins;

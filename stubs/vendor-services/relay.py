@@ -1,13 +1,11 @@
 """Stand-in for the vendor's recovery email relay (GymRecoveryRelay): /time-recovery/send.php mails
-a code the program made (JSON {email, code, license}) and /time-recovery/products.php sends and
-verifies codes of its own (actions send / verify). Nothing is mailed: each message is recorded.
+a code the program made (JSON {email, code, license}). Nothing is mailed: each message is recorded.
 
-Tests read /_stub/relay/last?email=ADDRESS ({email, code, license, purpose}; 404 when none) and
+Tests read /_stub/relay/last?email=ADDRESS ({email, code, license}; 404 when none) and
 /_stub/relay/sent (every recorded message). A request without a licence code is refused with 403,
 as the real relay does; the licence code itself is not checked here.
 """
 import re
-import secrets
 import threading
 
 from body import json_object
@@ -16,7 +14,6 @@ PATHS = ["/time-recovery/", "/_stub/relay/"]
 
 lock = threading.Lock()
 sent = []          # recorded messages, oldest first
-challenges = {}    # products.php challenge id -> {email, purpose, code}
 
 
 def reply(status, data):
@@ -45,24 +42,6 @@ def handle(method, path, query, headers, body):
         if "@" not in email or not re.fullmatch(r"[0-9]{4,10}", code):
             return reply(400, {"ok": False, "error": "email and code required"})
         with lock:
-            sent.append({"email": email, "code": code, "license": data["license"], "purpose": ""})
+            sent.append({"email": email, "code": code, "license": data["license"]})
         return reply(200, {"ok": True})
-    if path == "/time-recovery/products.php":
-        action, purpose = data.get("action"), str(data.get("purpose") or "")
-        if action == "send":
-            if "@" not in email:
-                return reply(400, {"ok": False, "error": "email required"})
-            challenge, code = secrets.token_hex(32), "%06d" % secrets.randbelow(1000000)
-            with lock:
-                challenges[challenge] = {"email": email, "purpose": purpose, "code": code}
-                sent.append({"email": email, "code": code, "license": "", "purpose": purpose})
-            return reply(200, {"ok": True, "challengeId": challenge})
-        if action == "verify":
-            with lock:
-                held = challenges.get(str(data.get("challengeId") or ""))
-                if held is None or held != {"email": email, "purpose": purpose, "code": str(data.get("code") or "")}:
-                    return reply(422, {"ok": False, "error": "Invalid or expired verification code."})
-                del challenges[data["challengeId"]]
-            return reply(200, {"ok": True})
-        return reply(400, {"ok": False, "error": "unknown action"})
     return reply(404, {"ok": False})

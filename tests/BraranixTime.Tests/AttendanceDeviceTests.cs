@@ -87,6 +87,26 @@ public class AttendanceDeviceTests
     }
 
     [Fact]
+    public void WithoutTheLicenceMonitoringRecordsNothing()
+    {
+        using (var t = new Terminal())
+        {
+            var saved = new TestServer();
+            Add(saved, t.Stub.Port, "d1");
+            saved.Db.attendance.employees.Add(new Employee { id = "1001", name = "Ana", start = "2020-01-01" });
+            saved.Licensed("/api/attendance/clock", new { device = "d1", entry = "1", exit = "2", direction = "reader-map", enabled = "true" });
+            saved.Server.Dispose();
+            t.Post("/_stub/events", new { member = "1001", reader = 1, time = DateTimeOffset.Now.ToString("o") });
+            // The restarted server's first monitoring round runs at once.
+            using (var app = new TestServer(data: saved.Data))
+            {
+                Thread.Sleep(5000);
+                Assert.Empty(app.Db.attendance.punches);
+            }
+        }
+    }
+
+    [Fact]
     public void DeviceEventsBecomePunchesByManualSyncAndMonitor()
     {
         using (var t = new Terminal())
@@ -108,11 +128,12 @@ public class AttendanceDeviceTests
             Assert.All(app.Db.attendance.punches, p => Assert.Equal(Day.ToString("yyyy-MM-dd"), p.workDate));
             var second = sync();
             Assert.Equal(0, second["added"]); Assert.Equal(3, second["alreadyPresent"]);
-            // The monitor reads a late-delivered event past the clock's cursor by itself.
+            // A monitoring round reads a late-delivered event past the clock's cursor.
             t.Post("/_stub/events", at("1002", 17.5, 2));
             var clock = app.Db.attendance.clocks.Single();
             lock (app.Server.gate) { clock.cursor = new DateTimeOffset(Day.AddHours(17.2)).ToString("o"); clock.enabled = true; }
-            AttendanceSyncTests.Wait(() => new Dictionary<string, object> { { "n", app.Db.attendance.punches.Count } }, s => (int)s["n"] == 4);
+            app.Call<System.Threading.Tasks.Task>("MonitorAttendanceClocks").Wait();
+            Assert.Equal(4, app.Db.attendance.punches.Count);
             Assert.Equal("out", app.Db.attendance.punches.Single(p => p.employee == "1002" && p.deviceTime.Contains("T17:30")).kind);
             // Device health: the stand-in answers, a stopped one does not.
             var stopped = new Terminal(); stopped.Dispose();

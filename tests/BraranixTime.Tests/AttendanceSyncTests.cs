@@ -70,13 +70,14 @@ public class AttendanceSyncTests
     }
 
     [Fact]
-    public void MonitorReadsEnabledClocksByItself()
+    public void MonitorRoundReadsEnabledClocks()
     {
         using (var test = Server("d1"))
         {
             var clock = test.Db.attendance.clocks.Single();
             lock (test.Server.gate) { clock.cursor = new DateTimeOffset(Day).ToString("o"); clock.enabled = true; }
-            Wait(() => new Dictionary<string, object> { { "n", test.Db.attendance.punches.Count } }, s => (int)s["n"] == 3);
+            test.Call<System.Threading.Tasks.Task>("MonitorAttendanceClocks").Wait();
+            Assert.Equal(3, test.Db.attendance.punches.Count);
             Assert.Equal("", clock.error);
             Assert.True(DateTimeOffset.Parse(clock.cursor) > new DateTimeOffset(Day));
         }

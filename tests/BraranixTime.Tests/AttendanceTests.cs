@@ -208,6 +208,20 @@ public class AttendanceTests
     }
 
     [Fact]
+    public void ContractTermsMarkupIsSavedAndReadBack()
+    {
+        using (var s = new TestServer())
+        {
+            Employee(s, "1001", "Sara Ahmadi");
+            const string markup = "<div>Employee: <EmployeeName /></div>";
+            Func<string, object> save = termsMarkup => s.Licensed("/api/attendance/contract/save", new { id = "1001", reference = "C-7", employer = "Braranix", jobTitle = "Trainer", workplace = "Erbil", template = "employment", terms = "Employee: Sara Ahmadi", termsMarkup });
+            save(markup);
+            Assert.Equal(markup, ((Dictionary<string, object>)s.LicensedJson("/api/attendance/contract", new { id = "1001" })["contract"])["termsMarkup"]);
+            Assert.Equal("The contract text contains unsupported formatting.", Assert.Throws<Exception>(() => save("<div><script /></div>")).Message);
+        }
+    }
+
+    [Fact]
     public void BackupTicketDownloadsTheStoreOnce()
     {
         using (var s = new TestServer())

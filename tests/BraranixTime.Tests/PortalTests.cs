@@ -240,6 +240,21 @@ public class PortalTests
     }
 
     [Fact]
+    public void ADisabledManagerGetsNoCodeAndCannotPairAPhone()
+    {
+        using (var t = Portal())
+        using (var relay = new VendorServices())
+        {
+            RelayWithLicence(t);
+            t.Licensed(Admin + "manager-save", new { name = "lead", email = "lead@example.com", password = "manager-password", enabled = "false" });
+            t.Call<object>("EmployeeNotificationBrowser", Body(new { notificationAction = "manager-email-send", email = "lead@example.com" }), null, true);
+            Assert.Throws<WebException>(() => relay.Get("/_stub/relay/last?email=lead@example.com"));
+            var code = t.Call<string>("NewManagerNotificationLink", "lead");
+            Assert.Contains("has expired", Assert.ThrowsAny<Exception>(() => t.Call<object>("EmployeeNotificationBrowser", Body(new { notificationAction = "key", pairingCode = code }), null, true)).Message);
+        }
+    }
+
+    [Fact]
     public void PushesReachSubscribersWithTheirSection()
     {
         using (var t = Portal())

@@ -72,6 +72,18 @@ public class SignInTests
     }
 
     [Fact]
+    public void ADisabledAccountIsRefusedLikeAWrongPassword()
+    {
+        using (var app = WithAdmin())
+        {
+            app.Db.accounts.Add(app.Call<Account>("PasswordAccount", "supervisor", Password, "operator", false));
+            app.Cookies = "";
+            Assert.Equal("Incorrect username or password.", app.Post("/api/login", new { name = "supervisor", password = Password, remember = true }).Json["error"]);
+            Assert.Equal(401, app.Post("/api/state", null).Status);
+        }
+    }
+
+    [Fact]
     public void WithoutLicenceOrSmtpRecoveryCannotSend()
     {
         using (var relay = new VendorServices())

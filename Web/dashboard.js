@@ -17,7 +17,7 @@ var OPERATIONS = {
     ["/api/user/save", "name role enabled? password permissions[]"]
   ],
   members: [
-    ["/api/member/save", "id originalId name phone notes methods[] card accessPassword start end plan planReason deviceId deviceIds[] amount currency"],
+    ["/api/member/save", "id originalId name phone notes methods[] card accessPassword start end plan planReason deviceId deviceIds[] amount currency mobileTest?"],
     ["/api/member/renew", "id plan end amount currency"],
     ["/api/member/suspend", "id"],
     ["/api/member/sync", "id deviceId"],
@@ -25,7 +25,8 @@ var OPERATIONS = {
     ["/api/plan/save", "id name unit duration price currency enabled?"],
     ["/api/points/adjust", "memberId delta reason"],
     ["/api/points/test-entry", "memberId eventId kind"],
-    ["/api/mobile/link", "memberId"]
+    ["/api/mobile/link", "memberId"],
+    ["/api/mobile/save", "enabled? notifications? publicOrigin"]
   ],
   devices: [
     ["/api/device/save", DEVICE],
@@ -145,7 +146,7 @@ var fragment = new URLSearchParams(location.hash.slice(1));
 var key = fragment.get("key") || "";
 var tab = fragment.get("tab") || "";
 var host = window.chrome && window.chrome.webview;
-var pending = null, poll = 0;
+var pending = null, poll = 0, gym = {};
 
 function $(id) { return document.getElementById(id); }
 
@@ -196,29 +197,39 @@ function operationForm(path, fields, done) {
       var input = item.input, value = input.value.trim();
       if (item.kind == "?") body[input.name] = input.checked ? "true" : "false";
       else if (item.kind == "!") body[input.name] = input.checked;
-      else if (item.kind == "@" || item.kind == "^") { if (input.files.length) return readFile(input, item.kind == "^").then(function (text) { body[input.name] = text; }); }
+      else if (item.kind == "@" || item.kind == "^") {
+        if (input.files.length) return readFile(input, item.kind == "^").then(function (text) { body[input.name] = text; });
+        // With no new file chosen, the club profile keeps its stored logo.
+        if (input.name == "logo" && gym.logo) body.logo = gym.logo;
+      }
       else if (item.kind == "list") { if (value) body[input.name] = value.split(",").map(function (x) { return x.trim(); }).filter(Boolean); }
       else if (value) body[input.name] = input.type == "password" ? input.value : value;
     })).then(function () { output.textContent = "…"; return post(path, body); }).then(function (reply) {
-      show(reply, output, form.parentNode.closest("section, details") || form.parentNode);
+      show(reply, output, form);
       if (!reply.error && done) done(reply);
     });
   };
   return form;
 }
 
-// Shows a reply. Reply values fill same-named fields nearby (challengeId, resetToken, token).
-function show(reply, output, scope) {
+// Shows a reply. Reply values fill same-named fields of the form that sent it, if any.
+function show(reply, output, form) {
   var shown = Object.assign({}, reply); delete shown.httpStatus;
   output.textContent = reply.error ? "Error: " + reply.error : JSON.stringify(shown, null, 2);
   if (reply.activationRequired || reply.license && reply.license.active === false) licence(reply.error || reply.license && reply.license.message);
   if (reply.httpStatus == 401) signIn();
-  Object.keys(shown).forEach(function (name) {
-    if (typeof shown[name] == "string" && name != "message") scope.querySelectorAll("input[type=text][name='" + name + "']").forEach(function (input) { input.value = shown[name]; });
+  if (form) Object.keys(shown).forEach(function (name) {
+    if (typeof shown[name] == "string" && name != "message") form.querySelectorAll("input[type=text][name='" + name + "']").forEach(function (input) { input.value = shown[name]; });
   });
   if (typeof reply.url == "string" && reply.url.indexOf("/api/attendance/backup-download?ticket=") == 0) {
     if (host) host.postMessage(reply.url);
     else { var link = document.createElement("a"); link.href = reply.url; link.textContent = "Download backup"; output.appendChild(document.createElement("br")); output.appendChild(link); }
+  }
+  if (typeof reply.base64 == "string" && reply.fileName) {
+    var file = document.createElement("a");
+    file.href = URL.createObjectURL(new Blob([Uint8Array.from(atob(reply.base64), function (c) { return c.charCodeAt(0); })]));
+    file.download = reply.fileName; file.textContent = "Download " + reply.fileName;
+    output.appendChild(document.createElement("br")); output.appendChild(file);
   }
 }
 
@@ -234,6 +245,8 @@ function licence(message) {
 
 function signIn() {
   clearInterval(poll); poll = 0;
+  if (!$("main").hidden) $("who").textContent = "";
+  $("licence").hidden = true;
   only("signin");
 }
 
@@ -242,8 +255,9 @@ function loadState() {
     if (state.httpStatus == 401) return signIn();
     only("main");
     $("who").textContent = state.user ? "Signed in as " + (state.user.name || state.user) : "";
-    show(state, $("state"), $("main"));
-    post("/api/attendance/state").then(function (attendance) { show(attendance, $("attendance-state"), $("main")); });
+    gym = state.gym || {};
+    show(state, $("state"));
+    post("/api/attendance/state").then(function (attendance) { show(attendance, $("attendance-state")); });
     if (!poll) { checkRequests(); poll = setInterval(checkRequests, 30000); }
   });
 }
@@ -262,7 +276,7 @@ function table(rows) {
   rows.forEach(function (row) {
     var line = element.insertRow();
     line.insertCell().textContent = row[0];
-    line.insertCell().appendChild(operationForm(row[0], row[1]));
+    line.insertCell().appendChild(operationForm(row[0], row[1], /\blogo\^/.test(row[1]) ? loadState : null));
   });
   return element;
 }

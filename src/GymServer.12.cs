@@ -195,6 +195,7 @@ internal partial class GymServer : IDisposable {
         member.deviceId = firstDevice;
         member.deviceIds = deviceIds;
         member.notes = S(b, "notes");
+        if (u.role == "admin") member.mobileTest = S(b, "mobileTest") == "true";
         if (planChanged) Log(u.name, "Assign membership plan", member.id, member.plan + " / " + (original == "" ? "New registration" : S(b, "planReason")));
         member.sync = demo ? "Demo only" : "Pending · not sent";
         if (original == "") db.members.Add(member);

@@ -16,9 +16,10 @@ if (typeof window === "undefined") {
     }));
   });
 } else {
-  var manager = new URLSearchParams(location.search).get("manager") === "1";
   var fragment = new URLSearchParams(location.hash.slice(1));
   var invite = fragment.get("invite") || "", pairingCode = fragment.get("notify") || "";
+  // A manager pairing link (#notify=<code>) opens manager review too.
+  var manager = new URLSearchParams(location.search).get("manager") === "1" || pairingCode != "";
   var challenge = "", email = "", state = null;
 
   var $ = function (id) { return document.getElementById(id); };
@@ -273,6 +274,7 @@ if (typeof window === "undefined") {
     };
     // An unlinked browser shows the pairing forms beside the sign-in.
     only("manager-pair", "manager-signin");
+    if (pairingCode) pair(pairingCode);
     currentSubscription().then(function (subscription) {
       if (pairingCode || !subscription) return;
       return api("state", Object.assign({ notificationAction: "manager-status" }, keys(subscription))).then(function (status) {

@@ -167,7 +167,7 @@ public class MemberTests
 
             var entry = new { memberId = "1001", eventId = "evt-00000001", kind = "entry" };
             Assert.Contains("mobile test", Refused(() => t.Licensed("/api/points/test-entry", entry)));
-            member.mobileTest = true;
+            t.Licensed("/api/member/save", NewMember("1001", "plan", plan, "originalId", "1001", "mobileTest", "true"));
             Assert.Equal(34, t.LicensedJson("/api/points/test-entry", entry)["remaining"]);
             Assert.Equal(true, t.LicensedJson("/api/points/test-entry", entry)["duplicate"]);
             Assert.Equal(34, t.LicensedJson("/api/points/test-entry", new { memberId = "1001", eventId = "evt-00000002", kind = "exit" })["remaining"]);

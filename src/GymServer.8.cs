@@ -198,8 +198,10 @@ partial class GymServer : IDisposable {
     return new{message="Windows startup setting saved."};
   }
   static string PortalKeyPath(string path){
-    // Only an existing absolute drive-letter path is accepted, with no quote or line break.
-    if(!Regex.IsMatch(path,@"\A[A-Za-z]:[\\/][^""\r\n]+\z")||!File.Exists(path))throw new Exception("Choose an existing local SSH identity and known-hosts file.");return Path.GetFullPath(path);
+    // Only an existing absolute path is accepted, with no quote or line break: a drive-letter
+    // path, or on Linux (Mono) a path from the root.
+    bool unix=Environment.OSVersion.Platform==PlatformID.Unix;
+    if(!Regex.IsMatch(path,unix?@"\A/[^""\r\n]+\z":@"\A[A-Za-z]:[\\/][^""\r\n]+\z")||!File.Exists(path))throw new Exception("Choose an existing local SSH identity and known-hosts file.");return Path.GetFullPath(path);
   }
   object SaveEmployeePortalTunnel(Dictionary<string,object> body,Session admin){
     var old=EmployeePortal.tunnel;

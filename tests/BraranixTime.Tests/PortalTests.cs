@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -366,6 +367,37 @@ public class PortalTests
             t.Licensed(Admin + "recovery-startup", new { enabled = "false" });
             Assert.Equal(false, ((Dictionary<string, object>)t.LicensedJson(Admin + "state", null)["recovery"])["startup"]);
         }
+    }
+
+    /// <summary>
+    /// The reverse tunnel to a real sshd (Debian's openssh-server, run as root as in CI) on port 22
+    /// of 127.0.0.2, named tunnel.braranix.test in /etc/hosts while the test runs, with keys made
+    /// here by ssh-keygen.
+    /// </summary>
+    [Fact]
+    public void SavedTunnelCarriesThePortalThroughSsh()
+    {
+        const string host = "tunnel.braranix.test", hosts = "/etc/hosts", line = "127.0.0.2 " + host + "\n";
+        string dir = TestServer.NewFolder(); Directory.CreateDirectory(dir); Directory.CreateDirectory("/run/sshd");
+        foreach (var key in new[] { "host", "id" }) Process.Start("ssh-keygen", "-q -t ed25519 -N \"\" -f " + dir + "/" + key).WaitForExit();
+        File.Copy(dir + "/id.pub", dir + "/authorized_keys");
+        File.WriteAllText(dir + "/known_hosts", host + " " + File.ReadAllText(dir + "/host.pub"));
+        File.WriteAllText(dir + "/sshd_config", "ListenAddress 127.0.0.2:22\nHostKey " + dir + "/host\nAuthorizedKeysFile " + dir + "/authorized_keys\nStrictModes no\nUsePAM no\nPidFile none\n");
+        File.AppendAllText(hosts, line);
+        var sshd = Process.Start("/usr/sbin/sshd", "-D -e -f " + dir + "/sshd_config");
+        try
+        {
+            using (var t = Portal())
+            {
+                int remote = TestServer.FreePort();
+                t.Licensed(Admin + "tunnel-save", new { host, user = Environment.UserName, remotePort = remote.ToString(), identityFile = dir + "/id", knownHostsFile = dir + "/known_hosts" });
+                t.Call<object>("RestartPortalTunnel", t.Db.attendance.employeePortal.tunnel);
+                string health = Raw(remote, "GET /employee/health HTTP/1.1\r\nHost: acme.workportal.example\r\n\r\n");
+                Assert.StartsWith("HTTP/1.1 200", health);
+                Assert.EndsWith(t.Field<string>("employeePortalMarker"), health);
+            }
+        }
+        finally { sshd.Kill(); sshd.WaitForExit(5000); File.WriteAllText(hosts, File.ReadAllText(hosts).Replace(line, "")); Directory.Delete(dir, true); }
     }
 
     [Fact]

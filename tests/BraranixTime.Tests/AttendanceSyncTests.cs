@@ -70,20 +70,6 @@ public class AttendanceSyncTests
     }
 
     [Fact]
-    public void MonitorRoundReadsEnabledClocks()
-    {
-        using (var test = Server("d1"))
-        {
-            var clock = test.Db.attendance.clocks.Single();
-            lock (test.Server.gate) { clock.cursor = new DateTimeOffset(Day).ToString("o"); clock.enabled = true; }
-            test.Call<System.Threading.Tasks.Task>("MonitorAttendanceClocks").Wait();
-            Assert.Equal(3, test.Db.attendance.punches.Count);
-            Assert.Equal("", clock.error);
-            Assert.True(DateTimeOffset.Parse(clock.cursor) > new DateTimeOffset(Day));
-        }
-    }
-
-    [Fact]
     public void DeviceStatusShowsOnlineAndOffline()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();

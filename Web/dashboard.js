@@ -215,6 +215,8 @@ function operationForm(path, fields, done) {
 // Shows a reply. Reply values fill same-named fields of the form that sent it, if any.
 function show(reply, output, form) {
   var shown = Object.assign({}, reply); delete shown.httpStatus;
+  // A file offered as a link is not printed.
+  if (typeof reply.base64 == "string" && reply.fileName) delete shown.base64;
   output.textContent = reply.error ? "Error: " + reply.error : JSON.stringify(shown, null, 2);
   if (reply.activationRequired || reply.license && reply.license.active === false) licence(reply.error || reply.license && reply.license.message);
   if (reply.httpStatus == 401) signIn();
@@ -287,7 +289,8 @@ function start() {
   $("signin").insertBefore(operationForm("/api/login", "name password remember!", loadState), $("recovery"));
   $("recovery").appendChild(table(SIGN_IN));
   $("licence").appendChild(operationForm("/api/license", "code", function () { $("licence").hidden = true; loadState(); }));
-  $("logout").onclick = function () { post("/api/logout").then(signIn); };
+  // After a sign-out the page starts clean, as when first opened with its key.
+  $("logout").onclick = function () { post("/api/logout").then(function () { location.reload(); }); };
   $("refresh").onclick = loadState;
   Object.keys(OPERATIONS).forEach(function (group) {
     var details = document.createElement("details"), summary = document.createElement("summary");

@@ -359,7 +359,7 @@ internal partial class GymServer : IDisposable {
             && int.TryParse(S(b, "page"), out page) && page >= 1 && page <= 10000)) throw new Exception("Choose a serial number, valid dates within 366 days and a valid page.");
         if (demo) return new { rows = new object[0], total = 0, demo = true };
         if (IsVendor(device)) throw new Exception("This direct SDK profile does not yet implement access-event archive retrieval. The archive remains available for ZKBio CVSecurity connections.");
-        Dictionary<string, object> response = Remote(device, "v2/transaction/device/" + Uri.EscapeDataString(serial) + "?pageNo=" + page + "&pageSize=50&startDate=" + from.ToString("yyyy-MM-dd") + "&endDate=" + to.ToString("yyyy-MM-dd"), "GET", null);
+        Dictionary<string, object> response = Remote(device, "v2/transaction/device/" + Uri.EscapeDataString(serial) + "?pageNo=" + page + "&pageSize=50&startDate=" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&endDate=" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "GET", null);
         Dictionary<string, object> data = response.ContainsKey("data") ? response["data"] as Dictionary<string, object> : null;
         if (data == null || !data.ContainsKey("data") || !data.ContainsKey("total")) throw new Exception("Unsupported event response.");
         return new { rows = data["data"], total = data["total"], demo = false };

@@ -484,9 +484,9 @@ internal partial class GymServer : IDisposable {
                 RedirectStandardOutput=true, RedirectStandardError=true,
                 WorkingDirectory=AppDomain.CurrentDomain.BaseDirectory };
             using (var p = Process.Start(psi)) {
-                // Standard output is read asynchronously before waiting, so a helper that fills
-                // the pipe does not block until the 15-second timeout.
-                var stdout=p.StandardOutput.ReadToEndAsync();
+                // Standard output and error are read asynchronously before waiting, so a helper
+                // that fills either pipe does not block until the 15-second timeout.
+                var stdout=p.StandardOutput.ReadToEndAsync();p.StandardError.ReadToEndAsync();
                 if (!p.WaitForExit(15000)) { p.Kill(); detail="SDK handshake timed out. No write or door command sent."; }
                 else try {
                     var result=Json().Deserialize<Dictionary<string,object>>(stdout.Result.Trim());

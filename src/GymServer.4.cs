@@ -365,7 +365,7 @@ internal partial class GymServer : IDisposable {
                 long beforeOriginal = clock.originalEvents, beforeRepaired = clock.repairedEvents,
                     beforeRejected = clock.rejectedEvents, beforeGapied = clock.unrepairedGaps,
                     beforeSyncKeys = clock.syncKeys == null ? 0 : clock.syncKeys.LongCount(row => row.seen);
-                var sync = await Task.Run(() => AttendanceService.SyncDevice(store, device, clock, activeDirection, from, until, true));
+                var sync = await Task.Run(() => { lock (deviceOperationGate) return AttendanceService.SyncDevice(store, device, clock, activeDirection, from, until, true); });
                 result.recorded = db == store && clock.transfers != null ? clock.transfers.Sum(row => row.inserted + row.updated) : 0;
                 result.printed = (int) Math.Max(0, clock.originalEvents - beforeOriginal);
                 result.printedRepaired = (int) Math.Max(0, clock.repairedEvents - beforeRepaired);
@@ -435,7 +435,7 @@ internal partial class GymServer : IDisposable {
                     var sync = AttendanceService.SyncDevice(store, deviceCopy, mapping, clock.direction, from, until, false);
                     var recordedAfter = ClockRecordCount(device.id, from, until);
                     result.added += Math.Max(0, recordedAfter - recordsBefore);
-                    if (manual != null) result.recorded = db == store && store.attendance.clocks != null ? store.attendance.clocks.Where(item => item.transfers != null).Sum(row => row.transfers.Count(transfer => transfer.inserted + transfer.updated > 0)) : 0;
+                    if (manual != null) result.recorded = db == store && store.attendance.clocks != null ? store.attendance.clocks.Where(item => item.device == device.id && item.transfers != null).Sum(row => row.transfers.Count(transfer => transfer.inserted + transfer.updated > 0)) : 0;
                     result.printed = sync.printed.Count; result.alreadyPresent = sync.alreadyPresent;
                     if (manual != null) { result.message = "Synced at " + DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture);
                         // Example: 10 printed, 6 added and 2 already present gives 10 - (6 - 2) =

@@ -43,7 +43,7 @@ partial class GymServer : IDisposable
             IEnumerable<EmployeeSiteShift> shifts = portalShifts.Where(s =>
                     s.date == currentDate || s.date == yesterdayDate).Concat(
                 portalShifts.Where(s => s.recurrence == "indefinite" &&
-                        s.date.CompareTo(currentDate) < 0)
+                        s.date.CompareTo(yesterdayDate) < 0)
                     .OrderBy(s => s.date).Take(3));
             var profile = new { id = employee.id, name = employee.name };
             string currentMonth = now.ToString("yyyy-MM", CultureInfo.InvariantCulture);

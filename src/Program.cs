@@ -70,7 +70,7 @@ internal partial class GymServer : IDisposable {
             string restriction = SitePhotoRestriction(employee, shift, now, kind, SiteDayPunches(employee, date));
             if (restriction != "") throw new Exception(restriction);
             // This counts pending requests from every employee.
-            if (EmployeePortal.photoRequests.Count(x => x.status == "pending") >= 10) throw new Exception("Wait for your pending requests to be reviewed before submitting another.");
+            if (EmployeePortal.photoRequests.Count(x => PhotoRequestStatus(x) == "pending") >= 10) throw new Exception("Wait for your pending requests to be reviewed before submitting another.");
             // The upload expires five minutes after start, and chunks do not extend it.
             var started = new SitePhotoUpload { id = Random(16), site = site, date = date, kind = kind, length = length, now = now, expiresUtc = DateTime.UtcNow.AddMinutes(5) };
             // Each employee has at most one upload. A new start replaces the previous one, and the
@@ -144,7 +144,7 @@ internal partial class GymServer : IDisposable {
             var employee = PortalEmployee(request.employee);
             if (employee == null) throw new Exception("Employee not found.");
             var existing = SiteDayPunches(employee, request.date);
-            if (existing.Any(x => x.time == request.time)) throw new Exception(request.kind == "in" ? "Clock in is already recorded." : "Clock out is already recorded.");
+            if (existing.Any(x => x.kind == request.kind)) throw new Exception(request.kind == "in" ? "Clock in is already recorded." : "Clock out is already recorded.");
             // A clock out needs an earlier clock in for that day.
             if (!(request.kind != "out" || existing.Any(x => x.kind == "in"))) throw new Exception("Clock in is required first.");
             // A clock in is refused once a clock out exists.

@@ -84,11 +84,11 @@ sealed class AkuvoxFace {
         // "3-1,4-12".
         if (!Regex.IsMatch(schedule, @"\A[0-9]+-[12]+(,[0-9]+-[12]+)*\z") || Value(row, "Schedule_SRelay") != "" || Value(row, "webRelay") != "0") throw new Exception("Akuvox face upload requires a verified BRARANIX schedule and no extra relays.");
         // The edit resends the current row values so they are kept. Leading and trailing ';' are
-        // trimmed from the PIN and ',' from the card. The relay value is the distinct relay parts
-        // joined, so "3-1,4-2,5-1" gives "12".
+        // trimmed from the PIN and ',' from the card. The relay value is the distinct relay digits
+        // joined, so "3-1,4-12,5-1" gives "12".
         var payload = new Dictionary<string, string> {
             { "id", Value(row, "id") }, { "UserID", member.id }, { "name", member.name }, { "faceID", "0" }, { "FaceStatus", "1" }, { "faceupload", "1" },
-            { "Schedule", schedule }, { "Schedule1", schedule }, { "Schedule_SRelay", "" }, { "relay", string.Concat(schedule.Split(',').Select(link => link.Split('-')[1]).Distinct()) },
+            { "Schedule", schedule }, { "Schedule1", schedule }, { "Schedule_SRelay", "" }, { "relay", string.Concat(schedule.Split(',').SelectMany(link => link.Split('-')[1]).Distinct()) },
             { "PrivatePIN", Value(row, "privatePIN").Trim(';') }, { "RFcard", Value(row, "card").Trim(',') }, { "Floor", Value(row, "Floor") }, { "WebRelay", "0" },
             { "Phone", Value(row, "Phone") }, { "Group", Value(row, "Group") }, { "Priority", Value(row, "Priority") }, { "DialAccount", Value(row, "DialAccount") }, { "web", "1" }
         };

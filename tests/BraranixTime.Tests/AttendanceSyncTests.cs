@@ -36,15 +36,18 @@ public class AttendanceSyncTests
     [Fact]
     public void ClockAndManualSyncRecordPunchesOnce()
     {
-        using (var test = Server("d1"))
+        using (var test = Server("d1", "d2"))
         {
-            Assert.Equal("reader-map", test.Db.attendance.clocks.Single().direction);
+            Assert.Equal("reader-map", test.Db.attendance.clocks[0].direction);
+            // Another device's transfer history is not this sync's.
+            test.Db.attendance.clocks[1].transfers.Add(new ClockTransfer { inserted = 1 });
             Func<Dictionary<string, object>> sync = () => {
                 test.Licensed("/api/attendance/sync/start", new { device = "d1", from = Day.ToString("yyyy-MM-dd"), to = Day.ToString("yyyy-MM-dd") });
-                return Wait(() => test.LicensedJson("/api/attendance/sync/status", new { device = "d1" }), s => Equals(s["final"], true));
+                // The device is released just after its status turns final.
+                return Wait(() => test.LicensedJson("/api/attendance/sync/status", new { device = "d1" }), s => Equals(s["final"], true) && !test.Field<HashSet<string>>("runningAttendanceSyncs").Contains("d1"));
             };
             var first = sync();
-            Assert.Equal(3, first["added"]); Assert.Equal(4, first["printed"]);
+            Assert.Equal(3, first["added"]); Assert.Equal(4, first["printed"]); Assert.Equal(0, first["recorded"]);
             var punches = test.Db.attendance.punches.OrderBy(p => p.time).ToArray();
             Assert.Equal(new[] { "1001:in", "1002:in", "1001:out" }, punches.Select(p => p.employee + ":" + p.kind));
             Assert.All(punches, p => Assert.Equal(Day.ToString("yyyy-MM-dd"), p.workDate));
@@ -59,7 +62,13 @@ public class AttendanceSyncTests
     {
         using (var test = Server("d1", "d2"))
         {
-            test.Licensed("/api/attendance/sync/start-all", new { date = Day.ToString("yyyy-MM-dd") });
+            // A batch waits while another device operation runs.
+            lock (test.Field<object>("deviceOperationGate"))
+            {
+                test.Licensed("/api/attendance/sync/start-all", new { date = Day.ToString("yyyy-MM-dd") });
+                Thread.Sleep(1000);
+                Assert.Empty(test.Db.attendance.punches);
+            }
             var batch = Wait(() => test.LicensedJson("/api/attendance/sync/status-all", new { }), s => Equals(s["busy"], false));
             var results = ((System.Collections.ArrayList)batch["devices"]).Cast<Dictionary<string, object>>().Select(d => (Dictionary<string, object>)d["result"]).ToArray();
             Assert.All(results, r => { Assert.Equal("", r["error"]); Assert.Equal(4, r["printed"]); Assert.Equal(1, r["skipped"]); });

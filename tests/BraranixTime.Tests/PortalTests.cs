@@ -198,11 +198,19 @@ public class PortalTests
             Assert.Equal("pending", photoStatus());
             t.Server.PurgeSitePhotos(DateTime.UtcNow.AddDays(31));
             Assert.Equal("expired", photoStatus());
+            // Expired requests, ten with this one, leave room for the next photo.
+            for (int i = 0; i < 9; i++) t.Db.attendance.employeePortal.photoRequests.Add(new SitePhotoRequest { id = "expired" + i, employee = "1001", status = "pending" });
+            now = AttendanceMath.Day(Day(2)).AddHours(9.5);
+            SendPhoto(t, account, site, Day(2), "in");
             Employee(t, "leave", new { from = Day(3), to = Day(3), kind = "unpaid", reason = "Family" }, account);
             Assert.Equal("pending", t.Db.attendance.employeePortal.leave.Single().status);
-            // The next day shows yesterday's shift and today's, once each.
+            // The next day shows yesterday's shift and today's, once each, even when yesterday's is
+            // indefinite; an indefinite shift stays listed on later days.
+            t.Db.attendance.employeePortal.shifts.Single(s => s.date == Day(1)).recurrence = "indefinite";
+            Func<IEnumerable<object>> shifts = () => ((System.Collections.ArrayList)TestServer.Body(Employee(t, "state", new { }, account))["shifts"]).Cast<Dictionary<string, object>>().Select(s => s["date"]);
+            Assert.Equal(new[] { Day(1), Day(2) }, shifts());
             now = now.AddDays(1);
-            Assert.Equal(new[] { Day(1), Day(2) }, ((System.Collections.ArrayList)TestServer.Body(Employee(t, "state", new { }, account))["shifts"]).Cast<Dictionary<string, object>>().Select(s => s["date"]));
+            Assert.Equal(new[] { Day(1), Day(2) }, shifts());
         }
     }
 
@@ -212,7 +220,7 @@ public class PortalTests
         using (var t = Portal())
         using (var push = new VendorServices())
         {
-            var phone = ManagerPhone(t, push); var account = Activated(t, new string('c', 64)); string site = Site(t, Day(1));
+            var phone = ManagerPhone(t, push); var account = Activated(t, new string('c', 64)); string site = Site(t, Day(1), Day(2));
             t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(1)).AddHours(9.5);
             Employee(t, "clock", new { site, date = Day(1), kind = "in", latitude = 35.7, longitude = 51.4, accuracy = 10 }, account);
             t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(1)).AddHours(17.5);
@@ -264,16 +272,17 @@ public class PortalTests
             var manager = ManagerPhone(t, push); var account = Activated(t, new string('b', 64)); var phone = Subscription(push);
             phone["notificationAction"] = "subscribe"; t.Call<object>("EmployeeNotificationBrowser", phone, account, true);
 
-            string site = Site(t, Day(1), Day(2));
-            t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(1)).AddHours(9.5);
-            Employee(t, "clock", new { site, date = Day(1), kind = "in", latitude = 35.7, longitude = 51.4, accuracy = 10 }, account);
+            // Today in Tehran is this computer's today or tomorrow, inside the arrival notices' window.
+            string site = Site(t, Day(0), Day(1));
+            t.Server.EmployeeAttendanceNowOverride = () => AttendanceMath.Day(Day(0)).AddHours(9.5);
+            Employee(t, "clock", new { site, date = Day(0), kind = "in", latitude = 35.7, longitude = 51.4, accuracy = 10 }, account);
             Assert.Equal("punches", Received(push, manager, 1).Single()["section"]);
-            Employee(t, "leave", new { from = Day(2), to = Day(2), kind = "unpaid", reason = "Family" }, account);
+            Employee(t, "leave", new { from = Day(1), to = Day(1), kind = "unpaid", reason = "Family" }, account);
             Assert.Equal("requests", Received(push, manager, 2)[1]["section"]);
             t.Licensed(Admin + "leave", new { id = t.Db.attendance.employeePortal.leave.Single().id, decision = "approved" });
             var received = Received(push, phone, 2);
             Assert.Equal(new[] { "sites", "requests" }, received.Select(r => r["section"]));
-            Assert.Equal(new[] { "Depot: work-site shifts assigned for " + Day(1) + " — " + Day(2) + ".", "Your request was approved." }, received.Select(r => r["message"]));
+            Assert.Equal(new[] { "Depot: work-site shifts assigned for " + Day(0) + " — " + Day(1) + ".", "Your request was approved." }, received.Select(r => r["message"]));
             Assert.Equal(Origin, received[0]["subject"]);
         }
     }

@@ -449,8 +449,10 @@ internal partial class GymServer : IDisposable {
                         else if (sync.cloudConfigured) result.message += "\r\nCloud status: confirmed for current records; failures alert on the dashboard and by email";
                         else result.message += "\r\nCloud status: not connected on this computer"; }
                 }
-                catch (Exception ex) { if (manual != null) { result.busy = false; result.final = true; result.error = ex.Message; } }
-                finally { result.busy = false; result.final = true; lock (gate) runningAttendanceSyncs.Remove(device.id); }
+                catch (Exception ex) { if (manual != null) result.error = ex.Message; }
+                // The device is released before the status turns final, as in a batch, so a sync
+                // started once the status is final is not refused.
+                finally { lock (gate) runningAttendanceSyncs.Remove(device.id); result.busy = false; result.final = true; }
             }
         });
     }

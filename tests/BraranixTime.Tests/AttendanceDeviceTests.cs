@@ -120,7 +120,7 @@ public class AttendanceDeviceTests
             app.Licensed("/api/attendance/clock", new { device = "d1", entry = "1", exit = "2", direction = "reader-map", enabled = "false" });
             Func<Dictionary<string, object>> sync = () => {
                 app.Licensed("/api/attendance/sync/start", new { device = "d1", from = Day.ToString("yyyy-MM-dd"), to = Day.ToString("yyyy-MM-dd") });
-                return AttendanceSyncTests.Wait(() => app.LicensedJson("/api/attendance/sync/status", new { device = "d1" }), s => Equals(s["final"], true) && !app.Field<HashSet<string>>("runningAttendanceSyncs").Contains("d1"));
+                return AttendanceSyncTests.Wait(() => app.LicensedJson("/api/attendance/sync/status", new { device = "d1" }), s => Equals(s["final"], true));
             };
             var first = sync();
             Assert.Equal(3, first["added"]); Assert.Equal(4, first["printed"]); Assert.Equal("", first["error"]);

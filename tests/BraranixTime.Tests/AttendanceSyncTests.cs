@@ -43,8 +43,7 @@ public class AttendanceSyncTests
             test.Db.attendance.clocks[1].transfers.Add(new ClockTransfer { inserted = 1 });
             Func<Dictionary<string, object>> sync = () => {
                 test.Licensed("/api/attendance/sync/start", new { device = "d1", from = Day.ToString("yyyy-MM-dd"), to = Day.ToString("yyyy-MM-dd") });
-                // The device is released just after its status turns final.
-                return Wait(() => test.LicensedJson("/api/attendance/sync/status", new { device = "d1" }), s => Equals(s["final"], true) && !test.Field<HashSet<string>>("runningAttendanceSyncs").Contains("d1"));
+                return Wait(() => test.LicensedJson("/api/attendance/sync/status", new { device = "d1" }), s => Equals(s["final"], true));
             };
             var first = sync();
             Assert.Equal(3, first["added"]); Assert.Equal(4, first["printed"]); Assert.Equal(0, first["recorded"]);

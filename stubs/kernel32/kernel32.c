@@ -1,4 +1,4 @@
-/* Stand-in for the Windows kernel32 job-object functions that PortalSshProcess (src/GymServer.14.cs)
+/* Stand-in for the Windows kernel32 job-object functions that PortalSshProcess (src/GymServer.TypesAndVendors.cs)
  * P/Invokes, so they resolve under Mono on Linux; BraranixTime.exe.config maps kernel32.dll to this
  * library. Build: gcc -shared -fPIC -o libkernel32.so kernel32.c
  * There are no Windows jobs: a job here is only a handle, its limits and process are accepted and

@@ -10,9 +10,9 @@ using System.Threading.Tasks;
 
 internal partial class GymServer : IDisposable
 {
-    // The decompiler's names for the anonymous types new{p,time} and new{e,time}.
-    private sealed class cw<TItem, TTime> { public TItem p; public TTime time; }
-    private sealed class es<TItem, TTime> { public TItem e; public TTime time; }
+    // A punch or an entry event paired with its time.
+    private sealed class TimedPunch<TItem, TTime> { public TItem punch; public TTime time; }
+    private sealed class TimedEvent<TItem, TTime> { public TItem entry; public TTime time; }
 
     private sealed partial class DepartmentFilter
     {
@@ -381,7 +381,7 @@ internal partial class GymServer : IDisposable
         {
         }
 
-        public bool IsRecent(cw<Punch, DateTime> item)
+        public bool IsRecent(TimedPunch<Punch, DateTime> item)
         {
             // The window runs from 15 minutes before now to 2 minutes after it. At 10:00 that is
             // 9:45 to 10:02, and the small forward margin allows for clocks running slightly
@@ -405,7 +405,7 @@ internal partial class GymServer : IDisposable
     private sealed class ArrivalGroup
     {
         public ArrivalNotice notice;
-        public cw<Punch, DateTime> item;
+        public TimedPunch<Punch, DateTime> item;
 
         public ArrivalGroup()
         {
@@ -876,7 +876,7 @@ internal partial class GymServer : IDisposable
             return false;
         }
 
-        public bool IsNotAfter(cw<Punch, DateTimeOffset> p)
+        public bool IsNotAfter(TimedPunch<Punch, DateTimeOffset> p)
         {
             // The upper bound is inclusive.
             return p.time <= until;
@@ -1218,9 +1218,9 @@ internal partial class GymServer : IDisposable
 
         public AttendanceSyncResult manual;
 
-        private static Func<EntryEvent, es<EntryEvent, DateTimeOffset>> toTimedEvent;
+        private static Func<EntryEvent, TimedEvent<EntryEvent, DateTimeOffset>> toTimedEvent;
 
-        private static Func<es<EntryEvent, DateTimeOffset>, DateTimeOffset> eventTime;
+        private static Func<TimedEvent<EntryEvent, DateTimeOffset>, DateTimeOffset> eventTime;
 
         public SyncJob()
         {

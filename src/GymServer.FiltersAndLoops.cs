@@ -80,7 +80,7 @@ internal partial class GymServer : IDisposable
         public int earlyCheckOut;
         public EmployeeSiteShift shift;
         public string day;
-        public EntryEvent e;
+        public EntryEvent entry;
 
         public DevicePunchContext()
         {
@@ -88,7 +88,7 @@ internal partial class GymServer : IDisposable
 
         public bool IsMember(Employee person)
         {
-            return person.id == e.member;
+            return person.id == entry.member;
         }
 
         public bool HasId(Punch p)
@@ -98,7 +98,7 @@ internal partial class GymServer : IDisposable
 
         public bool IsMemberPunch(Punch p)
         {
-            return p.employee == e.member;
+            return p.employee == entry.member;
         }
 
         public bool IsSameWorkDay(Punch p)
@@ -211,9 +211,9 @@ internal partial class GymServer : IDisposable
         }
 
         [DebuggerHidden]
-        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            builder.SetStateMachine(param0);
+            builder.SetStateMachine(stateMachine);
         }
     }
 
@@ -751,9 +751,9 @@ internal partial class GymServer : IDisposable
         }
 
         [DebuggerHidden]
-        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            builder.SetStateMachine(param0);
+            builder.SetStateMachine(stateMachine);
         }
     }
 

@@ -249,10 +249,10 @@ internal partial class GymServer : IDisposable {
             // Expired rows are dropped and only the 63 newest are kept, so the file holds at most
             // 64 rows after the new one is added. For example, 70 live rows become 63 plus 1.
             List<RememberedSignIn> rows = ReadRememberedSignIns()
-                .Where(row => row.expiresUtcTicks > now.Ticks).OrderByDescending(row => row.expiresUtcTicks).Take(63).ToList();
+                .Where(row => row.expiresUtcTicks > now.Ticks).OrderByDescending(row => row.expiresUtcTicks).Take(MaxRememberedSignIns - 1).ToList();
             rows.Add(new RememberedSignIn {
                 tokenHash = RememberedHash(token), name = account.name, role = account.role,
-                accountHash = RememberedAccountHash(account), expiresUtcTicks = now.AddDays(30).Ticks
+                accountHash = RememberedAccountHash(account), expiresUtcTicks = now.AddDays(RememberedDays).Ticks
             });
             SaveRememberedSignIns(rows); sessions.Remove(local);
             return LocalSignInCookie(RememberedSessionCookie, token, PortalRememberedSeconds);

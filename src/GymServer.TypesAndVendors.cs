@@ -294,7 +294,7 @@ internal partial class GymServer : IDisposable {
             if(!int.TryParse(S(b,"doorCount"),out c)||c<1||c>4) throw new Exception("Configure 1–4 native Akuvox relays, according to the model.");
             if(b.ContainsKey("akuApiProfile")&&!new[]{"new_api","x915-api","legacy-access"}.Contains(S(b,"akuApiProfile"))) throw new Exception("Choose a supported Akuvox API profile.");
             if(S(b,"akuApiProfile")=="x915-api"&&c>3) throw new Exception("X915 legacy supports up to three native relays.");
-            var an=Names(b); if(an.Length>c||an.Any(x=>x.Length>80)) throw new Exception("Provide up to one name per Akuvox relay, at most 80 characters each.");
+            var relayNames=Names(b); if(relayNames.Length>c||relayNames.Any(x=>x.Length>80)) throw new Exception("Provide up to one name per Akuvox relay, at most 80 characters each.");
             // The throwaway Device carries only the rights text and door count. Its result is
             // discarded.
             VendorSdk.Rights(new Device{doorRights=S(b,"doorRights"),doorCount=c});
@@ -305,18 +305,18 @@ internal partial class GymServer : IDisposable {
         // ZKTeco.
         if (!new[] { "dahua-sdk", "hik-sdk", "hik-isapi", "akuvox" }.Contains(adapter))
             return;
-        int n;
-        if (!int.TryParse(S(b, "port"), out n) || n < 1 || n > 65535)
+        int port;
+        if (!int.TryParse(S(b, "port"), out port) || port < 1 || port > 65535)
             throw new Exception("Enter the device's configured port (1–65535).");
         if (!Regex.IsMatch(S(b, "host"), "^[A-Za-z0-9][A-Za-z0-9.:-]{0,127}$") || Uri.CheckHostName(S(b, "host")) == UriHostNameType.Unknown)
             throw new Exception("Enter the device IP address or host name without a URL or port.");
         if (S(b, "username").Length < 1 || S(b, "username").Length > 63 || S(b, "password").Length > 63)
             throw new Exception("Enter a valid SDK account; username and password support up to 63 characters.");
-        int e;
-        if (!int.TryParse(S(b, "doorCount"), out e) || e < 1 || e > 32) throw new Exception("Configure 1–32 doors for this profile.");
+        int doors;
+        if (!int.TryParse(S(b, "doorCount"), out doors) || doors < 1 || doors > 32) throw new Exception("Configure 1–32 doors for this profile.");
         if (!Regex.IsMatch(S(b, "doorRights"), "^[0-9, ]{1,100}$")) throw new Exception("Enter the allowed member door numbers.");
         string[] names = Names(b);
-        if (names.Length > e || names.Any(x => x.Length > 80))
+        if (names.Length > doors || names.Any(x => x.Length > 80))
             throw new Exception("Provide up to one name per door, at most 80 characters each.");
         if (!Regex.IsMatch(S(b,"planTemplate"),"^[0-9]{1,3}$")) throw new Exception("Enter the device's existing access-plan template number.");
         int section;
@@ -325,7 +325,7 @@ internal partial class GymServer : IDisposable {
         if (!int.TryParse(S(b,"timeSection"),out section) || section < 0 || section > 255)
             throw new Exception("Dahua time-section number must be 0–255.");
         if (adapter=="hik-isapi" && !new[]{"http","https"}.Contains(S(b,"transport"))) throw new Exception("Choose HTTP or HTTPS.");
-        Device r = new Device{ doorRights=S(b,"doorRights"), doorCount=e }; VendorSdk.Rights(r);
+        VendorSdk.Rights(new Device{ doorRights=S(b,"doorRights"), doorCount=doors });
     }
     /// <summary>
     /// This must run only after ValidateVendorConfig has passed. The int.Parse calls below throw on

@@ -363,14 +363,14 @@ internal partial class GymServer : IDisposable {
                 // Counts below are differences against these snapshots, floored at zero, so a
                 // counter moving the other way reports 0 instead of a negative number.
                 long beforeOriginal = clock.originalEvents, beforeRepaired = clock.repairedEvents,
-                    beforeRejected = clock.rejectedEvents, beforeGapied = clock.unrepairedGaps,
+                    beforeRejected = clock.rejectedEvents, beforeGaps = clock.unrepairedGaps,
                     beforeSyncKeys = clock.syncKeys == null ? 0 : clock.syncKeys.LongCount(row => row.seen);
                 var sync = await Task.Run(() => { lock (deviceOperationGate) return AttendanceService.SyncDevice(store, device, clock, activeDirection, from, until, true); });
                 result.recorded = db == store && clock.transfers != null ? clock.transfers.Sum(row => row.inserted + row.updated) : 0;
                 result.printed = (int) Math.Max(0, clock.originalEvents - beforeOriginal);
                 result.printedRepaired = (int) Math.Max(0, clock.repairedEvents - beforeRepaired);
                 result.printedRejected = (int) Math.Max(0, clock.rejectedEvents - beforeRejected);
-                result.printedGapied = (int) Math.Max(0, clock.unrepairedGaps - beforeGapied);
+                result.printedGapied = (int) Math.Max(0, clock.unrepairedGaps - beforeGaps);
                 result.printedSynced = (int) Math.Max(0, (clock.syncKeys == null ? 0 : clock.syncKeys.LongCount(row => row.seen)) - beforeSyncKeys);
                 result.included = sync.uploaded;
                 int historicalKept = Math.Max(0, sync.saved - sync.uploaded);

@@ -285,7 +285,7 @@ internal partial class GymServer : IDisposable {
 
     object AttendanceSyncAction(string path, Dictionary<string, object> body) {
         var device = FindDevice(S(body, "device"));
-        if (path == "/api/attendance/sync/status") return manualAttendanceSyncs.TryGetValue(device.id, out var running) ? (object)running : new AttendanceSyncResult { busy = false };
+        if (path == "/api/attendance/sync/status") return manualAttendanceSyncs.TryGetValue(device.id, out var running) ? running : new AttendanceSyncResult { busy = false };
         if (demo && AttendanceEventsOverride == null) throw new Exception("Sync attendance from the live Windows application.");
         var from = AttendanceMath.Day(S(body, "from")); var to = AttendanceMath.Day(S(body, "to"));
         // The end day is inclusive. From the 1st to the 31st is a 30-day difference and is

@@ -426,8 +426,7 @@ internal partial class GymServer : IDisposable {
         return Task.Run(() => {
             var result = manual ?? new AttendanceSyncResult();
             // Only one hardware vendor operation may use a device/driver at a time.
-            var deviceGate = deviceOperationGate;
-            lock (deviceGate) {
+            lock (deviceOperationGate) {
                 try {
                     // New records are measured by the rise in the local record count for the
                     // period, floored at zero.

@@ -275,8 +275,7 @@ partial class GymServer : IDisposable
         string name = path.Substring("/employee/assets/".Length);
         // The name must equal a listed file exactly, so slashes, dots and other segments always
         // return null.
-        string guarded = Array.Exists(new[] { "attendance.css", "attendance-glass.css", "attendance-liquid.css", "attendance-i18n.js", "braranix-time-icon.png", "braranix-time.webmanifest", "braranix-time-manager.webmanifest", "braranix-time-home-180.png", "braranix-time-home-192.png", "braranix-time-home-512.png", "braranix-time-manager-180.png", "braranix-time-manager-192.png", "braranix-time-manager-512.png" }, x => x == name) ? name : null;
-        return guarded;
+        return Array.Exists(new[] { "attendance.css", "attendance-glass.css", "attendance-liquid.css", "attendance-i18n.js", "braranix-time-icon.png", "braranix-time.webmanifest", "braranix-time-manager.webmanifest", "braranix-time-home-180.png", "braranix-time-home-192.png", "braranix-time-home-512.png", "braranix-time-manager-180.png", "braranix-time-manager-192.png", "braranix-time-manager-512.png" }, x => x == name) ? name : null;
     }
 
     // Manager-created invitations carry WGS84 coordinates; the browser separately supplies actual GPS accuracy at
@@ -361,8 +360,7 @@ partial class GymServer : IDisposable
     {
         // The same wall-clock shift may finish after every portal/device clock has crossed midnight.
         // Keep the system's existing exclusive-day assignment rule while measuring in Iran time.
-        DateTime shiftEnd = ShiftEnd(shift).AddTicks(-1).Date;
-        return shiftEnd.AddDays(1);
+        return ShiftEnd(shift).AddTicks(-1).Date.AddDays(1);
     }
     static bool IsWorkSitePunch(Punch punch)
     {

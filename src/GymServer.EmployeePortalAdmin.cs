@@ -204,7 +204,7 @@ internal partial class GymServer : IDisposable {
     var punches=db.attendance.punches.Where(punch=>punch.source=="gps:"+site.id).ToLookup(punch=>punch.employee);
     // Only paid and unpaid day exceptions protect a date. Other exception kinds do not stop a
     // shift from being cancelled.
-    var jobs=db.attendance.exceptions.Where(entry=>entry.kind=="paid"||entry.kind=="unpaid").ToLookup(entry=>entry.employee);
+    var leaveDays=db.attendance.exceptions.Where(entry=>entry.kind=="paid"||entry.kind=="unpaid").ToLookup(entry=>entry.employee);
     var photos=EmployeePortal.photoRequests.Where(request=>request.site==site.id).ToLookup(request=>request.employee);
     var removable=new HashSet<EmployeeSiteShift>();
     foreach(var group in siteShifts){
@@ -212,12 +212,12 @@ internal partial class GymServer : IDisposable {
      // neighbouring days.
      var schedule=shifts.Where(shift=>shift.employee==group.Key).ToLookup(shift=>shift.date).ToDictionary(shift=>shift.Key,shift=>shift.First());
      var protectedDates=new HashSet<string>(punches[group.Key].Select(punch=>punch.workDate));
-     protectedDates.UnionWith(jobs[group.Key].Select(entry=>entry.date));
+     protectedDates.UnionWith(leaveDays[group.Key].Select(entry=>entry.date));
      protectedDates.UnionWith(photos[group.Key].Select(request=>request.date));
      removable.UnionWith(group.Where(shift=>{
       EmployeeSiteShift previous;
-      string previousDate=DateKey(AttendanceMath.NextWorkday(AttendanceMath.Day(shift.date),-1,skip=>schedule.TryGetValue(DateKey(skip),out previous),day=>day.Off));
-      bool nextOff=schedule.TryGetValue(DateKey(AttendanceMath.NextWorkday(AttendanceMath.Day(shift.date),1,skip=>schedule.TryGetValue(DateKey(skip),out previous),day=>day.Off)),out previous)&&previous.Off;
+      string previousDate=DateKey(AttendanceMath.NextWorkday(AttendanceMath.Day(shift.date),-1,date=>schedule.TryGetValue(DateKey(date),out previous),day=>day.Off));
+      bool nextOff=schedule.TryGetValue(DateKey(AttendanceMath.NextWorkday(AttendanceMath.Day(shift.date),1,date=>schedule.TryGetValue(DateKey(date),out previous),day=>day.Off)),out previous)&&previous.Off;
       // A shift is cancelled only if all of these hold: its date is today or later, nothing on
       // that date is protected, the previous scheduled day is not a night shift running into it,
       // and it is not a night shift followed by an Off day. The ordinal comparison requires date

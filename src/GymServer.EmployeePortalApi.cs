@@ -78,7 +78,7 @@ partial class GymServer : IDisposable
         }
         if (path == "/employee/api/leave")
         {
-            DateTime tomorrow = AttendanceMath.Day(S(body, "from"));
+            DateTime from = AttendanceMath.Day(S(body, "from"));
             DateTime until = AttendanceMath.Day(S(body, "to"));
             string kind = S(body, "kind"), reason = S(body, "reason").Trim();
             bool hourly = kind == "hourly";
@@ -87,34 +87,34 @@ partial class GymServer : IDisposable
             // The start may not be before today. The span may differ by at most 365 days, which is
             // 366 calendar days. Both ends must be employed days. The reason must be 1 to 300
             // characters, with no control characters except CR and LF.
-            if (tomorrow < now.Date || until < tomorrow || (until - tomorrow).Days >= 366 ||
-                !Employed(employee, tomorrow) || !Employed(employee, until) ||
+            if (from < now.Date || until < from || (until - from).Days >= 366 ||
+                !Employed(employee, from) || !Employed(employee, until) ||
                 (kind != "paid" && kind != "unpaid" && !hourly) ||
                 reason.Length < 1 || reason.Length > 300 ||
                 reason.Any(ch => char.IsControl(ch) && ch != '\r' && ch != '\n'))
                 throw new Exception("Choose valid upcoming leave dates and enter a reason.");
             // Hourly requests need one day, two-digit hh:mm times, a start before the end, and an
             // end later than now.
-            if (hourly && (tomorrow != until ||
+            if (hourly && (from != until ||
                 !TimeSpan.TryParseExact(begin, @"hh\:mm", CultureInfo.InvariantCulture, out startTime) ||
                 !TimeSpan.TryParseExact(finish, @"hh\:mm", CultureInfo.InvariantCulture, out endTime) ||
-                startTime >= endTime || tomorrow.Add(endTime) <= now))
+                startTime >= endTime || from.Add(endTime) <= now))
                 throw new Exception("Choose an upcoming time range on one workday.");
-            if (!Enumerable.Range(0, (until - tomorrow).Days + 1).Any(offset =>
-                Employed(employee, tomorrow.AddDays(offset))))
+            if (!Enumerable.Range(0, (until - from).Days + 1).Any(offset =>
+                Employed(employee, from.AddDays(offset))))
                 throw new Exception("There are no workdays in the request.");
             // Date keys are compared as strings with inclusive ends, so requests sharing even one
             // day overlap. Rejected requests never block.
             if (EmployeePortal.leave.Any(r =>
                 r.employee == employee.id && r.status != "rejected" &&
-                DateKey(tomorrow).CompareTo(r.to) <= 0 && r.from.CompareTo(DateKey(until)) <= 0))
+                DateKey(from).CompareTo(r.to) <= 0 && r.from.CompareTo(DateKey(until)) <= 0))
                 throw new Exception("This request overlaps another leave request.");
             // Caps pending requests per employee at RememberedDays.
             if (EmployeePortal.leave.Count(r =>
                 r.employee == employee.id && r.status == "pending") >= RememberedDays)
                 throw new Exception("Wait for your pending requests to be reviewed before submitting another.");
             var request = new EmployeeLeaveRequest { id = Random(12), employee = employee.id,
-                from = DateKey(tomorrow), to = DateKey(until), startTime = begin, endTime = finish, kind = kind, reason = reason };
+                from = DateKey(from), to = DateKey(until), startTime = begin, endTime = finish, kind = kind, reason = reason };
             EmployeePortal.leave.Add(request);
             EmployeePortal.requestSequence++;
             // On a failed save both the request and the sequence are rolled back. The notification
@@ -136,13 +136,13 @@ partial class GymServer : IDisposable
         string kindValue = S(body, "kind");
         if (kindValue != "in" && kindValue != "out") throw new Exception("Choose clock in or clock out.");
         // SingleOrDefault throws if more than one shift matches the same site, employee and date.
-        EmployeeSiteShift membership = EmployeePortal.shifts.SingleOrDefault(s =>
+        EmployeeSiteShift shift = EmployeePortal.shifts.SingleOrDefault(s =>
             s.site == siteId && s.employee == employee.id && s.date == date);
-        if (membership == null || !Employed(employee, AttendanceMath.Day(membership.date)))
+        if (shift == null || !Employed(employee, AttendanceMath.Day(shift.date)))
             throw new Exception("You have no active shift at this work site.");
         // The shift and time restriction is checked before any location input is read, so
         // restricted punches fail without GPS data.
-        string shiftRestriction = SitePunchRestriction(employee, membership, now,
+        string shiftRestriction = SitePunchRestriction(employee, shift, now,
             kindValue, SiteDayPunches(employee, date), false);
         if (shiftRestriction != "") throw new Exception(shiftRestriction);
         EmployeeWorkSite site = EmployeePortal.sites.Single(s => s.id == siteId);
@@ -339,11 +339,11 @@ partial class GymServer : IDisposable
                 {
                     string cookies;
                     headers.TryGetValue("Cookie", out cookies);
-                    string browser;
+                    string rememberedCookie;
                     object reviewResult = ManagerReviewPortal(notificationType, request, secure,
-                        PortalCookie(cookies, ManagerRememberedCookie), out browser);
+                        PortalCookie(cookies, ManagerRememberedCookie), out rememberedCookie);
                     Reply(stream, 200, "application/json; charset=utf-8",
-                        json.Serialize(reviewResult), browser);
+                        json.Serialize(reviewResult), rememberedCookie);
                 }
                 else if (notificationAction &&
                     (S(request, "pairingCode") != "" ||
@@ -381,9 +381,9 @@ partial class GymServer : IDisposable
                 }
                 else if (path == "/employee/api/login")
                 {
-                    string name = S(request, "email").Trim().ToLowerInvariant();
+                    string email = S(request, "email").Trim().ToLowerInvariant();
                     string password = S(request, "password");
-                    EmployeePortalAccount account = EmployeePortal.accounts.Find(a => Equal(a.email, name));
+                    EmployeePortalAccount account = EmployeePortal.accounts.Find(a => Equal(a.email, email));
                     Employee employee = account == null ? null : PortalEmployee(account.employee);
                     bool knownPhone = account != null && MatchesPhone(account, phoneToken);
                     // These rejections share the global counter and the wrong-password message. An
@@ -393,7 +393,7 @@ partial class GymServer : IDisposable
                         password.Length > 128 || (account.mustChangePassword ? !knownPhone ||
                         password != EmployeeInitialPassword : password.Length < 12))
                         RejectEmployeeLogin(stream, now);
-                    else if (knownPhone && EmployeePasswordLocked(name, now))
+                    else if (knownPhone && EmployeePasswordLocked(email, now))
                         Reply(stream, 429, "application/json", "{\"error\":\"Too many attempts. Try again later.\"}");
                     else if (!Equal(account.hash, Hash(password, account.salt)))
                     {
@@ -402,7 +402,7 @@ partial class GymServer : IDisposable
                         if (!knownPhone) RejectEmployeeLogin(stream, now);
                         else
                         {
-                            RecordEmployeePasswordFailure(name, now);
+                            RecordEmployeePasswordFailure(email, now);
                             Reply(stream, 401, "application/json",
                                 "{\"error\":\"Incorrect employee email or password.\"}");
                         }
@@ -418,7 +418,7 @@ partial class GymServer : IDisposable
                     }
                     else
                     {
-                        employeeLoginFailures.Remove(name);
+                        employeeLoginFailures.Remove(email);
                         if (account.phonePlatform == "" &&
                             Regex.IsMatch(userAgent ?? "", "Android|iPhone|iPad|iPod", RegexOptions.IgnoreCase))
                         {

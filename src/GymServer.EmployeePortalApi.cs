@@ -356,7 +356,7 @@ partial class GymServer : IDisposable
                 }
                 else
                 {
-                string cookie, phoneCookie;
+                string cookie;
                 headers.TryGetValue("Cookie", out cookie);
                 string userAgent;
                 headers.TryGetValue("User-Agent", out userAgent);

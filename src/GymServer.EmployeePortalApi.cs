@@ -109,9 +109,9 @@ partial class GymServer : IDisposable
                 r.employee == employee.id && r.status != "rejected" &&
                 DateKey(from).CompareTo(r.to) <= 0 && r.from.CompareTo(DateKey(until)) <= 0))
                 throw new Exception("This request overlaps another leave request.");
-            // Caps pending requests per employee at RememberedDays.
+            // Caps pending requests per employee at 30.
             if (EmployeePortal.leave.Count(r =>
-                r.employee == employee.id && r.status == "pending") >= RememberedDays)
+                r.employee == employee.id && r.status == "pending") >= 30)
                 throw new Exception("Wait for your pending requests to be reviewed before submitting another.");
             var request = new EmployeeLeaveRequest { id = Random(12), employee = employee.id,
                 from = DateKey(from), to = DateKey(until), startTime = begin, endTime = finish, kind = kind, reason = reason };
@@ -174,8 +174,8 @@ partial class GymServer : IDisposable
 
     static bool ValidPhoneToken(string token)
     {
-        // Accepts only lowercase hex of length MaxRememberedSignIns.
-        return token.Length == MaxRememberedSignIns &&
+        // Accepts only lowercase hex of length 64.
+        return token.Length == 64 &&
             token.All(c => c >= '0' && c <= '9' || c >= 'a' && c <= 'f');
     }
 
@@ -295,13 +295,13 @@ partial class GymServer : IDisposable
     void RejectEmployeeLogin(NetworkStream stream, DateTime now)
     {
         // One counter in a 5-minute window covers every unrecognised sign-in. Beyond
-        // RememberedDays rejections in the window, callers get 429 instead of 401.
+        // 30 rejections in the window, callers get 429 instead of 401.
         if (unknownEmployeeLoginWindow <= now)
         {
             unknownEmployeeLoginWindow = now.AddMinutes(5);
             unknownEmployeeLogins = 0;
         }
-        if (++unknownEmployeeLogins > RememberedDays)
+        if (++unknownEmployeeLogins > 30)
             Reply(stream, 429, "application/json", "{\"error\":\"Too many attempts. Try again later.\"}");
         else Reply(stream, 401, "application/json",
             "{\"error\":\"Incorrect employee email or password.\"}");

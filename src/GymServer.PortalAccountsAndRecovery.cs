@@ -63,12 +63,12 @@ partial class GymServer : IDisposable {
   static bool AgentContains(string agent,string value){return agent.IndexOf(value,StringComparison.OrdinalIgnoreCase)>=0;}
   static void DescribeEmployeePhone(EmployeePortalAccount account,string agent){
     agent=agent??"";
-    bool tabletModel=AgentContains(agent,"iPhone")||AgentContains(agent,"iPad")||AgentContains(agent,"iPod");
+    bool appleDevice=AgentContains(agent,"iPhone")||AgentContains(agent,"iPad")||AgentContains(agent,"iPod");
     account.phonePlatform=AgentContains(agent,"iPhone")?"iPhone":AgentContains(agent,"iPad")?"iPad":AgentContains(agent,"iPod")?"iPod":AgentContains(agent,"Android")?"Android":"";
     // Order matters: Edge, Samsung Internet and Firefox user agents can also carry "Chrome/" or
     // "Safari/", so they are tested first. An Apple device with AppleWebKit but no "Safari/" token
     // is reported as a Home Screen app.
-    account.phoneBrowser=(AgentContains(agent,"EdgiOS")||AgentContains(agent,"EdgA/")||AgentContains(agent,"Edg/"))?"Edge":AgentContains(agent,"SamsungBrowser")?"Samsung Internet":(AgentContains(agent,"FxiOS")||AgentContains(agent,"Firefox"))?"Firefox":(AgentContains(agent,"CriOS")||AgentContains(agent,"Chrome/"))?"Chrome":AgentContains(agent,"Safari/")?"Safari":(tabletModel&&AgentContains(agent,"AppleWebKit"))?"Home Screen app":"";
+    account.phoneBrowser=(AgentContains(agent,"EdgiOS")||AgentContains(agent,"EdgA/")||AgentContains(agent,"Edg/"))?"Edge":AgentContains(agent,"SamsungBrowser")?"Samsung Internet":(AgentContains(agent,"FxiOS")||AgentContains(agent,"Firefox"))?"Firefox":(AgentContains(agent,"CriOS")||AgentContains(agent,"Chrome/"))?"Chrome":AgentContains(agent,"Safari/")?"Safari":(appleDevice&&AgentContains(agent,"AppleWebKit"))?"Home Screen app":"";
   }
   static object EmployeePhoneDetails(EmployeePortalAccount account){
     if(account==null||String.IsNullOrEmpty(account.phoneHash))return null;

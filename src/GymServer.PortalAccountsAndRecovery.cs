@@ -116,7 +116,7 @@ partial class GymServer : IDisposable {
     // means not remembered.
     string remembered=RememberPortalSignIn(body)?Random(32):"";
     SetEmployeePasswordHash(account,password);account.mustChangePassword=false;
-    account.rememberedHash=remembered==""?"":TokenDigest(remembered);account.rememberedUntil=remembered==""?DateTime.MinValue:now.AddDays(30);
+    account.rememberedHash=remembered==""?"":TokenDigest(remembered);account.rememberedUntil=remembered==""?DateTime.MinValue:now.AddDays(RememberedDays);
     Log(account.employee,"Change employee portal password",account.employee,"Linked mobile browser");
     try{Save();}catch{account.salt=oldSalt;account.hash=oldHash;account.mustChangePassword=oldMustChange;account.rememberedHash=oldRemembered;account.rememberedUntil=oldRememberedUntil;db.history.RemoveAt(db.history.Count-1);throw;}
     // Sessions and the failure counter are cleared only after the save succeeds. The new
@@ -150,7 +150,7 @@ partial class GymServer : IDisposable {
     // Skips a needless save when nothing is remembered and nothing is requested.
     if(!remember&&String.IsNullOrEmpty(account.rememberedHash))return;
     string oldHash=account.rememberedHash;DateTime oldUntil=account.rememberedUntil;
-    account.rememberedHash=remember?TokenDigest(token):"";account.rememberedUntil=remember?now.AddDays(30):DateTime.MinValue;
+    account.rememberedHash=remember?TokenDigest(token):"";account.rememberedUntil=remember?now.AddDays(RememberedDays):DateTime.MinValue;
     try{Save();}catch{account.rememberedHash=oldHash;account.rememberedUntil=oldUntil;throw;}
   }
   void StartPortalRecovery(){if(!demo)portalRecoveryTimer=new System.Threading.Timer(_=>QueuePortalRecoveryCheck(),null,TimeSpan.Zero,PortalRecoveryInterval);}

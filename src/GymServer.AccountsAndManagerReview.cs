@@ -90,8 +90,8 @@ internal partial class GymServer : IDisposable
             // For a reset, Send is called and the same message is returned even when the address
             // does not match the account; the flag tells Send whether it matched, so the reply
             // does not show the caller which accounts or addresses exist.
-            bool destinations = purpose == "enroll" || string.Equals(email, RecoveryDestination(signed), StringComparison.OrdinalIgnoreCase);
-            var challenge = GymRecovery.Send(email, purpose, RecoveryBinding(signed), destinations, DateTime.UtcNow);
+            bool deliver = purpose == "enroll" || string.Equals(email, RecoveryDestination(signed), StringComparison.OrdinalIgnoreCase);
+            var challenge = GymRecovery.Send(email, purpose, RecoveryBinding(signed), deliver, DateTime.UtcNow);
             return new
             {
                 challengeId = challenge,
@@ -101,11 +101,11 @@ internal partial class GymServer : IDisposable
         if (path == "/api/recovery/enroll")
         {
             Require(u, "admin"); signed = RecoveryAccount(u.name); if (signed == null) throw new Exception("Sign in with your Windows Admin account."); EnsureManagerEmailAvailable(email, signed);
-            var code = GymRecovery.Consume(S(b, "challengeId"), email, "enroll", RecoveryBinding(signed), S(b, "code"), DateTime.UtcNow);
+            var verified = GymRecovery.Consume(S(b, "challengeId"), email, "enroll", RecoveryBinding(signed), S(b, "code"), DateTime.UtcNow);
             // The value returned by Consume is what gets stored as the verified address.
-            signed.recoveryEmail = code; signed.pendingRecoveryEmail = ""; GymRecovery.Clear();
+            signed.recoveryEmail = verified; signed.pendingRecoveryEmail = ""; GymRecovery.Clear();
             Log(u.name, "Verify recovery email", signed.name, ""); Save();
-            return new { email = code, message = "Recovery email verified." };
+            return new { email = verified, message = "Recovery email verified." };
         }
         if (path == "/api/recovery/verify-reset")
         {

@@ -91,10 +91,9 @@ internal partial class GymServer : IDisposable
             // does not match the account; the flag tells Send whether it matched, so the reply
             // does not show the caller which accounts or addresses exist.
             bool deliver = purpose == "enroll" || string.Equals(email, RecoveryDestination(signed), StringComparison.OrdinalIgnoreCase);
-            var challenge = GymRecovery.Send(email, purpose, RecoveryBinding(signed), deliver, DateTime.UtcNow);
             return new
             {
-                challengeId = challenge,
+                challengeId = GymRecovery.Send(email, purpose, RecoveryBinding(signed), deliver, DateTime.UtcNow),
                 message = purpose == "reset" ? "If the account and email match, a recovery code has been sent." : "Verification code sent. It expires in 10 minutes."
             };
         }
@@ -111,8 +110,7 @@ internal partial class GymServer : IDisposable
         {
             // A mismatched address gets the same message as a bad code.
             if (!string.Equals(email, RecoveryDestination(signed), StringComparison.OrdinalIgnoreCase)) throw new Exception("Invalid or expired verification code.");
-            string grant = GymRecovery.VerifyResetCode(S(b, "challengeId"), email, RecoveryBinding(signed), S(b, "code"), DateTime.UtcNow);
-            return new { resetToken = grant };
+            return new { resetToken = GymRecovery.VerifyResetCode(S(b, "challengeId"), email, RecoveryBinding(signed), S(b, "code"), DateTime.UtcNow) };
         }
         if (path == "/api/recovery/reset")
         {
@@ -280,10 +278,9 @@ internal partial class GymServer : IDisposable
         switch (action)
         {
             case "manager-review-requests":
-                var pending = PendingEmployeeRequests();
                 return new
                 {
-                    pendingCount = pending,
+                    pendingCount = PendingEmployeeRequests(),
                     requests = VisibleEmployeeLeaveRequests().Where(item => item.status == "pending").Reverse().Take(100).Select(item => new { id = item.id, from = item.from, to = item.to, startTime = item.startTime, endTime = item.endTime, kind = item.kind, reason = item.reason, employee = ManagerEmployeeName(item.employee) }),
                     photos = EmployeePortal.photoRequests.AsEnumerable().Reverse().Where(item => PhotoRequestStatus(item) == "pending").Take(100).Select(item => new { id = item.id, time = item.time, kind = item.kind, siteName = item.siteName, employee = ManagerEmployeeName(item.employee) })
                 };

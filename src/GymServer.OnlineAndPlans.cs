@@ -64,7 +64,6 @@ internal partial class GymServer : IDisposable
         var plan = db.plans.Find(p => p.id == m.plan);
         // The offset is taken at the current time. UTC+3 gives 180.
         int offset = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes;
-        // Take limits the number of visit records, not a span of days.
         return new
         {
             utcOffsetMinutes = offset,
@@ -84,7 +83,7 @@ internal partial class GymServer : IDisposable
             },
             visits = db.visits.Where(v=>v.memberId==m.id)
                 .OrderByDescending(v=>v.time)
-                .Take(RememberedDays)
+                .Take(30)
                 .Select(v=>new{id=v.id,time=v.time,kind=v.kind,remaining=v.remaining,simulated=v.simulated}).ToArray(),
             notifications = new { enabled = db.online.pushEnabled, available = db.online.pushReady},
             serverTime = DateTimeOffset.Now.ToString("o")

@@ -23,7 +23,7 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Xml.Linq;
 
-  internal partial class GymServer : IDisposable { //== Handle request ==
+  internal partial class GymServer : IDisposable {
   object RemoveAttendanceDevice(string id,Session user){Require(user,"admin");
     var device=FindDevice(id);
     var devices=db.devices; var clocks=db.attendance.clocks; var restrictions=db.attendance.deviceRestrictions;

@@ -98,8 +98,8 @@ using System.Xml.Linq;
     if(S(settings,"id")!=""&&device.secret==""){var existing=FindDevice(S(settings,"id"));
       if(existing.adapter==device.adapter&&existing.host==device.host&&existing.port==device.port&&existing.transport==device.transport&&existing.username==device.username)device.secret=existing.secret;}
     if(adapter!="akuvox"&&device.secret=="")throw new Exception("Enter the device password before testing.");
-    var result=demo?(object)new{ok=true,message="Demo connection only. No physical device was contacted."}:VendorSdk.Test(device);
-    var json=(Dictionary<string,object>)Json().Deserialize<Dictionary<string,object>>(Json().Serialize(result));
+    var result=demo?new{ok=true,message="Demo connection only. No physical device was contacted."}:VendorSdk.Test(device);
+    var json=Json().Deserialize<Dictionary<string,object>>(Json().Serialize(result));
     json["adapter"]=adapter;json["transport"]=device.transport;json["port"]=device.port;
     if(adapter=="akuvox")json["akuApiProfile"]=device.akuApiProfile;
     return json;}

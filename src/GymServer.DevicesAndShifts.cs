@@ -245,7 +245,7 @@ using System.Xml.Linq;
     return next;}
   string[] AttendanceDeviceSelection(Dictionary<string,object> body,string key){
     if(!body.ContainsKey(key))return null;if(!(body[key] is IList))throw new Exception("Device selection must be a list.");
-    var selected=A(body,key);if(selected.Length>MaxRememberedSignIns)throw new Exception("Select up to 64 valid devices.");
+    var selected=A(body,key);if(selected.Length>64)throw new Exception("Select up to 64 valid devices.");
     foreach(var id in selected)FindDevice(id);return selected;}
   bool IsAttendanceRestricted(string employee,string device,DateTimeOffset time){
     List<AttendanceDeviceRestriction> restrictions;

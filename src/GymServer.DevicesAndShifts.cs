@@ -219,9 +219,9 @@ using System.Xml.Linq;
   static bool SameDeviceWorkDay(Punch punch,EmployeeSiteShift shift,string day){
     if(punch.workDate!="")return punch.workDate==day;var time=Date(punch.time);var begin=ShiftBegin(shift);
     return time>=begin.AddHours(-4)&&time<begin.AddHours(20);}
-  static Punch LastDevicePunch(IEnumerable<Punch> sameDevice,
+  static Punch LastDevicePunch(IEnumerable<Punch> employeePunches,
     EmployeeSiteShift shift,string day,DateTimeOffset until){
-    return sameDevice.Where(p=>SameDeviceWorkDay(p,shift,day)).Reverse().Select(p=>new{p,time=AttendanceDeviceTime(p)})
+    return employeePunches.Where(p=>SameDeviceWorkDay(p,shift,day)).Reverse().Select(p=>new{p,time=AttendanceDeviceTime(p)})
       .Where(p=>p.time<=until).OrderByDescending(p=>p.time).Select(p=>p.p).FirstOrDefault();}
   static bool HasOpenDeviceClockIn(IEnumerable<Punch> punches,EmployeeSiteShift shift,
     int earlyCheckOut,DateTimeOffset until){

@@ -59,7 +59,7 @@ internal partial class GymServer:IDisposable
         var b=Json().Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(body));headers.TryGetValue("Cookie",out var cookies);var user=Current(cookies);
         if(path.StartsWith("/api/recovery/")){Reply(ns,200,"application/json; charset=utf-8",Json().Serialize(GymRecoveryAction(path,b,user)));return;}
         if(path=="/api/start-fresh/send"){Reply(ns,200,"application/json; charset=utf-8",Json().Serialize(RequestFreshAccountCode(b)));return;}
-        if(path=="/api/start-fresh"){var reset=StartFreshAccount(b);Reply(ns,200,"application/json; charset=utf-8",Json().Serialize(reset),LocalSignInCookie(LocalSessionCookie,"",0)+LocalSignInCookie(RememberedSessionCookie,"",0));return;}
+        if(path=="/api/start-fresh"){Reply(ns,200,"application/json; charset=utf-8",Json().Serialize(StartFreshAccount(b)),LocalSignInCookie(LocalSessionCookie,"",0)+LocalSignInCookie(RememberedSessionCookie,"",0));return;}
         // remember counts only when it is the JSON boolean true, not the string "true". The
         // sign-in name is trimmed and lowercased before lookup.
         if(path=="/api/setup"||path=="/api/login"){if(demo){Reply(ns,200,"application/json","{}");return;}var account=path=="/api/setup"?CreateInitialAdministrator(b):AuthenticateLocalAccount(S(b,"name").Trim().ToLowerInvariant(),S(b,"password"));bool remember=path=="/api/login"&&b.ContainsKey("remember")&&Equals(b["remember"],true);Reply(ns,200,"application/json","{}",StartLocalSignIn(account,remember,cookies));return;}
@@ -143,7 +143,7 @@ static string[] MemberDevices(Member m)=>m.deviceIds!=null&&m.deviceIds.Length>0
             if(d.adapter=="pending"||d.adapter=="demo")throw new Exception("No working live driver is configured for this device. Nothing was sent.");
             // A failed or uncertain write is logged and returned as a status, not thrown, so the
             // caller still gets a per-device result.
-            try{var result=Operation("/api/member/sync",new Dictionary<string,object>{{"id",m.id},{"deviceId",d.id}},u);var outcome=result as SyncOutcome??new SyncOutcome{memberId=m.id,deviceId=d.id,status="accepted-unverified",message="Write accepted; device read-back was not confirmed."};return outcome;}catch(Exception ex){Log(u.name,"Selected-device sync failed or unknown",m.id,d.name);Save();return new{memberId=m.id,deviceId=d.id,status="failed-or-unknown",message=ex.Message};}
+            try{var result=Operation("/api/member/sync",new Dictionary<string,object>{{"id",m.id},{"deviceId",d.id}},u);return result as SyncOutcome??new SyncOutcome{memberId=m.id,deviceId=d.id,status="accepted-unverified",message="Write accepted; device read-back was not confirmed."};}catch(Exception ex){Log(u.name,"Selected-device sync failed or unknown",m.id,d.name);Save();return new{memberId=m.id,deviceId=d.id,status="failed-or-unknown",message=ex.Message};}
         }
         if(path=="/api/sync/read"){
             if(demo)throw new Exception("Demo mode does not read device members. Use the normal Windows host.");

@@ -128,7 +128,7 @@ using System.Diagnostics.CodeAnalysis;
                 int days;
                 // A missing key gives 0 for a new employee, or keeps the previous value. An
                 // explicit null leaves the deserialized value unchecked.
-                if (!body.ContainsKey("paidLeaveDays")) employee.paidLeaveDays = previous == null ? (int?)0 : previous.paidLeaveDays; else if (body["paidLeaveDays"] != null) { if (!int.TryParse(S(body, "paidLeaveDays"), out days) || days < 0 || days > 31) throw new Exception("Enter a monthly paid leave allowance from 0 to 31 days."); employee.paidLeaveDays = days; }
+                if (!body.ContainsKey("paidLeaveDays")) employee.paidLeaveDays = previous == null ? 0 : previous.paidLeaveDays; else if (body["paidLeaveDays"] != null) { if (!int.TryParse(S(body, "paidLeaveDays"), out days) || days < 0 || days > 31) throw new Exception("Enter a monthly paid leave allowance from 0 to 31 days."); employee.paidLeaveDays = days; }
                 if (!body.ContainsKey("paidLeavePeriod") && previous != null) employee.paidLeavePeriod = previous.paidLeavePeriod;
                 if (employee.paidLeavePeriod != "monthly" && employee.paidLeavePeriod != "annual") throw new Exception("Choose monthly or annual paid leave.");
                 if (!body.ContainsKey("annualPaidLeaveDays") && previous != null) employee.annualPaidLeaveDays = previous.annualPaidLeaveDays; else if (body.ContainsKey("annualPaidLeaveDays") && body["annualPaidLeaveDays"] != null) { if (!int.TryParse(S(body, "annualPaidLeaveDays"), out days) || days < 0 || days > 366) throw new Exception("Enter an annual paid leave allowance from 0 to 366 days."); employee.annualPaidLeaveDays = days; }

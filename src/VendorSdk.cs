@@ -42,7 +42,7 @@ internal static class VendorSdk {
         if (d.adapter != "hik-sdk") return read((m, p, b) => HikHttp(d, m, p, b));
         int login = HikLogin(d);
         try { return read((m, p, b) => HikTunnel(login, m + " " + p, b)); }
-        catch (HikSdkRequestException ex) { if (ex.Code != 23) throw; }
+        catch (HikSdkRequestException ex) { if (ex.Code != ControlDoor.CHCNetSDK.NET_DVR_NOSUPPORT) throw; }
         finally { ControlDoor.CHCNetSDK.NET_DVR_Logout_V30(login); }
         // Reached only after code 23. The read restarts from the first page over HTTP, so nothing
         // gathered through the tunnel is kept.
@@ -370,7 +370,7 @@ internal static class VendorSdk {
                 var status = Initialized<ControlDoor.CHCNetSDK.NET_DVR_ACS_WORK_STATUS_V50>();
                 status.dwSize = (uint)Marshal.SizeOf<ControlDoor.CHCNetSDK.NET_DVR_ACS_WORK_STATUS_V50>(status);
                 memory = Marshal.AllocHGlobal((int)status.dwSize); Marshal.StructureToPtr(status, memory, false); uint received = 0;
-                if (!ControlDoor.CHCNetSDK.NET_DVR_GetDVRConfig(login, 2180, -1, memory, status.dwSize, ref received)) throw new Exception("Hikvision work-status query was not confirmed.");
+                if (!ControlDoor.CHCNetSDK.NET_DVR_GetDVRConfig(login, ControlDoor.CHCNetSDK.NET_DVR_GET_ACS_WORK_STATUS_V50, -1, memory, status.dwSize, ref received)) throw new Exception("Hikvision work-status query was not confirmed.");
                 status = (ControlDoor.CHCNetSDK.NET_DVR_ACS_WORK_STATUS_V50)Marshal.PtrToStructure(memory, typeof(ControlDoor.CHCNetSDK.NET_DVR_ACS_WORK_STATUS_V50));
                 return new { state = new {
                     connect = "SDK response received",

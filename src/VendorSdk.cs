@@ -139,18 +139,18 @@ internal static class VendorSdk {
         while (position < 5000) {
             string payload = GymServer.Json().Serialize(new { UserInfoSearchCond = new { searchID = search, searchResultPosition = position, maxResults = 30 } });
             var resp = GymServer.Json().Deserialize<Dictionary<string, object>>(request("POST", "/ISAPI/AccessControl/UserInfo/Search?format=json", payload));
-            object obj; var block = resp.TryGetValue("UserInfoSearch", out obj) ? obj as Dictionary<string, object> : null;
+            object container; var block = resp.TryGetValue("UserInfoSearch", out container) ? container as Dictionary<string, object> : null;
             if (block == null || !block.ContainsKey("totalMatches")) throw new Exception("Hikvision returned no supported user-search response.");
             // totalMatches must stay the same on every page. A change means the device list moved
             // during paging, so offsets could skip or repeat users, and the preview is cancelled
             // instead.
             int reported = Convert.ToInt32(block["totalMatches"]); if (reported < 0 || reported > 5000 || (total != -1 && total != reported)) throw new Exception("Device user count changed or exceeds 5000; preview was cancelled.");
             total = reported;
-            var items = block.TryGetValue("UserInfo", out obj) ? obj as System.Collections.IEnumerable : null;
+            var items = block.TryGetValue("UserInfo", out container) ? container as System.Collections.IEnumerable : null;
             var users = items == null ? new Dictionary<string, object>[0] : items.Cast<object>().Select(x => x as Dictionary<string, object>).ToArray();
             // A missing employeeNo cancels the preview. Missing validity times become empty
             // strings.
-            foreach (var u in users) { if (u == null || !u.ContainsKey("employeeNo")) throw new Exception("Incomplete device user record."); var valid = u.TryGetValue("Valid", out obj) ? obj as Dictionary<string, object> : null; result.Add(new ImportCandidate { id = Convert.ToString(u["employeeNo"]), name = u.ContainsKey("name") ? Convert.ToString(u["name"]) : "", start = valid != null && valid.ContainsKey("beginTime") ? Convert.ToString(valid["beginTime"]) : "", end = valid != null && valid.ContainsKey("endTime") ? Convert.ToString(valid["endTime"]) : "" }); }
+            foreach (var u in users) { if (u == null || !u.ContainsKey("employeeNo")) throw new Exception("Incomplete device user record."); var valid = u.TryGetValue("Valid", out container) ? container as Dictionary<string, object> : null; result.Add(new ImportCandidate { id = Convert.ToString(u["employeeNo"]), name = u.ContainsKey("name") ? Convert.ToString(u["name"]) : "", start = valid != null && valid.ContainsKey("beginTime") ? Convert.ToString(valid["beginTime"]) : "", end = valid != null && valid.ContainsKey("endTime") ? Convert.ToString(valid["endTime"]) : "" }); }
             position += users.Length; if (position == total) break; if (users.Length == 0 || position > total) throw new Exception("Incomplete device user list; preview was cancelled.");
         }
         if (result.Select(x => x.id).Distinct().Count() != result.Count) throw new Exception("Duplicate device IDs; preview was cancelled.");
@@ -167,21 +167,21 @@ internal static class VendorSdk {
         while (position < 10000) {
             string payload = GymServer.Json().Serialize(new { CardInfoSearchCond = new { searchID = search, searchResultPosition = position, maxResults = 30 } });
             var resp = GymServer.Json().Deserialize<Dictionary<string, object>>(request("POST", "/ISAPI/AccessControl/CardInfo/Search?format=json", payload));
-            object obj; var block = resp.TryGetValue("CardInfoSearch", out obj) ? obj as Dictionary<string, object> : null;
+            object container; var block = resp.TryGetValue("CardInfoSearch", out container) ? container as Dictionary<string, object> : null;
             if (block == null || !block.ContainsKey("totalMatches")) throw new Exception("Card metadata could not be read; import preview cancelled.");
             int reported = Convert.ToInt32(block["totalMatches"]); if (reported < 0 || reported > 10000 || (total != -1 && total != reported)) throw new Exception("Card count changed or exceeds the supported limit.");
             total = reported;
-            var items = block.TryGetValue("CardInfo", out obj) ? obj as System.Collections.IEnumerable : null;
+            var items = block.TryGetValue("CardInfo", out container) ? container as System.Collections.IEnumerable : null;
             var cards = items == null ? new Dictionary<string, object>[0] : items.Cast<object>().Select(x => x as Dictionary<string, object>).ToArray();
             foreach (var c in cards) { if (c == null || !c.ContainsKey("employeeNo") || !c.ContainsKey("cardNo")) throw new Exception("Incomplete card metadata."); string owner = Convert.ToString(c["employeeNo"]), number = Convert.ToString(c["cardNo"]); if (!owners.ContainsKey(owner)) owners[owner] = new List<string>(); owners[owner].Add(number); }
             position += cards.Length; if (position == total) break;
             if (cards.Length == 0 || position > total) throw new Exception("Incomplete card list.");
         }
-        List<string> exact;
+        List<string> numbers;
         // A person gets a card only when every card listed for that ID has the same number. Owner
         // "17" with "A","A" gets "A"; with "A","B" the card stays unset. Cards whose owner is not
         // in the list are ignored.
-        foreach (var p in people) if (owners.TryGetValue(p.id, out exact) && exact.Distinct().Count() == 1) p.card = exact[0];
+        foreach (var p in people) if (owners.TryGetValue(p.id, out numbers) && numbers.Distinct().Count() == 1) p.card = numbers[0];
     }
     /// <summary>
     /// One login serves both users and cards. page is the smaller of 20 and nCapNum. With 45 users
@@ -241,8 +241,8 @@ internal static class VendorSdk {
                 for (int i=0;i<o.nRetNum;i++){ var item=(NetSDKCS.NET_ACCESS_CARD_INFO)Marshal.PtrToStructure(IntPtr.Add(buffer,i*size), typeof(NetSDKCS.NET_ACCESS_CARD_INFO)); if(!owners.ContainsKey(item.szUserID)) owners[item.szUserID]=new List<string>(); owners[item.szUserID].Add(item.szCardNo);}
                 read += o.nRetNum;
             }
-            List<string> exact;
-            foreach (var p in people) if (owners.TryGetValue(p.id, out exact) && exact.Distinct().Count()==1) p.card=exact[0]; }
+            List<string> numbers;
+            foreach (var p in people) if (owners.TryGetValue(p.id, out numbers) && numbers.Distinct().Count()==1) p.card=numbers[0]; }
         finally { if (buffer != IntPtr.Zero) Marshal.FreeHGlobal(buffer); if (find != IntPtr.Zero) NetSDKCS.NETClient.StopFindCardInfo(find); }
     }
     /// <summary>
@@ -342,8 +342,8 @@ internal static class VendorSdk {
             finally { ControlDoor.CHCNetSDK.NET_DVR_Logout_V30(login); }
         } else {
             // The reply must carry statusCode 1 or the open is reported as unconfirmed.
-            const string can = "<RemoteControlDoor version=\"2.0\" xmlns=\"http://www.isapi.org/ver20/XMLSchema\"><cmd>open</cmd></RemoteControlDoor>";
-            CheckHikStatus(HikHttp(d, "PUT", "/ISAPI/AccessControl/RemoteControl/door/" + door, can));
+            const string body = "<RemoteControlDoor version=\"2.0\" xmlns=\"http://www.isapi.org/ver20/XMLSchema\"><cmd>open</cmd></RemoteControlDoor>";
+            CheckHikStatus(HikHttp(d, "PUT", "/ISAPI/AccessControl/RemoteControl/door/" + door, body));
         }
     }
     // Native state is exposed over the product API as simple strings.

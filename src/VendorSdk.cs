@@ -439,7 +439,7 @@ internal static class VendorSdk {
     /// </summary>
     public static int[] Rights(Device d) {
         int[] right;
-        try { var parsed = d.doorRights.Split(','); right = parsed.Select(s => int.Parse(s.Trim())).Distinct().ToArray(); }
+        try { right = d.doorRights.Split(',').Select(s => int.Parse(s.Trim())).Distinct().ToArray(); }
         catch { throw new Exception("Enter comma-separated door numbers for the member access rights."); }
         if (right.Length < 1 || right.Any(n => n < 1 || n > d.doorCount || n > 32)) throw new Exception("Member door rights must match the configured door numbers (1–32).");
         return right;
@@ -500,7 +500,7 @@ internal static class VendorSdk {
         // the process.
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         // Only scheme, host and port are kept, so the ISAPI path is appended to a clean authority.
-        var b = new UriBuilder(d.transport, d.host, d.port); string baseAddress = b.Uri.GetLeftPart(UriPartial.Authority);
+        string baseAddress = new UriBuilder(d.transport, d.host, d.port).Uri.GetLeftPart(UriPartial.Authority);
         var r = (HttpWebRequest)WebRequest.Create(baseAddress + path);
         r.Method = method; r.Credentials = new NetworkCredential(d.username, d.secret); r.PreAuthenticate = false; r.Timeout = 15000; r.ReadWriteTimeout = 15000; r.AllowAutoRedirect = false; r.Proxy = null;
         try {

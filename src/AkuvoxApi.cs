@@ -96,7 +96,7 @@ static class AkuvoxApi {
             object ret=null;
             // Success means retcode 0. For A05V2 people writes only, retcode 1 with message "OK"
             // is also accepted.
-            bool ok=parsed!=null && parsed.TryGetValue("retcode",out ret) && (Zero(ret) || (IsA05Legacy(d) && legacyPeopleWrite!=false && Convert.ToString(ret,CultureInfo.InvariantCulture)=="1" && Text(parsed,"message").Equals("OK",StringComparison.OrdinalIgnoreCase)));
+            bool ok=parsed!=null && parsed.TryGetValue("retcode",out ret) && (Zero(ret) || (IsA05Legacy(d) && legacyPeopleWrite && Convert.ToString(ret,CultureInfo.InvariantCulture)=="1" && Text(parsed,"message").Equals("OK",StringComparison.OrdinalIgnoreCase)));
             if(!ok){
                 string reason="Akuvox did not confirm "+target+"/"+action+". Check API permissions and model support before retrying.";
                 string message=Text(parsed,"message");

@@ -147,8 +147,7 @@ internal static class TerminalEnrollment {
    return new {card=value,message="Card read from terminal. Save the member to assign this card.",enrolled=false};
   }
   // A fresh searchID per call; the same query is reused for the search after upload.
-  string clientToken=Guid.NewGuid().ToString("N");
-  string query=GymServer.Json().Serialize(new{UserInfoSearchCond=new{searchID=clientToken,searchResultPosition=0,maxResults=2,EmployeeNoList=new[]{new{employeeNo=member.id}}}});
+  string query=GymServer.Json().Serialize(new{UserInfoSearchCond=new{searchID=Guid.NewGuid().ToString("N"),searchResultPosition=0,maxResults=2,EmployeeNoList=new[]{new{employeeNo=member.id}}}});
   Dictionary<string,object> before=EnrollmentMember(d,port,member,query);
   if(requireBlocked)RequireEnrollmentBlock(before);
   string countKey=method=="face"?"numOfFace":"numOfFP";object objCount;int beforeCount;
@@ -162,17 +161,15 @@ internal static class TerminalEnrollment {
   Dictionary<string,object> confirmed=null;
   try{
    if(method=="fingerprint"){
-    string data=Convert.ToBase64String(sample);
-    string body=GymServer.Json().Serialize(new{FingerPrintCfg=new{employeeNo=member.id,enableCardReader=new[]{1},fingerPrintID=finger,fingerType="normalFP",fingerData=data,checkEmployeeNo=true}});
+    string body=GymServer.Json().Serialize(new{FingerPrintCfg=new{employeeNo=member.id,enableCardReader=new[]{1},fingerPrintID=finger,fingerType="normalFP",fingerData=Convert.ToBase64String(sample),checkEmployeeNo=true}});
     Status(Text(d,port,"POST","/ISAPI/AccessControl/FingerPrint/SetUp?format=json",body,45000));
    }else{
-    byte[] data=sample;
     // A random boundary per upload keeps it from appearing inside the JPEG bytes.
     string b="BRARANIX"+Guid.NewGuid().ToString("N");
     string meta=GymServer.Json().Serialize(new{faceLibType="blackFD",FDID="1",FPID=member.id});
     byte[] head=Encoding.UTF8.GetBytes("--"+b+"\r\nContent-Disposition: form-data; name=\"FaceDataRecord\"\r\nContent-Type: application/json\r\n\r\n"+meta+"\r\n--"+b+"\r\nContent-Disposition: form-data; name=\"FaceImage\"; filename=\"face.jpg\"\r\nContent-Type: image/jpeg\r\n\r\n");
     byte[] tail=Encoding.ASCII.GetBytes("\r\n--"+b+"--\r\n");
-    using(MemoryStream body=new MemoryStream()){body.Write(head,0,head.Length);body.Write(data,0,data.Length);body.Write(tail,0,tail.Length);
+    using(MemoryStream body=new MemoryStream()){body.Write(head,0,head.Length);body.Write(sample,0,sample.Length);body.Write(tail,0,tail.Length);
      Status(Encoding.UTF8.GetString(Request(d,port,"POST","/ISAPI/Intelligent/FDLib/FaceDataRecord?format=json",body.ToArray(),"multipart/form-data; boundary="+b)));}
    }
    }finally{

@@ -30,29 +30,29 @@ internal sealed class GymDesktopContext : ApplicationContext {
         shutdownWindow.FormClosing += (sender, e) => { if (!closing) { e.Cancel = true; ExitThread(); } };
         installerExit = GymDesktop.InstallerExitSignal();
         installerWait = ThreadPool.RegisterWaitForSingleObject(installerExit,
-            (object param0, bool param1) => {
+            (object state, bool timedOut) => {
                 // BeginInvoke throws InvalidOperationException once the window handle is gone,
                 // which can happen when the signal races with shutdown.
                 try { shutdownWindow.BeginInvoke((Action)ExitThread); } catch (InvalidOperationException) { }
             },
             null, -1, true);
         showWait = ThreadPool.RegisterWaitForSingleObject(showSignal,
-            (object param0, bool param1) => {
+            (object state, bool timedOut) => {
                 try { shutdownWindow.BeginInvoke((Action)Open); } catch (InvalidOperationException) { }
             },
             null, -1, false);
         if (ownsServer) {
             tray = new NotifyIcon { Icon = icon, Text = "BRARANIX Attendance", Visible = true };
             ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.Add("Open BRARANIX Attendance", null, (object param0, EventArgs param1) => { Open(); });
-            menu.Items.Add("Exit BRARANIX Attendance", null, (object param0, EventArgs param1) => { ExitThread(); });
+            menu.Items.Add("Open BRARANIX Attendance", null, (object sender, EventArgs e) => { Open(); });
+            menu.Items.Add("Exit BRARANIX Attendance", null, (object sender, EventArgs e) => { ExitThread(); });
             tray.ContextMenuStrip = menu;
-            tray.DoubleClick += (object param0, EventArgs param1) => { Open(); };
+            tray.DoubleClick += (object sender, EventArgs e) => { Open(); };
         }
         Open();
         // Without a tray icon there is no way to reopen the dashboard, so closing it ends the
         // application.
-        if (!ownsServer) dashboard.FormClosed += (object param0, FormClosedEventArgs param1) => { ExitThread(); };
+        if (!ownsServer) dashboard.FormClosed += (object sender, FormClosedEventArgs e) => { ExitThread(); };
     }
     void Open() {
         // Show signals or tray clicks that arrive during shutdown must not create a new window.

@@ -96,11 +96,11 @@ if(d>=employmentStart&&d<=employmentEnd){
 // Site-shift days count even on weekends.
 var month=new DateTime(d.Year,d.Month,1);int n=Enumerable.Range(0,DateTime.DaysInMonth(d.Year,d.Month)).Count(x=>!Off(e,month.AddDays(x),weekdayPolicy)||siteShifts.ContainsKey(month.AddDays(x).ToString("yyyy-MM-dd",inv)));
 AttendanceDay row=new AttendanceDay{employee=e.id,name=e.name,date=d.ToString("yyyy-MM-dd",inv),currency=e.currency};
-var day=exceptionIndex[row.date].Where(x=>x.employee==""||x.employee==e.id).ToArray();
+var dayExceptions=exceptionIndex[row.date].Where(x=>x.employee==""||x.employee==e.id).ToArray();
 EmployeeSiteShift siteShift;
 siteShifts.TryGetValue(row.date,out siteShift);
-bool off=siteShift==null&&Off(e,d,weekdayPolicy)||day.Any(x=>x.kind=="holiday");
-bool unpaid=day.Any(x=>x.kind=="unpaid");
+bool off=siteShift==null&&Off(e,d,weekdayPolicy)||dayExceptions.Any(x=>x.kind=="holiday");
+bool unpaid=dayExceptions.Any(x=>x.kind=="unpaid");
 var aggregateDates=annual?annualPaidDates[d.Year]:paidDates[month];
 // This count includes d itself, so the day that first exceeds the allowance is excess, and so is
 // every later one.
@@ -118,10 +118,10 @@ row.paidLeaveCarriedIn=previousBalance;
 row.paidLeaveUsed=Math.Min(useBefore,allowance);
 row.paidLeaveOverQuota=Math.Max(0,useBefore-allowance);
 row.paidLeaveRemaining=quota==null?(int?)null:allowance-row.paidLeaveUsed;
-var schedule=siteShift??WeekdaySchedule(d,e,weekdayPolicy);var begin=d.Add(Clock(schedule.start));var end2=d.Add(Clock(schedule.end));if(end2<=begin)end2=end2.AddDays(1);
+var schedule=siteShift??WeekdaySchedule(d,e,weekdayPolicy);var begin=d.Add(Clock(schedule.start));var end=d.Add(Clock(schedule.end));if(end<=begin)end=end.AddDays(1);
 // The break is capped at one minute less than the shift, so work stays at least 1. For 08:00–16:00
 // with a 60-minute break, work is 420.
-int net=Math.Min(e.breakMinutes,(int)(end2-begin).TotalMinutes-1);int work=(int)(end2-begin).TotalMinutes-net;
+int breakMinutes=Math.Min(e.breakMinutes,(int)(end-begin).TotalMinutes-1);int work=(int)(end-begin).TotalMinutes-breakMinutes;
 decimal daily=n==0?0:e.salary/n,perMinute=work>0?daily/work:0;
 var dates=new[]{d.AddDays(-1),d,d.AddDays(1)};
 TimedAttendancePunch[] punches=dates.SelectMany(date=>{TimedAttendancePunch[] found;return punchIndex.TryGetValue(e.id+"|"+date.ToString("yyyy-MM-dd",inv),out found)?found:new TimedAttendancePunch[0];}).Where(p=>{
@@ -152,17 +152,17 @@ else
 if(arrival==null)mismatch=true;else{
 workingSegments.Add(Tuple.Create(arrival.Value,punch.t));
 worked+=(int)(punch.t-arrival.Value).TotalMinutes;
-DateTime start=arrival.Value>begin?arrival.Value:begin,finish=punch.t<end2?punch.t:end2;if(finish>start)reportedMinutes+=(int)(finish-start).TotalMinutes;attendanceLast=punch.t;arrival=null;
+DateTime start=arrival.Value>begin?arrival.Value:begin,finish=punch.t<end?punch.t:end;if(finish>start)reportedMinutes+=(int)(finish-start).TotalMinutes;attendanceLast=punch.t;arrival=null;
 }
 }
 }
 if(arrival!=null)mismatch=true;
 // workedBeforeApprovals holds the in-shift minutes before the break, so actual below is the time
 // worked outside the shift.
-row.worked=Math.Max(0,worked-net);int workedBeforeApprovals=reportedMinutes;reportedMinutes=Math.Max(0,reportedMinutes-net);row.first=attendanceFirst==null?"":attendanceFirst.Value.ToString("HH:mm",inv);row.last=attendanceLast==null?"":attendanceLast.Value.ToString("HH:mm",inv);
-bool shiftOpen=end2>now;
+row.worked=Math.Max(0,worked-breakMinutes);int workedBeforeApprovals=reportedMinutes;reportedMinutes=Math.Max(0,reportedMinutes-breakMinutes);row.first=attendanceFirst==null?"":attendanceFirst.Value.ToString("HH:mm",inv);row.last=attendanceLast==null?"":attendanceLast.Value.ToString("HH:mm",inv);
+bool shiftOpen=end>now;
 int departureGrace=e.departureGrace??e.grace;row.arrivalLate=attendanceFirst==null?0:Math.Max(0,(int)(attendanceFirst.Value-begin).TotalMinutes);if(!off&&!paidDay&&!unpaid)row.late=row.arrivalLate;
-int early=attendanceLast==null?0:Math.Max(0,(int)(end2-attendanceLast.Value).TotalMinutes);row.shiftStart=begin;row.shiftEnd=end2;row.dayOff=off;
+int early=attendanceLast==null?0:Math.Max(0,(int)(end-attendanceLast.Value).TotalMinutes);row.shiftStart=begin;row.shiftEnd=end;row.dayOff=off;
 bool hasPendingLeave=!off&&!paidDay&&!unpaid&&punches.Length==0&&leaveRequests.Any(x=>string.CompareOrdinal(x.from,row.date)<=0&&string.CompareOrdinal(x.to,row.date)>=0);
 row.presence=paidDay||unpaid?"leave":attendanceFirst!=null?"present":off?"off":punches.Length>0?"incomplete":shiftOpen||hasPendingLeave?"pending":"absent";
 row.status=shiftOpen?"در انتظار پایان شیفت":mismatch?"تردد ناقص":excessDay?"مرخصی خارج از سهمیه":unpaid?"مرخصی بدون حقوق":paidDay?"مرخصی با حقوق":off?"تعطیل":hasPendingLeave?"درخواست مرخصی در انتظار":punches.Length==0?"غایب":"حاضر";
@@ -177,19 +177,19 @@ row.early=Math.Max(0,early-departureGrace);int excused=Math.Min(departureGrace,e
 }
 int actual=off?row.worked:Math.Max(0,worked-workedBeforeApprovals);
 if(!paidDay&&!unpaid)foreach(var a in data.approvals.Where(a=>!a.revoked&&a.employee==e.id&&(a.workDate==""||a.workDate==row.date))){
-DateTime ap=DateTime.ParseExact(a.from,"yyyy-MM-ddTHH:mm",inv),close=DateTime.ParseExact(a.to,"yyyy-MM-ddTHH:mm",inv);int approved=0;
+DateTime open=DateTime.ParseExact(a.from,"yyyy-MM-ddTHH:mm",inv),close=DateTime.ParseExact(a.to,"yyyy-MM-ddTHH:mm",inv);int approved=0;
 foreach(var segment in workingSegments)
 {
-DateTime start=segment.Item1>ap?segment.Item1:ap,finish=segment.Item2<close?segment.Item2:close;if(finish<=start)continue;int amount=(int)(finish-start).TotalMinutes;
+DateTime start=segment.Item1>open?segment.Item1:open,finish=segment.Item2<close?segment.Item2:close;if(finish<=start)continue;int amount=(int)(finish-start).TotalMinutes;
 // On working days, approved time that overlaps the shift is not overtime.
-if(!off){DateTime shiftStart=start>begin?start:begin,shiftFinish=finish<end2?finish:end2;if(shiftFinish>shiftStart)amount-=(int)(shiftFinish-shiftStart).TotalMinutes;}
+if(!off){DateTime shiftStart=start>begin?start:begin,shiftFinish=finish<end?finish:end;if(shiftFinish>shiftStart)amount-=(int)(shiftFinish-shiftStart).TotalMinutes;}
 approved+=Math.Max(0,amount);
 }
 row.extra+=Math.Min(approved,a.maxMinutes);
 }
 // Approved overtime cannot exceed the time actually worked outside the shift.
 row.extra=Math.Min(actual,row.extra);row.unapproved=actual-row.extra;row.overtimePay=row.extra*perMinute*e.overtime;
-row.fine=day.Where(x=>x.kind=="fine").Sum(x=>x.amount);
+row.fine=dayExceptions.Where(x=>x.kind=="fine").Sum(x=>x.amount);
 row.net=row.basePay+row.overtimePay-row.deduction-row.fine;}
 rows.Add(row);
 }

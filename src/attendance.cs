@@ -32,13 +32,11 @@ sealed class AkuvoxFace {
     /// session token returned is then kept as a Secure cookie for later requests.
     /// </summary>
     public void Login() {
-        var challengeResult = Request("web", new { target = "login", action = "set", web = "1" });
-        var challenge = AkuvoxApi.Text(challengeResult, "encrypt");
+        var challenge = AkuvoxApi.Text(Request("web", new { target = "login", action = "set", web = "1" }), "encrypt");
         // An empty or oversized challenge or session is refused rather than used.
         if (challenge.Length == 0 || challenge.Length > 256) throw new Exception("The Akuvox web login did not provide a valid challenge.");
         var value = Convert.ToBase64String(Encoding.UTF8.GetBytes(challenge + device.secret));
-        var loginResult = Request("web", new { target = "login", action = "login", web = "1", data = new { userName = device.username, password = value } });
-        var session = AkuvoxApi.Text(loginResult, "token");
+        var session = AkuvoxApi.Text(Request("web", new { target = "login", action = "login", web = "1", data = new { userName = device.username, password = value } }), "token");
         if (session.Length == 0 || session.Length > 512) throw new Exception("The Akuvox web login did not provide a valid session.");
         cookies.Add(origin, new Cookie("token", Uri.EscapeDataString(session), "/") { Secure = true });
     }

@@ -44,9 +44,9 @@ sealed class AkuvoxFace {
         var path = "web/user/get?page=1&search=" + Uri.EscapeDataString(id) + "&type=0&facestatus=0&web=1";
         var response = Request(path);
         int total;
-        object row;
-        if (!int.TryParse(AkuvoxApi.Text(response, "sum"), out total) || !response.TryGetValue("userList", out row) || !(row is IList)) throw new Exception("The Akuvox web directory returned an unsupported format.");
-        var rows = ((IList)row).Cast<object>().OfType<Dictionary<string, object>>().ToArray();
+        object userList;
+        if (!int.TryParse(AkuvoxApi.Text(response, "sum"), out total) || !response.TryGetValue("userList", out userList) || !(userList is IList)) throw new Exception("The Akuvox web directory returned an unsupported format.");
+        var rows = ((IList)userList).Cast<object>().OfType<Dictionary<string, object>>().ToArray();
         // If the reported sum differs from the rows returned (page 1 only), some matches are
         // unseen and the lookup is refused. SingleOrDefault throws when two rows carry exactly
         // this userID.
@@ -57,10 +57,10 @@ sealed class AkuvoxFace {
     public TerminalBiometricResult Enroll(Member member, byte[] image, bool requireBlocked) {
         object status;
         var info = AkuvoxApi.Request(device, "system", "info", null, false, 4000);
-        var model = info.TryGetValue("Status", out status) ? status as Dictionary<string, object> : null;
+        var deviceStatus = info.TryGetValue("Status", out status) ? status as Dictionary<string, object> : null;
         // Only this exact model and firmware string is accepted. Other firmware fails before any
         // login.
-        if (Value(model, "Model") != "A05V2" || Value(model, "FirmwareVersion") != "205.30.11.10") throw new Exception("This Akuvox firmware does not support face upload from BRARANIX TIME.");
+        if (Value(deviceStatus, "Model") != "A05V2" || Value(deviceStatus, "FirmwareVersion") != "205.30.11.10") throw new Exception("This Akuvox firmware does not support face upload from BRARANIX TIME.");
         // Logout runs even when the upload throws. Logout errors are swallowed so they cannot
         // replace the upload's own result or exception.
         Login(); try { return Upload(member, image, requireBlocked); } finally { try { Request("web", new { target = "login", action = "logout", web = "1" }); } catch (Exception) { } }

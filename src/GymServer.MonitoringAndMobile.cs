@@ -12,7 +12,7 @@ internal partial class GymServer : IDisposable
     /// Records the events in time order through the clock, then saves with the arrival notices.
     /// Returns how many became punches.
     /// </summary>
-    int AttendancePastAndPresent(ClockConnection clock, List<EntryEvent> events, DateTimeOffset from, DateTimeOffset until, string sourceName) {
+    int RecordAttendanceEvents(ClockConnection clock, List<EntryEvent> events, DateTimeOffset from, DateTimeOffset until, string sourceName) {
         lock (gate) {
             var added = new List<Punch>();
             foreach (var e in events.OrderBy(e => DateTimeOffset.TryParse(e.time, out var time) ? time : DateTimeOffset.MinValue))

@@ -353,7 +353,7 @@ internal partial class GymServer : IDisposable {
                 if (demo && AttendanceEventsOverride != null) {
                     var events = await Task.Run(() => AttendanceEventsOverride(device, from, until, false));
                     result.printed = events.Count;
-                    result.added = AttendancePastAndPresent(clock, events, from, until, device.name);
+                    result.added = RecordAttendanceEvents(clock, events, from, until, device.name);
                     result.busy = false; result.final = true;
                     var syncedAt = DateTime.Now.ToString("dd/MM HH:mm", CultureInfo.InvariantCulture);
                     result.message = "Synced at " + syncedAt + " — " + result.added + " new record" + (result.added == 1 ? "" : "s") + " saved";

@@ -66,7 +66,7 @@ internal partial class GymServer:IDisposable
         if(path=="/api/logout"){RevokeLocalSignIns(user?.name,cookies);Reply(ns,200,"application/json","{}",LocalSignInCookie(LocalSessionCookie,"",0)+LocalSignInCookie(RememberedSessionCookie,"",0));return;}
         // A locked licence gets the activationRequired flag so the page can show activation
         // instead of a plain error.
-        if(user==null){Reply(ns,401,"application/json","{\"error\":\"Sign in to continue.\"}");return;}Reply(ns,200,"application/json; charset=utf-8",Json().Serialize(Operation(path,b,user)));}catch(StudioLicenseRequiredException loked){Reply(ns,400,"application/json; charset=utf-8",Json().Serialize(new{error=loked.Message,activationRequired=true}));}catch(Exception ex){Reply(ns,400,"application/json; charset=utf-8",Json().Serialize(new{error=ex.Message}));}}
+        if(user==null){Reply(ns,401,"application/json","{\"error\":\"Sign in to continue.\"}");return;}Reply(ns,200,"application/json; charset=utf-8",Json().Serialize(Operation(path,b,user)));}catch(StudioLicenseRequiredException locked){Reply(ns,400,"application/json; charset=utf-8",Json().Serialize(new{error=locked.Message,activationRequired=true}));}catch(Exception ex){Reply(ns,400,"application/json; charset=utf-8",Json().Serialize(new{error=ex.Message}));}}
     }catch{}}
 
     static void Reply(System.Net.Sockets.NetworkStream s,int code,string type,string text,string extra="")=>Reply(s,code,type,Encoding.UTF8.GetBytes(text),extra);

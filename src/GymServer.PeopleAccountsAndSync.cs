@@ -370,7 +370,7 @@ internal partial class GymServer : IDisposable {
                 result.printed = (int) Math.Max(0, clock.originalEvents - beforeOriginal);
                 result.printedRepaired = (int) Math.Max(0, clock.repairedEvents - beforeRepaired);
                 result.printedRejected = (int) Math.Max(0, clock.rejectedEvents - beforeRejected);
-                result.printedGapied = (int) Math.Max(0, clock.unrepairedGaps - beforeGaps);
+                result.printedGaps = (int) Math.Max(0, clock.unrepairedGaps - beforeGaps);
                 result.printedSynced = (int) Math.Max(0, (clock.syncKeys == null ? 0 : clock.syncKeys.LongCount(row => row.seen)) - beforeSyncKeys);
                 result.included = sync.uploaded;
                 int historicalKept = Math.Max(0, sync.saved - sync.uploaded);

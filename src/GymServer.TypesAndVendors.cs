@@ -56,7 +56,7 @@ internal partial class GymServer : IDisposable {
     private sealed class AttendanceSyncResult {
         public int read;
         public int imported;
-        public int printed, added, recorded, printedRepaired, printedRejected, printedGapied, printedSynced, included, skipped, failed, skippedByTenantPortal, alreadyPresent, periodDuplicates, unknownMembers;
+        public int printed, added, recorded, printedRepaired, printedRejected, printedGaps, printedSynced, included, skipped, failed, skippedByTenantPortal, alreadyPresent, periodDuplicates, unknownMembers;
         public bool final, pendingCloudProbe;
         public string message = "", cloudMessage = "";
         /// <summary>

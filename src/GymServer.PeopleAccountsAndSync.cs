@@ -248,21 +248,21 @@ internal partial class GymServer : IDisposable {
         Save();
         File.Copy(Path.Combine(folder, "gym.bin"), Path.Combine(safetyFolder, backup));
         // Keep the administrator and local online setup, but remove every working attendance record.
-        Store fresh = db;
-        db = new Store { accounts = fresh.accounts, recoveryMail = fresh.recoveryMail, automaticUpdates = fresh.automaticUpdates, online = fresh.online, mobile = fresh.mobile };
+        Store previous = db;
+        db = new Store { accounts = previous.accounts, recoveryMail = previous.recoveryMail, automaticUpdates = previous.automaticUpdates, online = previous.online, mobile = previous.mobile };
         // The id counter is carried over so later imports keep numbering from where the old data
         // stopped.
-        db.attendance.nextEmployeeId = fresh.attendance.nextEmployeeId;
-        db.attendance.employeePortal.origin = fresh.attendance.employeePortal.origin;
-        db.attendance.employeePortal.assignedOrigin = fresh.attendance.employeePortal.assignedOrigin;
-        db.attendance.employeePortal.originLicenseHash = fresh.attendance.employeePortal.originLicenseHash;
-        db.attendance.employeePortal.assignedDomainVerified = fresh.attendance.employeePortal.assignedDomainVerified;
-        db.attendance.employeePortal.managers = fresh.attendance.employeePortal.managers;
-        db.attendance.employeePortal.tunnel = fresh.attendance.employeePortal.tunnel;
+        db.attendance.nextEmployeeId = previous.attendance.nextEmployeeId;
+        db.attendance.employeePortal.origin = previous.attendance.employeePortal.origin;
+        db.attendance.employeePortal.assignedOrigin = previous.attendance.employeePortal.assignedOrigin;
+        db.attendance.employeePortal.originLicenseHash = previous.attendance.employeePortal.originLicenseHash;
+        db.attendance.employeePortal.assignedDomainVerified = previous.attendance.employeePortal.assignedDomainVerified;
+        db.attendance.employeePortal.managers = previous.attendance.employeePortal.managers;
+        db.attendance.employeePortal.tunnel = previous.attendance.employeePortal.tunnel;
         // The audit entry goes into the new store. If the save fails, the old store returns, but
         // the backup file stays.
         try { Log(user.name, "Reset local attendance data", "local", "Encrypted backup: " + backup); Save(); }
-        catch { db = fresh; throw; }
+        catch { db = previous; throw; }
         // A reset is a fresh attendance setup. Clear employee-portal sessions,
         // links and previews so no older session is accepted.
         ClearAttendanceResetState();
